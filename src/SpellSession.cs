@@ -528,7 +528,7 @@ namespace UnholyRites
             _chantWalked = Vector3.zero;
 
             SpellCaster.BeginWindup(_plan, _runtime, in _channelTarget, _channelSeed, now,
-                _channelGroup, glow: true, Plugin.VoxelDensity.Value);
+                _channelGroup, followsCaster: true, Plugin.VoxelDensity.Value);
             SpellAudio.Chant(_plan.Element, _channelTarget.HasPoint
                 ? _channelTarget.Point : _channelTarget.Caster, SpellScale.Power(_plan.TotalCost));
             _network.Announce(SpellMessageKind.WindupBegin, in _channelTarget, _channelSeed,
@@ -558,7 +558,7 @@ namespace UnholyRites
                 + " " + SpellText.Get("ui.mana", "mana") + "/"
                 + SpellText.Get("ui.per_second", "s")
                 + " [" + (announced ? "announced"
-                    : _network.Role == SpellNetwork.NetRole.Offline
+                    : _network.Role == SpellSessionRole.Offline
                         ? "offline" : "NOT ANNOUNCED") + "]");
 
             // The runtime may hold fewer figures than the plan asks for.
@@ -774,7 +774,7 @@ namespace UnholyRites
             if (ritual)
             {
                 SpellCaster.Culminate(_plan, _runtime, in _channelTarget, _channelSeed, now,
-                    placeMark: true, Plugin.VoxelDensity.Value);
+                    followsCaster: true, Plugin.VoxelDensity.Value);
             }
 
             if (_plan.IsBeam)

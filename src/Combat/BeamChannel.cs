@@ -235,7 +235,7 @@ namespace UnholyRites.Combat
             // An archetype with no positive reach falls back to 20 m.
             reach = a.Reach > 0f ? a.Reach : 20f;
 
-            if (emission.Delivery.Kind == DeliveryKind.Straight)
+            if (emission.Delivery.Kind == DeliveryKind.Forward)
             {
                 Basis(aim.Direction, out float3 right, out float3 up);
                 // Dropped along the aim's own up vector, not world down, so the offset stays

@@ -85,13 +85,13 @@ namespace UnholyRites.Combat
                         Necromancy.Raise(in emission, caster, damages);
                     }
                     // Raising above runs before this test, so a spent emission still raises.
-                    if (emission.Collision == CollisionMode.None || emission.Spent)
+                    if (emission.Collision == CollisionKind.None || emission.Spent)
                     {
                         continue;
                     }
                     switch (emission.Delivery)
                     {
-                        case DeliveryKind.Projectile:
+                        case DeliveryKind.Forward:
                             ResolveProjectile(runtime, i, ref emission, caster, damages, age, deltaTime, now);
                             break;
 
@@ -271,7 +271,7 @@ namespace UnholyRites.Combat
             float3 feet = (float3)target.transform.position;
             float3 point;
             float3 direction;
-            if (e.Delivery == DeliveryKind.Projectile)
+            if (e.Delivery == DeliveryKind.Forward)
             {
                 // A projectile kill carries on along its flat travel from chest height.
                 float3 flat = new float3(e.Direction.x, 0f, e.Direction.z);
@@ -381,7 +381,7 @@ namespace UnholyRites.Combat
             }
             ActiveEmission carrier = new ActiveEmission
             {
-                Delivery = DeliveryKind.Projectile,
+                Delivery = DeliveryKind.Forward,
                 Direction = direction,
                 HitRadius = 0.05f,
                 KillSlot = slot,
@@ -705,10 +705,10 @@ namespace UnholyRites.Combat
             float3 away = math.lengthsq(normal) > 1e-06f ? math.normalize(normal) : UpAxis;
             // Projectile payloads start 0.3 beyond the hit radius; others start 0.3 off the
             // surface.
-            float lift = carrier.Delivery == DeliveryKind.Projectile ? math.max(carrier.HitRadius, 0.05f) + 0.3f : 0.3f;
+            float lift = carrier.Delivery == DeliveryKind.Forward ? math.max(carrier.HitRadius, 0.05f) + 0.3f : 0.3f;
             float3 pointDirection = downward
                 ? -UpAxis
-                : carrier.Delivery == DeliveryKind.Projectile ? carrier.Direction : UpAxis;
+                : carrier.Delivery == DeliveryKind.Forward ? carrier.Direction : UpAxis;
             if (math.lengthsq(pointDirection) < 1e-06f)
             {
                 pointDirection = UpAxis;
@@ -738,7 +738,7 @@ namespace UnholyRites.Combat
             }
             for (int i = 0; i < emissions.Count; i++)
             {
-                if (emissions[i].Delivery.Kind != DeliveryKind.Projectile)
+                if (emissions[i].Delivery.Kind != DeliveryKind.Forward)
                 {
                     return true;
                 }
@@ -872,7 +872,7 @@ namespace UnholyRites.Combat
                 {
                     attribute = statusToApply,
                     value = markAmount,
-                    modType = CharacterStats.StatModType.ConstantMultiplier,
+                    modType = PerfectRandom.Sulfur.Core.CharacterStats.StatModType.ConstantMultiplier,
                     procChance = 100f
                 };
                 data.modifiersOnHit.Add(ref modifier);
@@ -1090,7 +1090,7 @@ namespace UnholyRites.Combat
         // area effects; a negative push pulls instead.
         private static void Shove(Npc npc, in ActiveEmission e, Vector3 point, Vector3 normal)
         {
-            Vector3 away = e.Delivery == DeliveryKind.Projectile && !e.Bursts ? (Vector3)e.Direction : normal;
+            Vector3 away = e.Delivery == DeliveryKind.Forward && !e.Bursts ? (Vector3)e.Direction : normal;
             away.y = 0f;
             // A horizontal direction shorter than 0.2 is too steep to use, so the push runs away
             // from the emission origin instead.

@@ -19,6 +19,7 @@ namespace UnholyRites.Content
     /// </summary>
     public static class SpellContent
     {
+        public const string Ns = "branedor.sulfur.unholy_rites";
         public const string StaffKey = "branedor.sulfur.unholy_rites:staff";
         public const string LongStaffKey = "branedor.sulfur.unholy_rites:longstaff";
         public const string GravekeeperKey = "branedor.sulfur.unholy_rites:gravekeeper";

@@ -839,7 +839,7 @@ namespace UnholyRites.Spells
                 int push = work.Archetype.Damage <= 0f ? 0 : (work.Pushes && (!pulls || work.PushFirst)) ? 1 : (pulls ? -1 : 0);
                 // Bounce needs a forward, non-channelled, non-bursting shot with linear, arc or
                 // homing motion. Otherwise it costs nothing and is reported as 0.
-                bool bounces = work.Bounces > 0 && work.Delivery.Kind == DeliveryKind.Forward && !work.Archetype.Channelled && !work.Archetype.Bursts && (work.Archetype.Motion == MotionKind.Linear || work.Archetype.Motion == MotionKind.Arc || work.Archetype.Motion == MotionKind.Homing);
+                bool bounces = work.Bounces > 0 && work.Delivery.Kind == DeliveryKind.Forward && !work.Archetype.Channelled && !work.Archetype.Bursts && (work.Archetype.Motion == MotionKind.Straight || work.Archetype.Motion == MotionKind.Arc || work.Archetype.Motion == MotionKind.Homing);
                 // Example: base 10 and multiplier 1, piercing and pushing, gives 10 * 1.2 * 1.15 =
                 // 13.8.
                 float cost = work.BaseCost * work.CostMultiplier * (pierces ? PierceSurcharge : 1f) * (bounces ? BounceSurcharge : 1f) * (push != 0 ? KnockbackSurcharge : 1f);
@@ -1116,7 +1116,7 @@ namespace UnholyRites.Spells
                 if (trigger.HasValue)
                 {
                     sb.Append(SpellText.Sep).Append(PayloadOrigin(row.Delivery));
-                    if (row.Delivery == DeliveryKind.Forward && row.Motion != MotionKind.Linear)
+                    if (row.Delivery == DeliveryKind.Forward && row.Motion != MotionKind.Straight)
                     {
                         sb.Append(SpellText.Sep).Append(SpellText.Motion(row.Motion));
                     }
@@ -1125,7 +1125,7 @@ namespace UnholyRites.Spells
                 {
                     sb.Append(SpellText.Sep).Append(SpellText.Delivery(row.Delivery));
                 }
-                else if (row.Motion != MotionKind.Linear)
+                else if (row.Motion != MotionKind.Straight)
                 {
                     sb.Append(SpellText.Sep).Append(SpellText.Motion(row.Motion));
                 }

@@ -5,7 +5,8 @@ namespace UnholyRites.Spells;
 public enum PayloadTrigger
 {
     OnHit,
-    OnExpire,
+    OnMiss,
+    OnKill,
 }
 
 public sealed class PayloadPlan

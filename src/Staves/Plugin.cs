@@ -450,7 +450,7 @@ namespace UnholyRites.Staves
 
             // Health is set before the beads are consumed and the rite is cast, so a failure later
             // on still leaves the player alive.
-            player.Stats.SetStatus(EntityAttributes.ATTR_CURRENT_HP, 1f, false);
+            player.Stats.SetStatus(EntityAttributes.Health, 1f, false);
             player.Stats.SetStatus(EntityAttributes.ATTR_CULLING_AGE, 0f, false);
             player.Stats.SetStatus(EntityAttributes.ATTR_COMBUST_DAMAGE, 0f, false);
             player.Stats.SetStatus(EntityAttributes.ATTR_HIT_EFFECT_CHANCE_CONTAGION_REMOVE, 0f, false);
@@ -523,7 +523,7 @@ namespace UnholyRites.Staves
             if (source.damageType == DamageTypes.SwordDamage) return;
             Unit attacker = source.sourceUnit;
             if (attacker != null && (attacker == player || attacker.isPlayer
-                || !attacker.IsHostileTo(FactionIds.PLAYER))) return;
+                || !attacker.IsHostileTo(FactionIds.Player))) return;
             InventoryItem staff = HeldStaff.Item;
             if (staff == null) return;
 

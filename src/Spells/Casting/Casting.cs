@@ -168,7 +168,7 @@ namespace UnholyRites.Spells.Casting
             float3 origin;
             // Because this branch returns, the ground placement, descend defaults and raise setup
             // below never apply to projected emissions. Raised colours set earlier still apply.
-            if (delivery.Kind == DeliveryKind.Project)
+            if (delivery.Kind == DeliveryKind.Forward)
             {
                 LaunchFrame frame = CastGeometry.Resolve(in emission, target.Origin, target.Direction, seed);
                 built.Origin = frame.Origin;

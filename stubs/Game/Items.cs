@@ -1,0 +1,426 @@
+// Stand-in for the game's items: definitions, inventory items with their enchantments and attachments, equipment, recipes.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using I2.Loc;
+using PerfectRandom.Sulfur.Core.Movement;
+using PerfectRandom.Sulfur.Core.Stats;
+using PerfectRandom.Sulfur.Core.Weapons;
+using PerfectRandom.Sulfur.Gameplay;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace PerfectRandom.Sulfur.Core.Items
+{
+    public enum ItemType
+    {
+        None,
+        Weapon,
+        Spell,
+        Consumable,
+    }
+
+    public enum UseType
+    {
+        None,
+        Consumable,
+        KeyItem,
+        AmmoReload,
+        Unlocks,
+    }
+
+    public enum SlotType
+    {
+        None,
+        Weapon,
+        Enhancement,
+        Chest,
+        Gadget,
+    }
+
+    public enum ItemAttributes
+    {
+        None,
+        NoGun,
+    }
+
+    public enum InventorySlot
+    {
+        UNDEFINED1,
+        UNDEFINED2,
+        PASSIVE_1,
+        PASSIVE_2,
+        PASSIVE_3,
+        PASSIVE_4,
+        Chest,
+        Gadget0,
+        Gadget1,
+        Gadget2,
+    }
+
+    public enum ItemFilterType
+    {
+        None,
+        Oil,
+        Weapon,
+    }
+
+    public struct ItemAttributeContainer
+    {
+        public ItemAttributes attribute;
+        public float value;
+    }
+
+    public struct WorldResourceModifierContainer
+    {
+        public WorldResources resource;
+        public int amount;
+    }
+
+    public class ModifierContainer
+    {
+    }
+
+    public class ItemModifierContainer
+    {
+    }
+
+    public class ApplyStatusContainer
+    {
+    }
+
+    public class BuffDefinition
+    {
+    }
+
+    public class ItemConsumeContainer
+    {
+    }
+
+    [Serializable]
+    public struct RecipeId : IEquatable<RecipeId>
+    {
+        public int value;
+
+        public RecipeId(int value)
+        {
+            this.value = value;
+        }
+
+        public bool Equals(RecipeId other) => value == other.value;
+        public override bool Equals(object obj) => obj is RecipeId other && Equals(other);
+        public override int GetHashCode() => value;
+        public override string ToString() => value.ToString();
+
+        public static bool operator ==(RecipeId a, RecipeId b) => a.value == b.value;
+        public static bool operator !=(RecipeId a, RecipeId b) => a.value != b.value;
+    }
+
+    public struct IngredientDefinition
+    {
+        public ItemId item;
+        public int quantity;
+    }
+
+    /// <summary>A crafting recipe: transmutation or decoction.</summary>
+    public class RecipeData
+    {
+        public enum Types
+        {
+            transmutation,
+            decoction,
+        }
+
+        public RecipeId id;
+        public Types type;
+        public ItemId createsItem;
+        public int quantityCreated = 1;
+        public bool canBeCrafted = true;
+        public List<IngredientDefinition> itemsNeeded = new List<IngredientDefinition>();
+
+        /// <summary>Whether the active save has learned it.</summary>
+        public bool IsLearned
+        {
+            get
+            {
+                SulfurSaveState save = SulfurSaveState.active;
+                return save != null && save.LEARNED_RECIPES != null && save.LEARNED_RECIPES.Contains(id);
+            }
+        }
+    }
+
+    public class EnchantmentDefinition : ScriptableObject
+    {
+        public string enchantmentName;
+        public Color textColor = Color.white;
+        public bool CostsDurability;
+        public bool IsElemental;
+        public List<ItemModifierContainer> modifiersApplied = new List<ItemModifierContainer>();
+    }
+
+    public class ItemDefinition : ScriptableObject
+    {
+        public ItemId id;
+        public string displayName;
+        public string description;
+        public string flavor;
+        public bool hasCustomDescription;
+        public Sprite artwork;
+        public GameObject prefab;
+        public ItemType ItemType;
+        public UseType useType;
+        public SlotType slotType;
+        public ItemQuality itemQuality;
+        public int basePrice;
+        public float maxDurability;
+        public Vector2Int inventorySize = new Vector2Int(1, 1);
+        public bool deprecated;
+        public bool includedInEarlyAccess = true;
+        public bool showCrosshair;
+        public bool purgeQuestsWithThisItem;
+        public bool unlocksCheckpointWhenBroughtToChurch;
+        public CaliberTypes modifiesCaliber;
+
+        /// <summary>What this item inscribes when used on another item, if it is an enchanting item.</summary>
+        public EnchantmentDefinition enchantment;
+        /// <summary>How many enchantments an item of this kind holds.</summary>
+        public int maxEnchantments = 1;
+
+        public List<RecipeId> recipesTaughtOnConsume = new List<RecipeId>();
+        public List<ModifierContainer> modifiersOnEquipNew = new List<ModifierContainer>();
+        public List<ModifierContainer> modifiersOnInventoryNew = new List<ModifierContainer>();
+        public List<ItemModifierContainer> modifiersOnAttachToItem = new List<ItemModifierContainer>();
+        public List<EntityAttributes> removeStatusOnConsume = new List<EntityAttributes>();
+        public List<ApplyStatusContainer> addStatusOnConsume = new List<ApplyStatusContainer>();
+        public List<BuffDefinition> buffsOnConsume = new List<BuffDefinition>();
+        public List<ItemConsumeContainer> valueChangeOnItemConsume = new List<ItemConsumeContainer>();
+        public List<WorldResourceModifierContainer> resourceOnConsume = new List<WorldResourceModifierContainer>();
+        public List<ItemAttributeContainer> baseAttributes = new List<ItemAttributeContainer>();
+
+        /// <summary>The name in the current language: the I2 term "Items/&lt;asset name&gt;", else the display name.</summary>
+        public string LocalizedDisplayName
+        {
+            get { return LocalizationManager.GetTermTranslation("Items/" + name) ?? displayName; }
+        }
+    }
+
+    public class WeaponSO : ItemDefinition
+    {
+        public CaliberTypes caliber = CaliberTypes.Default;
+        public ProjectileTypes projectileType;
+        public float overrideDamage;
+        public bool hideRpm;
+        public int magazineSize = 10;
+        public float spread;
+        public float roundsPerMinute = 600f;
+        public AmmoCounter ammoCounterPrefab;
+        public bool interuptSprintOnTriggerPull;
+        public bool usableByPlayer = true;
+        public bool TypeIsEnchantable { get; set; } = true;
+    }
+
+    public class InventoryData
+    {
+        public int quantity = 1;
+        public ItemId[] attachmentIds = new ItemId[0];
+        public ItemId[] enchantmentIds = new ItemId[0];
+    }
+
+    /// <summary>An item in the player's hands or bags, with what has been fitted to it.</summary>
+    public class InventoryItem
+    {
+        public ItemDefinition itemDefinition;
+        public int quantity = 1;
+        public float durability;
+        public List<EnchantmentDefinition> enchantments = new List<EnchantmentDefinition>();
+        public List<ItemDefinition> attachments = new List<ItemDefinition>();
+        public List<ItemDefinition> compatibleAttachments = new List<ItemDefinition>();
+
+        public InventoryItem(ItemDefinition itemDefinition)
+        {
+            this.itemDefinition = itemDefinition;
+            durability = itemDefinition != null ? itemDefinition.maxDurability : 0f;
+        }
+
+        public bool IsBroken => itemDefinition != null && itemDefinition.maxDurability > 0f && durability <= 0f;
+
+        /// <summary>The definition's price plus that of every fitted attachment.</summary>
+        public int PriceBase
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                int price = itemDefinition != null ? itemDefinition.basePrice : 0;
+                for (int i = 0; i < attachments.Count; i++)
+                {
+                    if (attachments[i] != null) price += attachments[i].basePrice;
+                }
+                return price;
+            }
+        }
+
+        /// <summary>Inscribes what the enchanting item carries.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void AddEnchantment(ItemDefinition enchantmentItem, bool fromSave)
+        {
+            if (enchantmentItem == null || enchantmentItem.enchantment == null) return;
+            enchantments.Add(enchantmentItem.enchantment);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ClearAllEnchantments()
+        {
+            enchantments.Clear();
+        }
+
+        /// <summary>Restores the enchantments a save recorded, by their items' ids.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetupEnchantmentsFromData(InventoryData data)
+        {
+            enchantments.Clear();
+            if (data == null || data.enchantmentIds == null) return;
+            for (int i = 0; i < data.enchantmentIds.Length; i++)
+            {
+                ItemDefinition item = AssetAccess.GetAsset(data.enchantmentIds[i]);
+                if (item != null && item.enchantment != null) enchantments.Add(item.enchantment);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int EmptyEnchantmentSlots()
+        {
+            int max = itemDefinition != null ? itemDefinition.maxEnchantments : 0;
+            int free = max - enchantments.Count;
+            return free > 0 ? free : 0;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsEnchantmentCompatible(EnchantmentDefinition enchantment)
+        {
+            return enchantment != null && itemDefinition is WeaponSO weapon && weapon.TypeIsEnchantable
+                && EmptyEnchantmentSlots() > 0 && !enchantments.Contains(enchantment);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool CanRecieveCaliberMod()
+        {
+            return itemDefinition is WeaponSO weapon && weapon.caliber != CaliberTypes.None;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetCompatibleAttachments(List<ItemDefinition> attachmentsList)
+        {
+            compatibleAttachments = attachmentsList ?? new List<ItemDefinition>();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsAttachmentCompatible(ItemDefinition attachmentItem)
+        {
+            return attachmentItem != null && compatibleAttachments.Contains(attachmentItem)
+                && !attachments.Contains(attachmentItem);
+        }
+
+        /// <summary>Used up by something other than the player: one fewer, and gone from the equipment at none.</summary>
+        public void GetConsumedByExternalFactor(GameObject consumer)
+        {
+            quantity--;
+            if (quantity > 0) return;
+            GameManager game = StaticInstance<GameManager>.Instance;
+            EquipmentManager equipment = game != null ? game.EquipmentManager : null;
+            if (equipment == null) return;
+            foreach (KeyValuePair<InventorySlot, InventoryItem> pair in new List<KeyValuePair<InventorySlot, InventoryItem>>(equipment.EquippedItems))
+            {
+                if (pair.Value == this) equipment.EquippedItems.Remove(pair.Key);
+            }
+        }
+    }
+
+    /// <summary>The player's worn and held items.</summary>
+    public class EquipmentManager : MonoBehaviour
+    {
+        public Dictionary<InventorySlot, InventoryItem> EquippedItems { get; set; } = new Dictionary<InventorySlot, InventoryItem>();
+        public Holdable CurrentHoldable { get; set; }
+        public Weapon lastEquippedWeapon;
+        public InventorySlot weaponCurrentSlot;
+        public InputAction altFireAction;
+        public bool shootingPrevented;
+        public ExtendedAdvancedWalkerController controller;
+        public bool isAiming;
+
+        /// <summary>Reloads the weapon in hand.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Reload()
+        {
+            if (CurrentHoldable is Weapon weapon) weapon.Reload();
+        }
+
+        /// <summary>Reads the aim button.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void HandleAimInput(bool holdingMeleeAction)
+        {
+            isAiming = altFireAction != null && altFireAction.IsPressed() && !holdingMeleeAction && !shootingPrevented;
+        }
+    }
+
+    /// <summary>One row of an item description.</summary>
+    public class ItemDescriptionText : MonoBehaviour
+    {
+        public TextMeshProUGUI textComp;
+    }
+
+    /// <summary>A grid that takes one item per slot, of the kind its filter names.</summary>
+    public class SingleItemPerSlotGrid : MonoBehaviour
+    {
+        public ItemFilterType filterType;
+        public List<InventoryItem> items = new List<InventoryItem>();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool PassesFilter(InventoryItem item)
+        {
+            if (item == null || item.itemDefinition == null) return false;
+            switch (filterType)
+            {
+                case ItemFilterType.Oil: return item.itemDefinition.enchantment != null;
+                case ItemFilterType.Weapon: return item.itemDefinition is WeaponSO;
+                default: return true;
+            }
+        }
+    }
+
+    /// <summary>An item lying in the world.</summary>
+    public class Pickup : MonoBehaviour
+    {
+        public Rigidbody body;
+        public ItemDefinition ItemSO;
+        public InventoryData inventoryData;
+        public GameObject spawnedIn;
+    }
+
+    /// <summary>The ids of the game's own items that are named in code.</summary>
+    public static class ItemIds
+    {
+        public static readonly ItemId Attachment_Insurance = new ItemId(1);
+        public static readonly ItemId Attachment_PrimingBolt = new ItemId(2);
+        public static readonly ItemId Weapon_FlickerZip = new ItemId(10);
+        public static readonly ItemId Weapon_Longboy = new ItemId(11);
+        public static readonly ItemId Weapon_Gravekeeper = new ItemId(12);
+        public static readonly ItemId Weapon_StarAndWitness = new ItemId(13);
+        public static readonly ItemId Weapon_Bo = new ItemId(14);
+        public static readonly ItemId Weapon_ThrowingKnives = new ItemId(15);
+        public static readonly ItemId Weapon_MolotovCocktail = new ItemId(16);
+        public static readonly ItemId Enchantment_Electricity = new ItemId(20);
+        public static readonly ItemId Enchantment_Frost = new ItemId(21);
+        public static readonly ItemId Enchantment_Earth = new ItemId(22);
+        public static readonly ItemId Enchantment_Light = new ItemId(23);
+        public static readonly ItemId Enchantment_Dark = new ItemId(24);
+        public static readonly ItemId Enchantment_Water = new ItemId(25);
+        public static readonly ItemId Enchantment_Nature = new ItemId(26);
+        public static readonly ItemId Enchantment_Fire = new ItemId(27);
+        public static readonly ItemId Item_Solution = new ItemId(30);
+        public static readonly ItemId Item_WoodenCross = new ItemId(31);
+        public static readonly ItemId Item_SafetyVest = new ItemId(32);
+        public static readonly ItemId Item_InstantDefibrilator = new ItemId(33);
+        public static readonly ItemId Manual_Recipe_Bread_1 = new ItemId(34);
+    }
+}

@@ -1,0 +1,141 @@
+// Stand-in for the Unity engine: the frame loop. PlayerLoop.Frame is a stand-in-only entry for the host program.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    /// <summary>
+    /// Stand-in only (no such type in Unity): the host program calls <see cref="Frame"/> to run one engine frame.
+    /// It advances <see cref="Time"/>, updates input edges, then sends Start (once), Update, LateUpdate and OnGUI
+    /// to every enabled MonoBehaviour on an active GameObject, and finishes delayed destroys.
+    /// </summary>
+    public static class PlayerLoop
+    {
+        private static readonly List<(Object target, float at)> s_PendingDestroys = new List<(Object, float)>();
+
+        internal static void ScheduleDestroy(Object obj, float at)
+        {
+            s_PendingDestroys.Add((obj, at));
+        }
+
+        /// <summary>Stand-in only: runs one frame of <paramref name="deltaTime"/> seconds (unscaled).</summary>
+        public static void Frame(float deltaTime)
+        {
+            Time.Advance(deltaTime);
+            Input.BeginFrame();
+            InputSystem.InputAction.BeginFrame();
+            InputSystem.ButtonControl.BeginFrame();
+
+            List<MonoBehaviour> live = LiveBehaviours();
+            foreach (MonoBehaviour b in live)
+            {
+                if (!b.m_Started && b.isActiveAndEnabled)
+                {
+                    b.m_Started = true;
+                    Lifecycle.Send(b, "Start");
+                }
+            }
+            Send(live, "Update");
+            Send(live, "LateUpdate");
+            GUI.BeginOnGUI();
+            Send(live, "OnGUI");
+
+            for (int i = s_PendingDestroys.Count - 1; i >= 0; i--)
+            {
+                if (s_PendingDestroys[i].at <= Time.time)
+                {
+                    Object target = s_PendingDestroys[i].target;
+                    s_PendingDestroys.RemoveAt(i);
+                    Object.DestroyNow(target);
+                }
+            }
+        }
+
+        private static void Send(List<MonoBehaviour> live, string message)
+        {
+            foreach (MonoBehaviour b in live)
+            {
+                if (b.m_Started && b.isActiveAndEnabled)
+                {
+                    Lifecycle.Send(b, message);
+                }
+            }
+        }
+
+        private static List<MonoBehaviour> LiveBehaviours()
+        {
+            var list = new List<MonoBehaviour>();
+            foreach (Object o in Object.Snapshot())
+            {
+                if (o is MonoBehaviour b && b.isActiveAndEnabled)
+                {
+                    list.Add(b);
+                }
+            }
+            return list;
+        }
+    }
+
+    public static class Time
+    {
+        private static readonly System.Diagnostics.Stopwatch s_Clock = System.Diagnostics.Stopwatch.StartNew();
+
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; private set; }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
+        public static double timeAsDouble => time;
+
+        internal static void Advance(float dt)
+        {
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
+            deltaTime = dt * timeScale;
+            time += deltaTime;
+            frameCount++;
+        }
+    }
+
+    public enum LogType
+    {
+        Error = 0,
+        Assert = 1,
+        Warning = 2,
+        Log = 3,
+        Exception = 4,
+    }
+
+    public static class Debug
+    {
+        private static void Write(LogType type, string text)
+        {
+            Console.Error.WriteLine(type == LogType.Log ? text : "[" + type + "] " + text);
+            Application.Raise(text, type == LogType.Exception ? Environment.StackTrace : "", type);
+        }
+
+        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
+        public static void Log(object message, Object context) => Log(message);
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
+        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
+        public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
+        public static void LogError(object message, Object context) => LogError(message);
+        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
+        public static void LogException(Exception exception, Object context) => LogException(exception);
+
+        public static void DrawLine(Vector3 start, Vector3 end) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+        public static void DrawRay(Vector3 start, Vector3 dir) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
+
+        public static bool isDebugBuild => false;
+    }
+}
