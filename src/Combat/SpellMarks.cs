@@ -24,7 +24,7 @@ namespace UnholyRites.Combat
                 case MarkKind.Soak:   return EntityAttributes.Wet;
                 case MarkKind.Shock:  return EntityAttributes.Electric;
                 case MarkKind.Brand:  return EntityAttributes.Bleed;
-                case MarkKind.Hex:    return EntityAttributes.Curse;
+                case MarkKind.Hex:    return EntityAttributes.HexLink;
                 // Stone has no status of its own. It maps to the status that clears puddles.
                 case MarkKind.Stone:  return EntityAttributes.ClearsPuddles;
                 case MarkKind.Fear:   return EntityAttributes.Fear;

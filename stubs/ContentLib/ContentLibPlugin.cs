@@ -1,6 +1,8 @@
 // Stand-in for the content library plug-in: the plug-in itself, which other mods hard-depend on.
 using BepInEx;
 using BepInEx.Logging;
+using HarmonyLib;
+using PerfectRandom.Sulfur.Core;
 
 namespace Branedor.Sulfur.ContentLib
 {
@@ -16,7 +18,18 @@ namespace Branedor.Sulfur.ContentLib
         private void Awake()
         {
             ContentLog.Source = Logger;
+            new Harmony(Guid).PatchAll(typeof(ContentLibPlugin).Assembly);
             Logger.LogInfo("Ready for declarations; content is built when a save is loaded.");
+        }
+    }
+
+    /// <summary>Loading a save is the first thing that needs the content: it seals the manifest.</summary>
+    [HarmonyPatch(typeof(SulfurSaveState), nameof(SulfurSaveState.Load))]
+    internal static class SaveLoadedPatch
+    {
+        private static void Postfix()
+        {
+            ContentManifest.Seal();
         }
     }
 
@@ -32,7 +45,7 @@ namespace Branedor.Sulfur.ContentLib
         internal static void Error(string message) => Source.LogError(message);
     }
 
-    /// <summary>Content keys have the form "owner.mod:name".</summary>
+    /// <summary>Content keys have the form "owner.mod:name", in lower case.</summary>
     internal static class ContentKey
     {
         internal static bool IsWellFormed(string key)
@@ -42,22 +55,14 @@ namespace Branedor.Sulfur.ContentLib
                 return false;
             }
             int colon = key.IndexOf(':');
-            if (colon <= 0 || colon == key.Length - 1 || key.IndexOf(':', colon + 1) >= 0)
+            if (colon <= 0 || colon == key.Length - 1 || key.IndexOf(':', colon + 1) >= 0
+                || key.Substring(0, colon).IndexOf('.') <= 0)
             {
                 return false;
             }
-            string owner = key.Substring(0, colon);
-            string name = key.Substring(colon + 1);
-            return owner.IndexOf('.') > 0 && !owner.EndsWith(".", System.StringComparison.Ordinal)
-                && AllowedChars(owner) && AllowedChars(name);
-        }
-
-        private static bool AllowedChars(string part)
-        {
-            foreach (char c in part)
+            foreach (char c in key)
             {
-                bool ok = (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '_' || c == '.' || c == '-';
-                if (!ok)
+                if (!((c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '_' || c == '.' || c == '-' || c == ':'))
                 {
                     return false;
                 }

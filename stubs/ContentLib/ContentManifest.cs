@@ -13,6 +13,12 @@ namespace Branedor.Sulfur.ContentLib
     /// </summary>
     public static class ContentManifest
     {
+        /// <summary>Ids for library content lie above the game's own, in the top quarter of the range.</summary>
+        private const int FirstItemId = 0xC000;
+
+        /// <summary>Recipe ids for library content start here, far above the game's own.</summary>
+        private const int FirstRecipeId = 0x40000000;
+
         private static readonly Dictionary<string, ItemDefinition> ItemsByKey
             = new Dictionary<string, ItemDefinition>(StringComparer.Ordinal);
         private static readonly Dictionary<ItemId, string> KeysByItemId = new Dictionary<ItemId, string>();
@@ -22,8 +28,6 @@ namespace Branedor.Sulfur.ContentLib
             = new Dictionary<EnchantmentDefinition, string>(ReferenceEqualityComparer.Instance);
         private static readonly Dictionary<string, RecipeData> RecipesByKey
             = new Dictionary<string, RecipeData>(StringComparer.Ordinal);
-
-        private static bool _building;
 
         /// <summary>True once the builders have run.</summary>
         public static bool IsSealed { get; private set; }
@@ -38,42 +42,36 @@ namespace Branedor.Sulfur.ContentLib
         public static event Action Sealed;
 
         /// <summary>
-        /// Stand-in only: what the library does when a save is loaded. The first call builds every
-        /// declaration and registers it with the game; every call then raises Sealed.
+        /// What the library does when a save is loaded. The first call builds every declaration and
+        /// registers it with the game; every call puts the entries into the game's tables and texts
+        /// and raises Sealed.
         /// </summary>
-        public static void Seal()
+        internal static void Seal()
         {
-            if (IsFaulted || _building)
+            if (IsFaulted)
             {
                 return;
             }
-            if (!IsSealed)
+            try
             {
-                _building = true;
-                try
+                if (!IsSealed)
                 {
                     Build();
                     IsSealed = true;
+                    ContentLog.Info($"Manifest sealed: {ItemsByKey.Count} items, {EnchantmentsByKey.Count} enchantments, "
+                                    + $"{RecipesByKey.Count} recipes.");
                 }
-                catch (Exception ex)
-                {
-                    Fault("building the declared content failed: " + ex);
-                    return;
-                }
-                finally
-                {
-                    _building = false;
-                }
-                ContentLog.Info($"Manifest sealed: {ItemsByKey.Count} items, {EnchantmentsByKey.Count} enchantments, "
-                                + $"{RecipesByKey.Count} recipes.");
+                ContentLoot.Place();
+                ContentTexts.Publish();
             }
-
-            Action handlers = Sealed;
-            if (handlers == null)
+            catch (Exception ex)
             {
+                IsFaulted = true;
+                ContentLog.Error("Faulted: " + ex);
                 return;
             }
-            foreach (Action handler in handlers.GetInvocationList())
+
+            foreach (Action handler in Sealed?.GetInvocationList() ?? Array.Empty<Delegate>())
             {
                 try
                 {
@@ -84,13 +82,6 @@ namespace Branedor.Sulfur.ContentLib
                     ContentLog.Error("A Sealed handler threw: " + ex);
                 }
             }
-        }
-
-        /// <summary>Marks the library faulted; from then on it neither seals nor accepts declarations.</summary>
-        internal static void Fault(string reason)
-        {
-            IsFaulted = true;
-            ContentLog.Error("Faulted: " + reason);
         }
 
         public static bool TryGetItem(string key, out ItemDefinition item)
@@ -132,6 +123,12 @@ namespace Branedor.Sulfur.ContentLib
         /// </summary>
         private static void Build()
         {
+            AsyncAssetLoading assets = StaticInstance<AsyncAssetLoading>.Instance;
+            if (assets == null)
+            {
+                throw new InvalidOperationException("the game's assets are not loaded");
+            }
+
             foreach (ContentRegistry.ItemDeclaration declaration in ContentRegistry.Items)
             {
                 ItemDefinition item = Run(declaration.Key, declaration.Build);
@@ -139,10 +136,17 @@ namespace Branedor.Sulfur.ContentLib
                 {
                     continue;
                 }
-                item.id = GameContent.AssignItemId(declaration.Key);
+                // An id from the key's hash, so the same key gets the same id in every session and
+                // saves keep pointing at it; a taken id moves on to the next free one.
+                int slot = (int)(Hash(declaration.Key) % (0x10000 - FirstItemId));
+                while (KeysByItemId.ContainsKey(new ItemId((ushort)(FirstItemId + slot))) || assets.itemDatabase[new ItemId((ushort)(FirstItemId + slot))] != null)
+                {
+                    slot = (slot + 1) % (0x10000 - FirstItemId);
+                }
+                item.id = new ItemId((ushort)(FirstItemId + slot));
                 item.name = declaration.Key;
                 ContentTexts.ApplyEnglish(declaration.Key, item);
-                GameContent.RegisterItem(declaration.Key, item);
+                assets.itemDatabase.GetRawList().Add(item);
                 ItemsByKey[declaration.Key] = item;
                 KeysByItemId[item.id] = declaration.Key;
             }
@@ -151,7 +155,7 @@ namespace Branedor.Sulfur.ContentLib
             {
                 if (!ItemsByKey.TryGetValue(declaration.ItemKey, out ItemDefinition carrier))
                 {
-                    ContentLog.Error($"Enchantment '{declaration.Key}' was not built: its item '{declaration.ItemKey}' was not built.");
+                    ContentLog.Error($"'{declaration.Key}' was not built: its item '{declaration.ItemKey}' was not built.");
                     continue;
                 }
                 EnchantmentDefinition enchantment = Run(declaration.Key, declaration.Build);
@@ -161,7 +165,8 @@ namespace Branedor.Sulfur.ContentLib
                 }
                 enchantment.name = declaration.Key;
                 ContentTexts.ApplyEnglish(declaration.Key, enchantment);
-                GameContent.RegisterEnchantment(declaration.Key, enchantment, carrier);
+                // Using the carrier on an item inscribes this, and a save restores it by the carrier's id.
+                carrier.enchantment = enchantment;
                 EnchantmentsByKey[declaration.Key] = enchantment;
                 KeysByEnchantment[enchantment] = declaration.Key;
             }
@@ -173,7 +178,15 @@ namespace Branedor.Sulfur.ContentLib
                 {
                     continue;
                 }
-                RecipesByKey[declaration.Key] = GameContent.RegisterRecipe(declaration.Key, recipe, declaration.KnownFromStart);
+                int slot = (int)(Hash(declaration.Key) & 0x3FFFFFFF);
+                while (assets.recipeDatabase.recipes.Exists(r => r.id.value == FirstRecipeId + slot))
+                {
+                    slot = (slot + 1) & 0x3FFFFFFF;
+                }
+                recipe.id = new RecipeId(FirstRecipeId + slot);
+                recipe.knownFromStart = declaration.KnownFromStart;
+                assets.recipeDatabase.recipes.Add(recipe);
+                RecipesByKey[declaration.Key] = recipe;
             }
         }
 
@@ -193,6 +206,17 @@ namespace Branedor.Sulfur.ContentLib
                 ContentLog.Error($"'{key}' was not built: {ex.Message}");
                 return null;
             }
+        }
+
+        /// <summary>FNV-1a, the same in every session.</summary>
+        private static uint Hash(string text)
+        {
+            uint hash = 2166136261;
+            foreach (char c in text)
+            {
+                hash = (hash ^ c) * 16777619;
+            }
+            return hash;
         }
     }
 }

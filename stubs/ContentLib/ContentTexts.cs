@@ -1,4 +1,4 @@
-// Stand-in for the content library plug-in: per-language names and descriptions of declared content.
+// Stand-in for the content library plug-in: per-language names, descriptions and flavour lines of declared content.
 using System;
 using System.Collections.Generic;
 using I2.Loc;
@@ -7,130 +7,93 @@ using PerfectRandom.Sulfur.Core.Items;
 namespace Branedor.Sulfur.ContentLib
 {
     /// <summary>
-    /// Texts by content key and language code ("en", "zh-CN", "zh-TW", ...). They may be given
-    /// before anything is built. The "en" text replaces the field a builder set. Item names are
-    /// also given to the game's localization as "Items/&lt;key&gt;" (a built item is named after its
-    /// key), so the game shows them in its current language.
+    /// Texts by content key and language code ("en", "zh-CN", "zh-TW", ...), given before anything
+    /// is built. At the build the "en" text replaces the field a builder set. At each seal the texts
+    /// go to the game's localization as terms of a source of the library's own, with a column for
+    /// each language the game's sources carry: "Items/&lt;key&gt;", "Items/&lt;key&gt;_Description",
+    /// "Items/&lt;key&gt;_Flavor" and "EnchantmentDefinitions/&lt;key&gt;" (a built item or enchantment
+    /// is named after its key), so the game shows them in its current language.
     /// </summary>
     public static class ContentTexts
     {
-        private enum Field
-        {
-            ItemName,
-            ItemDescription,
-            ItemFlavor,
-            EnchantmentName,
-        }
-
-        private static readonly Dictionary<(Field, string), Dictionary<string, string>> Texts
-            = new Dictionary<(Field, string), Dictionary<string, string>>();
-
         private const string English = "en";
 
+        /// <summary>By term, then by language code.</summary>
+        private static readonly Dictionary<string, Dictionary<string, string>> Terms
+            = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
+
+        private static LanguageSourceData _source;
+
         public static bool SetItemName(string itemKey, string languageCode, string text)
-            => Set(Field.ItemName, itemKey, languageCode, text);
+            => Set("Items/" + itemKey, itemKey, languageCode, text);
 
         public static bool SetItemDescription(string itemKey, string languageCode, string text)
-            => Set(Field.ItemDescription, itemKey, languageCode, text);
+            => Set("Items/" + itemKey + "_Description", itemKey, languageCode, text);
 
         public static bool SetItemFlavor(string itemKey, string languageCode, string text)
-            => Set(Field.ItemFlavor, itemKey, languageCode, text);
+            => Set("Items/" + itemKey + "_Flavor", itemKey, languageCode, text);
 
         public static bool SetEnchantmentName(string enchantmentKey, string languageCode, string text)
-            => Set(Field.EnchantmentName, enchantmentKey, languageCode, text);
+            => Set("EnchantmentDefinitions/" + enchantmentKey, enchantmentKey, languageCode, text);
 
-        private static bool Set(Field field, string key, string languageCode, string text)
+        private static bool Set(string term, string key, string languageCode, string text)
         {
             if (!ContentKey.IsWellFormed(key) || string.IsNullOrEmpty(languageCode) || text == null)
             {
                 return false;
             }
-            if (!Texts.TryGetValue((field, key), out Dictionary<string, string> byLanguage))
+            if (!Terms.TryGetValue(term, out Dictionary<string, string> byLanguage))
             {
                 byLanguage = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                Texts[(field, key)] = byLanguage;
+                Terms[term] = byLanguage;
             }
             byLanguage[languageCode] = text;
-            if (field == Field.ItemName)
-            {
-                SetTerm("Items/" + key, languageCode, text);
-            }
-
-            // A text given after the build still reaches the built content.
-            if (languageCode.Equals(English, StringComparison.OrdinalIgnoreCase))
-            {
-                if (field == Field.EnchantmentName)
-                {
-                    if (ContentManifest.TryGetEnchantment(key, out EnchantmentDefinition enchantment))
-                    {
-                        ApplyEnglish(key, enchantment);
-                    }
-                }
-                else if (ContentManifest.TryGetItem(key, out ItemDefinition item))
-                {
-                    ApplyEnglish(key, item);
-                }
-            }
             return true;
-        }
-
-        private static LanguageSourceData _source;
-
-        /// <summary>Writes one column of a term in the library's own source, adding the language if new.</summary>
-        private static void SetTerm(string term, string languageCode, string text)
-        {
-            if (_source == null)
-            {
-                _source = new LanguageSourceData();
-                LocalizationManager.AddSource(_source);
-            }
-            int column = _source.GetLanguageIndexFromCode(languageCode);
-            if (column < 0)
-            {
-                _source.mLanguages.Add(new LanguageData { Name = languageCode, Code = languageCode });
-                column = _source.mLanguages.Count - 1;
-                foreach (TermData existing in _source.mTerms)
-                {
-                    Array.Resize(ref existing.Languages, _source.mLanguages.Count);
-                }
-            }
-            TermData data = _source.AddTerm(term, eTermType.Text);
-            if (data.Languages.Length < _source.mLanguages.Count)
-            {
-                Array.Resize(ref data.Languages, _source.mLanguages.Count);
-            }
-            data.Languages[column] = text;
         }
 
         internal static void ApplyEnglish(string key, ItemDefinition item)
         {
-            string text;
-            if ((text = EnglishOf(Field.ItemName, key)) != null)
-            {
-                item.displayName = text;
-            }
-            if ((text = EnglishOf(Field.ItemDescription, key)) != null)
-            {
-                item.description = text;
-            }
-            if ((text = EnglishOf(Field.ItemFlavor, key)) != null)
-            {
-                item.flavor = text;
-            }
+            item.displayName = EnglishOf("Items/" + key) ?? item.displayName;
+            item.description = EnglishOf("Items/" + key + "_Description") ?? item.description;
+            item.flavor = EnglishOf("Items/" + key + "_Flavor") ?? item.flavor;
         }
 
         internal static void ApplyEnglish(string key, EnchantmentDefinition enchantment)
         {
-            string text = EnglishOf(Field.EnchantmentName, key);
-            if (text != null)
-            {
-                enchantment.enchantmentName = text;
-            }
+            enchantment.enchantmentName = EnglishOf("EnchantmentDefinitions/" + key) ?? enchantment.enchantmentName;
         }
 
-        private static string EnglishOf(Field field, string key)
-            => Texts.TryGetValue((field, key), out Dictionary<string, string> byLanguage)
-               && byLanguage.TryGetValue(English, out string text)
+        /// <summary>Gives every text to the game's localization, replacing what an earlier seal gave.</summary>
+        internal static void Publish()
+        {
+            if (_source != null)
+            {
+                LocalizationManager.RemoveSource(_source);
+            }
+            _source = new LanguageSourceData();
+            foreach (LanguageSourceData game in LocalizationManager.Sources)
+            {
+                foreach (LanguageData language in game.mLanguages)
+                {
+                    if (language != null && _source.GetLanguageIndexFromCode(language.Code) < 0)
+                    {
+                        _source.mLanguages.Add(new LanguageData { Name = language.Name, Code = language.Code });
+                    }
+                }
+            }
+            foreach (KeyValuePair<string, Dictionary<string, string>> term in Terms)
+            {
+                TermData data = _source.AddTerm(term.Key, eTermType.Text);
+                for (int i = 0; i < _source.mLanguages.Count; i++)
+                {
+                    term.Value.TryGetValue(_source.mLanguages[i].Code ?? string.Empty, out data.Languages[i]);
+                }
+            }
+            LocalizationManager.AddSource(_source);
+        }
+
+        private static string EnglishOf(string term)
+            => Terms.TryGetValue(term, out Dictionary<string, string> byLanguage) && byLanguage.TryGetValue(English, out string text)
                 ? text
                 : null;
     }

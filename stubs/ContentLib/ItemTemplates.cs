@@ -1,8 +1,6 @@
 // Stand-in for the content library plug-in: copies of the game's items and sprites read from a mod's folder.
 using System;
-using System.Collections;
 using System.IO;
-using System.Reflection;
 using BepInEx;
 using PerfectRandom.Sulfur.Core.Items;
 using UnityEngine;
@@ -13,8 +11,8 @@ namespace Branedor.Sulfur.ContentLib
     public static class ItemTemplates
     {
         /// <summary>
-        /// An independent copy of a definition: the stock asset is never edited through it, and every
-        /// serialized list of the copy is its own and never null.
+        /// An independent copy of a definition, as the engine copies an asset: every serialized
+        /// list of the copy is its own, so the stock asset is never edited through it.
         /// </summary>
         public static T Clone<T>(T donor) where T : ItemDefinition
         {
@@ -22,34 +20,12 @@ namespace Branedor.Sulfur.ContentLib
             {
                 throw new ArgumentNullException(nameof(donor));
             }
-            T copy = UnityEngine.Object.Instantiate(donor);
-            for (Type type = copy.GetType(); type != null && type != typeof(ScriptableObject); type = type.BaseType)
-            {
-                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public
-                                                          | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    Type fieldType = field.FieldType;
-                    if (!fieldType.IsGenericType || fieldType.GetGenericTypeDefinition() != typeof(System.Collections.Generic.List<>))
-                    {
-                        continue;
-                    }
-                    var own = (IList)Activator.CreateInstance(fieldType);
-                    if (field.GetValue(donor) is IList stock)
-                    {
-                        foreach (object element in stock)
-                        {
-                            own.Add(element);
-                        }
-                    }
-                    field.SetValue(copy, own);
-                }
-            }
-            return copy;
+            return UnityEngine.Object.Instantiate(donor);
         }
 
         /// <summary>
-        /// A sprite from a PNG (or other image) in the owner's plug-in folder; null when the file is
-        /// missing or cannot be decoded.
+        /// A sprite from an image file under the owner's plug-in folder; null when the file is
+        /// missing or is not an image.
         /// </summary>
         public static Sprite LoadSprite(BaseUnityPlugin owner, string relativePath)
         {
@@ -57,31 +33,17 @@ namespace Branedor.Sulfur.ContentLib
             {
                 return null;
             }
-            string location = owner.Info != null ? owner.Info.Location : owner.GetType().Assembly.Location;
-            string folder = string.IsNullOrEmpty(location) ? AppContext.BaseDirectory : Path.GetDirectoryName(location);
-            string path = Path.Combine(folder, relativePath);
+            string path = Path.Combine(Path.GetDirectoryName(owner.Info.Location) ?? string.Empty, relativePath);
             if (!File.Exists(path))
             {
-                ContentLog.Warning($"No image at '{relativePath}' for {owner.GetType().Name}.");
+                ContentLog.Warning($"No image at '{relativePath}' for {owner.Info.Metadata.GUID}.");
                 return null;
             }
-
-            byte[] bytes;
-            try
-            {
-                bytes = File.ReadAllBytes(path);
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            {
-                ContentLog.Warning($"The image '{relativePath}' could not be read: {ex.Message}");
-                return null;
-            }
-
             var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(texture, bytes))
+            if (!texture.LoadImage(File.ReadAllBytes(path)))
             {
                 UnityEngine.Object.Destroy(texture);
-                ContentLog.Warning($"The image '{relativePath}' could not be decoded.");
+                ContentLog.Warning($"'{relativePath}' of {owner.Info.Metadata.GUID} is not an image.");
                 return null;
             }
             texture.name = Path.GetFileNameWithoutExtension(relativePath);

@@ -101,7 +101,8 @@ namespace PerfectRandom.Sulfur.Core
         }
 
         public AssetSets assetSets = new AssetSets();
-        public ItemDatabase itemDatabase = new ItemDatabase();
+        public ItemDatabase itemDatabase = new ItemDatabase { items = ItemAssets.Load() };
+        public RecipeDatabase recipeDatabase = new RecipeDatabase();
         public List<MaterialSetting> materialSettings = new List<MaterialSetting>();
         public List<PhysicMaterial> physicMaterials = new List<PhysicMaterial>();
         public int defaultPhysicMaterialIndex;
@@ -219,6 +220,13 @@ namespace PerfectRandom.Sulfur.Core
         public List<string> INFORMATION_DIALOGS_SHOWN = new List<string>();
         public Dictionary<string, bool> CHECKPOINTS_REACHED = new Dictionary<string, bool>();
         public List<RecipeId> LEARNED_RECIPES = new List<RecipeId>();
+
+        /// <summary>Loads a save: it becomes the active one.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Load(SulfurSaveState save)
+        {
+            active = save;
+        }
     }
 
     public struct LootEntry
@@ -230,10 +238,11 @@ namespace PerfectRandom.Sulfur.Core
     /// <summary>Loot tables by name, and the pickups drawn from them.</summary>
     public class LootManager : StaticInstance<LootManager>
     {
-        public Dictionary<string, List<LootEntry>> lootTables = new Dictionary<string, List<LootEntry>>();
+        public Dictionary<string, List<LootEntry>> lootTables = LootTables.Load();
         public List<Pickup> spawnedPickups = new List<Pickup>();
 
         /// <summary>Draws one entry by weight and drops it as a pickup at the position.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public Pickup SpawnLootFrom(List<LootEntry> lootTable, Vector3 position, bool addForce, Room room)
         {
             if (lootTable == null || lootTable.Count == 0) return null;

@@ -102,7 +102,19 @@ namespace I2.Loc
 
     public static class LocalizationManager
     {
-        public static List<LanguageSourceData> Sources = new List<LanguageSourceData>();
+        /// <summary>The loaded sources; the game's own comes first, with the languages it offers.</summary>
+        public static List<LanguageSourceData> Sources = new List<LanguageSourceData>
+        {
+            new LanguageSourceData
+            {
+                mLanguages =
+                {
+                    new LanguageData { Name = "English", Code = "en" },
+                    new LanguageData { Name = "Chinese (Simplified)", Code = "zh-CN" },
+                    new LanguageData { Name = "Chinese (Traditional)", Code = "zh-TW" },
+                },
+            },
+        };
 
         public static string CurrentLanguage { get; set; } = "English";
         public static string CurrentLanguageCode { get; set; } = "en";

@@ -1,4 +1,4 @@
-// Stand-in for the game's items: definitions, inventory items with their enchantments and attachments, equipment, recipes.
+// Stand-in for the game's items: definitions and the stock item assets, inventory items with their enchantments and attachments, equipment, recipes.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -134,6 +134,8 @@ namespace PerfectRandom.Sulfur.Core.Items
 
         public RecipeId id;
         public Types type;
+        /// <summary>Listed at its station from the start; otherwise only once the save has learned it.</summary>
+        public bool knownFromStart;
         public ItemId createsItem;
         public int quantityCreated = 1;
         public bool canBeCrafted = true;
@@ -157,6 +159,12 @@ namespace PerfectRandom.Sulfur.Core.Items
         public bool CostsDurability;
         public bool IsElemental;
         public List<ItemModifierContainer> modifiersApplied = new List<ItemModifierContainer>();
+
+        /// <summary>The name in the current language: the I2 term "EnchantmentDefinitions/&lt;asset name&gt;", else the set name.</summary>
+        public string LocalizedName
+        {
+            get { return LocalizationManager.GetTermTranslation("EnchantmentDefinitions/" + name) ?? enchantmentName; }
+        }
     }
 
     public class ItemDefinition : ScriptableObject
@@ -203,6 +211,18 @@ namespace PerfectRandom.Sulfur.Core.Items
         {
             get { return LocalizationManager.GetTermTranslation("Items/" + name) ?? displayName; }
         }
+
+        /// <summary>The description in the current language: the term "Items/&lt;asset name&gt;_Description", else the set one.</summary>
+        public string LocalizedDescription
+        {
+            get { return LocalizationManager.GetTermTranslation("Items/" + name + "_Description") ?? description; }
+        }
+
+        /// <summary>The flavour line in the current language: the term "Items/&lt;asset name&gt;_Flavor", else the set one.</summary>
+        public string LocalizedFlavor
+        {
+            get { return LocalizationManager.GetTermTranslation("Items/" + name + "_Flavor") ?? flavor; }
+        }
     }
 
     public class WeaponSO : ItemDefinition
@@ -241,6 +261,20 @@ namespace PerfectRandom.Sulfur.Core.Items
         {
             this.itemDefinition = itemDefinition;
             durability = itemDefinition != null ? itemDefinition.maxDurability : 0f;
+        }
+
+        /// <summary>Uses one up; the recipes the item teaches are learned by the active save.</summary>
+        public void Consume()
+        {
+            SulfurSaveState save = SulfurSaveState.active;
+            if (save != null && itemDefinition != null)
+            {
+                foreach (RecipeId recipe in itemDefinition.recipesTaughtOnConsume)
+                {
+                    if (!save.LEARNED_RECIPES.Contains(recipe)) save.LEARNED_RECIPES.Add(recipe);
+                }
+            }
+            quantity--;
         }
 
         public bool IsBroken => itemDefinition != null && itemDefinition.maxDurability > 0f && durability <= 0f;
@@ -347,6 +381,16 @@ namespace PerfectRandom.Sulfur.Core.Items
         public bool shootingPrevented;
         public ExtendedAdvancedWalkerController controller;
         public bool isAiming;
+        /// <summary>Stand-in only: the attack button the game's update reads.</summary>
+        public InputAction fireAction;
+
+        /// <summary>The game's update: the attack button presses or releases the held item's trigger; the aim button is read.</summary>
+        private void Update()
+        {
+            bool firing = fireAction != null && fireAction.IsPressed() && !shootingPrevented;
+            if (CurrentHoldable != null && CurrentHoldable.triggerHeld != firing) CurrentHoldable.SetTrigger(firing);
+            HandleAimInput(false);
+        }
 
         /// <summary>Reloads the weapon in hand.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -395,6 +439,111 @@ namespace PerfectRandom.Sulfur.Core.Items
         public ItemDefinition ItemSO;
         public InventoryData inventoryData;
         public GameObject spawnedIn;
+    }
+
+    /// <summary>
+    /// The game's own item assets as the asset loader reads them in: every item named in code, a
+    /// passive enhancement, and each enchanting scroll with the enchantment it inscribes.
+    /// </summary>
+    public static class ItemAssets
+    {
+        public static List<ItemDefinition> Load()
+        {
+            var items = new List<ItemDefinition>
+            {
+                Item<ItemDefinition>(ItemIds.Attachment_Insurance, "Attachment_Insurance", i => i.modifiersOnAttachToItem.Add(new ItemModifierContainer())),
+                Item<ItemDefinition>(ItemIds.Attachment_PrimingBolt, "Attachment_PrimingBolt", i => i.modifiersOnAttachToItem.Add(new ItemModifierContainer())),
+                Weapon(ItemIds.Weapon_FlickerZip, "Weapon_FlickerZip", 12),
+                Weapon(ItemIds.Weapon_Longboy, "Weapon_Longboy", 30),
+                Weapon(ItemIds.Weapon_Gravekeeper, "Weapon_Gravekeeper", 6),
+                Weapon(ItemIds.Weapon_StarAndWitness, "Weapon_StarAndWitness", 8),
+                Weapon(ItemIds.Weapon_Bo, "Weapon_Bo", 0),
+                Weapon(ItemIds.Weapon_ThrowingKnives, "Weapon_ThrowingKnives", 0),
+                Weapon(ItemIds.Weapon_MolotovCocktail, "Weapon_MolotovCocktail", 0),
+                Item<ItemDefinition>(ItemIds.Item_Solution, "Item_Solution", i => i.useType = UseType.Consumable),
+                Item<ItemDefinition>(ItemIds.Item_WoodenCross, "Item_WoodenCross", i => i.useType = UseType.KeyItem),
+                Item<ItemDefinition>(ItemIds.Item_SafetyVest, "Item_SafetyVest", i =>
+                {
+                    i.slotType = SlotType.Chest;
+                    i.maxDurability = 100f;
+                    i.modifiersOnEquipNew.Add(new ModifierContainer());
+                }),
+                Item<ItemDefinition>(ItemIds.Item_InstantDefibrilator, "Item_InstantDefibrilator", i => i.buffsOnConsume.Add(new BuffDefinition())),
+                Item<ItemDefinition>(ItemIds.Manual_Recipe_Bread_1, "Manual_Recipe_Bread_1", i =>
+                {
+                    i.useType = UseType.Unlocks;
+                    i.recipesTaughtOnConsume.Add(new RecipeId(1));
+                }),
+                Item<ItemDefinition>(new ItemId(40), "Enhancement_LuckyCoin", i =>
+                {
+                    i.slotType = SlotType.Enhancement;
+                    i.modifiersOnInventoryNew.Add(new ModifierContainer());
+                }),
+            };
+            ItemId[] scrolls =
+            {
+                ItemIds.Enchantment_Electricity, ItemIds.Enchantment_Frost, ItemIds.Enchantment_Earth, ItemIds.Enchantment_Light,
+                ItemIds.Enchantment_Dark, ItemIds.Enchantment_Water, ItemIds.Enchantment_Nature, ItemIds.Enchantment_Fire,
+            };
+            string[] elements = { "Electricity", "Frost", "Earth", "Light", "Dark", "Water", "Nature", "Fire" };
+            for (int e = 0; e < scrolls.Length; e++)
+            {
+                EnchantmentDefinition enchantment = ScriptableObject.CreateInstance<EnchantmentDefinition>();
+                enchantment.name = "Enchantment_" + elements[e];
+                enchantment.enchantmentName = elements[e];
+                enchantment.IsElemental = true;
+                items.Add(Item<ItemDefinition>(scrolls[e], "Enchantment_" + elements[e], i =>
+                {
+                    i.useType = UseType.AmmoReload;
+                    i.enchantment = enchantment;
+                }));
+            }
+            return items;
+        }
+
+        private static T Item<T>(ItemId id, string name, Action<T> setup) where T : ItemDefinition
+        {
+            T item = ScriptableObject.CreateInstance<T>();
+            item.name = name;
+            item.id = id;
+            item.displayName = name.Substring(name.IndexOf('_') + 1);
+            item.description = item.displayName + ".";
+            item.basePrice = 100;
+            var texture = new Texture2D(1, 1);
+            texture.name = name;
+            item.artwork = Sprite.Create(texture, new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+            setup(item);
+            return item;
+        }
+
+        /// <summary>A weapon with its hand prefab and, when it has a magazine, a round counter of that many shells.</summary>
+        private static WeaponSO Weapon(ItemId id, string name, int rounds)
+        {
+            return Item<WeaponSO>(id, name, w =>
+            {
+                w.ItemType = ItemType.Weapon;
+                w.slotType = SlotType.Weapon;
+                w.magazineSize = rounds;
+                var prefab = new GameObject(name);
+                prefab.SetActive(false);
+                prefab.AddComponent<Weapon>().weaponDefinition = w;
+                w.prefab = prefab;
+                if (rounds > 0)
+                {
+                    var counter = new GameObject(name + "_AmmoCounter", typeof(RectTransform));
+                    counter.SetActive(false);
+                    AmmoCounter readout = counter.AddComponent<AmmoCounter>();
+                    readout.bullets = new UnityEngine.UI.Image[rounds];
+                    for (int b = 0; b < rounds; b++)
+                    {
+                        var shell = new GameObject("Bullet", typeof(RectTransform));
+                        shell.transform.SetParent(counter.transform, false);
+                        readout.bullets[b] = shell.AddComponent<UnityEngine.UI.Image>();
+                    }
+                    w.ammoCounterPrefab = readout;
+                }
+            });
+        }
     }
 
     /// <summary>The ids of the game's own items that are named in code.</summary>

@@ -147,13 +147,18 @@ namespace PerfectRandom.Sulfur.Core.UI.ItemDescription
             {
                 EnchantmentDefinition enchantment = inventoryItem.enchantments[i];
                 if (enchantment == null) continue;
-                enchantmentInUse.Add(NewRow(enchantment.enchantmentName));
+                enchantmentInUse.Add(NewRow(enchantment.LocalizedName));
             }
 
-            if (!string.IsNullOrEmpty(definition.description))
+            if (!string.IsNullOrEmpty(definition.LocalizedDescription))
             {
                 index = Parent.childCount;
-                AddDescriptionText(definition.description, ref index);
+                AddDescriptionText(definition.LocalizedDescription, ref index);
+            }
+            if (!string.IsNullOrEmpty(definition.LocalizedFlavor))
+            {
+                index = Parent.childCount;
+                AddDescriptionText(definition.LocalizedFlavor, ref index);
             }
         }
 

@@ -77,6 +77,10 @@ namespace PerfectRandom.Sulfur.Core.Units
             go.transform.position = position;
             go.transform.rotation = rotation;
             Npc npc = go.AddComponent<Npc>();
+            go.layer = Mathf.Max(0, LayerMask.NameToLayer("Entities"));
+            CapsuleCollider body = go.AddComponent<CapsuleCollider>();
+            body.center = new Vector3(0f, 1f, 0f);
+            npc.mainCollider = body;
             npc.Initialize(this);
             UnitManager manager = StaticInstance<UnitManager>.Instance;
             if (manager != null) manager.units.Add(npc);
@@ -235,8 +239,12 @@ namespace PerfectRandom.Sulfur.Core.Units
             opacity = value;
         }
 
+        /// <summary>Stand-in only: the last push received, its direction scaled by its force.</summary>
+        public Vector3 lastKnockback;
+
         public void ReceiveKnockback(Vector3 direction, float force, float orientationSpeed, bool interrupt, bool ragdoll)
         {
+            lastKnockback = direction.normalized * force;
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's held items and weapons: trigger, shooting, reloading and throwing, as state.
+// Stand-in for the game's held items and weapons: trigger, shooting (a bullet along the view), reloading and throwing.
 using System.Runtime.CompilerServices;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Stats;
@@ -36,13 +36,20 @@ namespace PerfectRandom.Sulfur.Core.Weapons
             get { return inventoryItem != null && inventoryItem.itemDefinition != null ? inventoryItem.itemDefinition : weaponDefinition; }
         }
 
-        /// <summary>Fires one round if the magazine holds one.</summary>
+        /// <summary>Fires one round if the magazine holds one: a bullet along the view, into the first unit it meets.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AttemptShoot()
         {
             if (ammoInMagazine <= 0) return;
             ammoInMagazine--;
             shotsFired++;
+            Camera eye = Camera.main;
+            if (eye == null || !Physics.Raycast(eye.transform.position, eye.transform.forward, out RaycastHit hit, 200f)) return;
+            Unit target = hit.collider.GetComponentInParent<Unit>();
+            if (target == null || target == owner) return;
+            float damage = weaponDefinition != null && weaponDefinition.overrideDamage > 0f ? weaponDefinition.overrideDamage : 10f;
+            target.ReceiveDamage(damage, new DamageSourceData { damageType = DamageTypes.Bullet, sourceUnit = owner, sourceWeapon = this },
+                default, hit.point);
         }
 
         /// <summary>Fills the magazine from the owner's carried ammunition.</summary>

@@ -1,0 +1,515 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Branedor.Sulfur.ContentLib;
+using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.DataStorage;
+using PerfectRandom.Sulfur.Core.Effects;
+using PerfectRandom.Sulfur.Core.World;
+using PerfectRandom.Sulfur.Core.Items;
+using PerfectRandom.Sulfur.Core.Stats;
+using PerfectRandom.Sulfur.Core.UI;
+using PerfectRandom.Sulfur.Core.Units;
+using PerfectRandom.Sulfur.Core.Weapons;
+using PerfectRandom.Sulfur.Gameplay;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+
+namespace UnholyRites.Example
+{
+    /// <summary>
+    /// Plays the host's part: the mod loader loads the content library and the plug-in, the game
+    /// makes a level with the player and loads a save, then events run one per line:
+    /// <list type="bullet">
+    /// <item><c>frames N</c> — N frames of 1/60 s: Update, LateUpdate, OnGUI, then the render pass.</item>
+    /// <item><c>hold KEY N</c> — a keyboard key (a letter, F1..F12) held for N frames.</item>
+    /// <item><c>fire N</c> / <c>aim N</c> — the attack / aim button held for N frames.</item>
+    /// <item><c>give ITEM [SLOT]</c> — an item (content key, its name after "unholy_rites:", or a game item)
+    /// into an equipment slot (default UNDEFINED1).</item>
+    /// <item><c>draw SLOT</c> / <c>holster</c> — takes the slot's weapon in hand / puts it away.</item>
+    /// <item><c>inscribe SLOT SPELL</c> — uses the spell's scroll on the item in the slot.</item>
+    /// <item><c>reload</c> — the reload key. <c>ammo N</c> — the player carries N rounds.</item>
+    /// <item><c>spawn UNIT X Y Z</c> — a unit (grunt, or a named game unit) at a point; the player stands at 0 0 0 looking along +Z.</item>
+    /// <item><c>look X Y Z</c> — the player turns to look at a point.</item>
+    /// <item><c>drop ITEM X Y Z</c> — an item lying on the floor.</item>
+    /// <item><c>hurt N</c> — the player takes N damage through the game's damage path.</item>
+    /// <item><c>set SECTION/KEY VALUE</c> — edits the configuration file, which the plug-in reloads.</item>
+    /// <item><c>load [cheats]</c> — loads another save, with cheats on or off.</item>
+    /// <item><c>status</c> — the player's health, the mana gauge's text, each unit's health and statuses.</item>
+    /// </list>
+    /// Blank lines and lines starting with '#' are skipped; an unknown or malformed line is reported.
+    /// </summary>
+    public sealed class Host : IDisposable
+    {
+        public const string PluginGuid = "branedor.sulfur.unholy_rites";
+        public const float FrameTime = 1f / 60f;
+
+        private const int EntitiesLayer = 8;
+        private const int PlayerLayer = 9;
+        private const int GeometryLayer = 10;
+        private const int DecalLayer = 11;
+
+        // The game's assets and the content library last for the process, as in the game.
+        private static GameObject s_Assets;
+        private static GameObject s_Prefabs;
+        private static BloodEffectData[] s_Liquids;
+        private static int s_Runs;
+        private static readonly Dictionary<string, UnitSO> s_UnitKinds = new Dictionary<string, UnitSO>(StringComparer.OrdinalIgnoreCase);
+
+        private readonly TextWriter _out;
+        private readonly TextWriter _oldOut;
+        private readonly TextWriter _oldError;
+        private readonly string _tempRoot;
+        private readonly InputAction _fire = new InputAction("Fire");
+        private readonly InputAction _aim = new InputAction("AltFire");
+
+        public Host(TextWriter output, string root = null, bool cheats = false)
+        {
+            _out = output;
+            _oldOut = Console.Out;
+            _oldError = Console.Error;
+            Console.SetOut(output);
+            Console.SetError(output);
+            if (root == null)
+            {
+                root = _tempRoot = Path.Combine(Path.GetTempPath(), "unholy-rites-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(root);
+            }
+            Root = root;
+            Keyboard.current = new Keyboard();
+
+            MakeAssets();
+            Type[] plugins = new[] { typeof(ContentLibPlugin), typeof(global::UnholyRites.Plugin) }
+                .Where(t => !Chainloader.PluginInfos.ContainsKey(t.GetCustomAttribute<BepInPlugin>().GUID)).ToArray();
+            Chainloader.Load(root, plugins);
+            MakeLevel();
+            LoadSave(cheats);
+        }
+
+        public string Root { get; }
+        public string ConfigPath => Path.Combine(Root, "BepInEx", "config", PluginGuid + ".cfg");
+        public BaseUnityPlugin PluginBehaviour => Chainloader.PluginInfos.TryGetValue(PluginGuid, out PluginInfo info) ? info.Instance : null;
+        public Unit PlayerUnit { get; private set; }
+        public EquipmentManager Equipment { get; private set; }
+        public List<Npc> Units => UnitManager.Instance.units;
+        public List<string> Alerts => UIManager.Instance.alertsShown;
+
+        /// <summary>Runs every event line of the reader.</summary>
+        public void Run(TextReader input)
+        {
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                Apply(line);
+            }
+        }
+
+        /// <summary>Runs one event line; false when it was unknown or malformed.</summary>
+        public bool Apply(string line)
+        {
+            string[] a = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0 || a[0].StartsWith("#", StringComparison.Ordinal))
+            {
+                return true;
+            }
+            try
+            {
+                if (Do(a))
+                {
+                    return true;
+                }
+                _out.WriteLine("? " + line.Trim() + ": unknown or malformed event");
+            }
+            catch (Exception ex)
+            {
+                _out.WriteLine("? " + line.Trim() + ": " + ex.Message);
+            }
+            return false;
+        }
+
+        private bool Do(string[] a)
+        {
+            if (a[0] == "set" && a.Length > 3)
+            {
+                // A value may hold spaces: it is the rest of the line.
+                a = new[] { a[0], a[1], string.Join(" ", a, 2, a.Length - 2) };
+            }
+            switch (a[0] + "/" + a.Length)
+            {
+                case "frames/2": Frames(Int(a[1])); return true;
+                case "hold/3": Hold(a[1], Int(a[2])); return true;
+                case "fire/2": Press(_fire, Int(a[1])); return true;
+                case "aim/2": Press(_aim, Int(a[1])); return true;
+                case "give/2": case "give/3": return Give(a[1], a.Length > 2 ? a[2] : "UNDEFINED1");
+                case "draw/2": return Draw(Slot(a[1]));
+                case "holster/1": Holster(); return true;
+                case "inscribe/3": return Inscribe(Slot(a[1]), a[2]);
+                case "drop/5": return Drop(a[1], new Vector3(Float(a[2]), Float(a[3]), Float(a[4])));
+                case "look/4": Look(new Vector3(Float(a[1]), Float(a[2]), Float(a[3]))); return true;
+                case "reload/1": Equipment.Reload(); return true;
+                case "ammo/2": PlayerUnit.Stats.worldResources[WorldResources.Ammunition] = Int(a[1]); return true;
+                case "spawn/5": return Spawn(a[1], new Vector3(Float(a[2]), Float(a[3]), Float(a[4])));
+                case "hurt/2":
+                    PlayerUnit.ReceiveDamage(Float(a[1]), new DamageSourceData { damageType = DamageTypes.SwordDamage }, default, null);
+                    return true;
+                case "set/3": return Set(a[1], a[2]);
+                case "load/1": case "load/2": LoadSave(a.Length > 1 && a[1] == "cheats"); return true;
+                case "status/1": Status(); return true;
+            }
+            return false;
+        }
+
+        private static int Int(string s) => int.Parse(s, CultureInfo.InvariantCulture);
+        private static float Float(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        private static InventorySlot Slot(string s) => (InventorySlot)Enum.Parse(typeof(InventorySlot), s, true);
+
+        // ------------------------------------------------------------ frames and input
+
+        /// <summary>N engine frames, each with its render pass.</summary>
+        public void Frames(int count)
+        {
+            var pass = new InstancingPass();
+            for (int i = 0; i < count; i++)
+            {
+                PlayerLoop.Frame(FrameTime);
+                Camera camera = Camera.main;
+                if (camera != null)
+                {
+                    var data = new RenderingData { cameraData = new CameraData { camera = camera } };
+                    RenderPipelineManager.RenderCamera(camera);
+                    pass.Execute(default, ref data);
+                }
+            }
+        }
+
+        private void Press(InputAction action, int frames)
+        {
+            action.SetPressed(true);
+            Frames(frames);
+            action.SetPressed(false);
+        }
+
+        private void Hold(string key, int frames)
+        {
+            KeyCode code = (KeyCode)Enum.Parse(typeof(KeyCode), key, true);
+            Key? modern = Enum.TryParse(key, true, out Key k) ? k : (Key?)null;
+            Input.SetKey(code, true);
+            if (modern != null) Keyboard.current[modern.Value].SetPressed(true);
+            Frames(frames);
+            Input.SetKey(code, false);
+            if (modern != null) Keyboard.current[modern.Value].SetPressed(false);
+        }
+
+        // ------------------------------------------------------------ items
+
+        private static ItemDefinition FindItem(string name)
+        {
+            if (ContentManifest.TryGetItem(name, out ItemDefinition item)
+                || ContentManifest.TryGetItem(PluginGuid + ":" + name, out item))
+            {
+                return item;
+            }
+            return AsyncAssetLoading.Instance.itemDatabase.items.FirstOrDefault(i => i != null && i.name == name);
+        }
+
+        private bool Give(string name, string slot)
+        {
+            ItemDefinition definition = FindItem(name);
+            if (definition == null)
+            {
+                _out.WriteLine("? no item named " + name);
+                return true;
+            }
+            Equipment.EquippedItems[Slot(slot)] = new InventoryItem(definition);
+            return true;
+        }
+
+        /// <summary>Takes a weapon in hand the way the game does: its object, its counter on the HUD.</summary>
+        private bool Draw(InventorySlot slot)
+        {
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || !(item.itemDefinition is WeaponSO definition))
+            {
+                _out.WriteLine("? no weapon in " + slot);
+                return true;
+            }
+            Holster();
+            var held = new GameObject(definition.name);
+            held.transform.SetParent(Camera.main.transform, false);
+            Weapon weapon = held.AddComponent<Weapon>();
+            weapon.inventoryItem = item;
+            weapon.weaponDefinition = definition;
+            weapon.owner = PlayerUnit;
+            Equipment.CurrentHoldable = weapon;
+            Equipment.lastEquippedWeapon = weapon;
+            Equipment.weaponCurrentSlot = slot;
+            PlayerHUD hud = UnityEngine.Object.FindAnyObjectByType<PlayerHUD>();
+            if (definition.ammoCounterPrefab != null)
+            {
+                AmmoCounter counter = UnityEngine.Object.Instantiate(definition.ammoCounterPrefab, hud.transform);
+                counter.gameObject.SetActive(true);
+                hud._lastActiveAmmoCounter = counter;
+            }
+            return true;
+        }
+
+        /// <summary>An item lying on the floor, as loot drops it.</summary>
+        private bool Drop(string name, Vector3 at)
+        {
+            ItemDefinition definition = FindItem(name);
+            if (definition == null)
+            {
+                _out.WriteLine("? no item named " + name);
+                return true;
+            }
+            var lying = new GameObject("Pickup_" + definition.name);
+            lying.transform.position = at;
+            Pickup pickup = lying.AddComponent<Pickup>();
+            pickup.ItemSO = definition;
+            pickup.inventoryData = new InventoryData { quantity = 1 };
+            InteractionManager.Instance.pickups.Add(pickup);
+            return true;
+        }
+
+        /// <summary>The player turns to look at a point: the body about the vertical, the eyes up or down.</summary>
+        private void Look(Vector3 point)
+        {
+            Transform eyes = Camera.main.transform;
+            Vector3 to = point - eyes.position;
+            PlayerUnit.transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z).sqrMagnitude > 0f ? new Vector3(to.x, 0f, to.z) : PlayerUnit.transform.forward);
+            eyes.rotation = Quaternion.LookRotation(to);
+        }
+
+        private void Holster()
+        {
+            Holdable held = Equipment.CurrentHoldable;
+            if (held == null) return;
+            Equipment.CurrentHoldable = null;
+            UnityEngine.Object.Destroy(held.gameObject);
+            PlayerHUD hud = UnityEngine.Object.FindAnyObjectByType<PlayerHUD>();
+            if (hud._lastActiveAmmoCounter != null) UnityEngine.Object.Destroy(hud._lastActiveAmmoCounter.gameObject);
+        }
+
+        /// <summary>Uses a spell's scroll on an item, as the inventory does: only where it fits.</summary>
+        private bool Inscribe(InventorySlot slot, string spell)
+        {
+            ItemDefinition scroll = FindItem("scroll_" + spell);
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || scroll == null)
+            {
+                _out.WriteLine("? nothing in " + slot + " or no scroll of " + spell);
+                return true;
+            }
+            if (!item.IsEnchantmentCompatible(scroll.enchantment))
+            {
+                _out.WriteLine("The scroll of " + spell + " does not fit " + item.itemDefinition.name + ".");
+                return true;
+            }
+            item.AddEnchantment(scroll, false);
+            return true;
+        }
+
+        // ------------------------------------------------------------ units and status
+
+        private bool Spawn(string kind, Vector3 at)
+        {
+            if (!s_UnitKinds.TryGetValue(kind, out UnitSO definition))
+            {
+                _out.WriteLine("? no unit named " + kind + " (" + string.Join(", ", s_UnitKinds.Keys) + ")");
+                return true;
+            }
+            definition.SpawnUnitAsync(PluginBehaviour, at, Quaternion.LookRotation(-at.normalized == Vector3.zero ? Vector3.back : -at.normalized)).Wait();
+            return true;
+        }
+
+        private void Status()
+        {
+            _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "player health {0:0.#}/{1:0.#}",
+                PlayerUnit.Stats.GetStatus(EntityAttributes.Health), PlayerUnit.Stats.GetAttribute(EntityAttributes.MaxHealth)));
+            AmmoCounter counter = UnityEngine.Object.FindAnyObjectByType<PlayerHUD>()._lastActiveAmmoCounter;
+            _out.WriteLine("mana gauge " + (counter == null ? "(none)"
+                : counter.storageText != null && counter.storageText.enabled ? "'" + counter.storageText.text + "'" : "(no text)"));
+            for (int i = 0; i < Units.Count; i++)
+            {
+                Npc unit = Units[i];
+                if (unit == null) continue;
+                string statuses = string.Join(", ", unit.Stats.statuses
+                    .Where(s => s.Key != EntityAttributes.Health && s.Value != 0f)
+                    .Select(s => s.Key + " " + s.Value.ToString("0.#", CultureInfo.InvariantCulture)));
+                _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "unit {0} {1} {2} health {3:0.#}/{4:0.#} at {5}{6}",
+                    i + 1, unit.name, unit.UnitState, unit.Stats.GetStatus(EntityAttributes.Health),
+                    unit.Stats.GetAttribute(EntityAttributes.MaxHealth), unit.transform.position.ToString("0.#"),
+                    statuses.Length > 0 ? ", " + statuses : ""));
+            }
+        }
+
+        // ------------------------------------------------------------ configuration and saves
+
+        /// <summary>Writes the value into the configuration file, then has the plug-in read it again.</summary>
+        private bool Set(string sectionKey, string value)
+        {
+            int slash = sectionKey.IndexOf('/');
+            if (slash <= 0) return false;
+            string section = sectionKey.Substring(0, slash), key = sectionKey.Substring(slash + 1);
+            var lines = new List<string>(File.ReadAllLines(ConfigPath));
+            string current = null;
+            bool done = false;
+            for (int i = 0; i < lines.Count && !done; i++)
+            {
+                string t = lines[i].Trim();
+                if (t.StartsWith("[", StringComparison.Ordinal)) current = t.Trim('[', ']');
+                else if (current == section && t.StartsWith(key + " ", StringComparison.Ordinal) || current == section && t.StartsWith(key + "=", StringComparison.Ordinal))
+                {
+                    lines[i] = key + " = " + value;
+                    done = true;
+                }
+            }
+            if (!done)
+            {
+                lines.Add("[" + section + "]");
+                lines.Add(key + " = " + value);
+            }
+            File.WriteAllLines(ConfigPath, lines);
+            PluginBehaviour.Config.Reload();
+            return true;
+        }
+
+        /// <summary>Loads a save through the game, which the content library follows by sealing its manifest.</summary>
+        public void LoadSave(bool cheats)
+        {
+            SulfurSaveState.Load(new SulfurSaveState { CHEATS_ENABLED = cheats });
+        }
+
+        // ------------------------------------------------------------ the game
+
+        /// <summary>The game's assets: the item database and the unit kinds; the layers the game names.</summary>
+        private static void MakeAssets()
+        {
+            if (s_Assets != null) return;
+            LayerMask.SetLayerName(EntitiesLayer, "Entities");
+            LayerMask.SetLayerName(PlayerLayer, "Player");
+            LayerMask.SetLayerName(GeometryLayer, "Geometry");
+            LayerMask.SetLayerName(DecalLayer, "Decals");
+            s_Assets = new GameObject("AsyncAssetLoading");
+            UnityEngine.Object.DontDestroyOnLoad(s_Assets);
+            // The database fills itself with the game's stock items.
+            s_Assets.AddComponent<AsyncAssetLoading>();
+
+            // Prefabs lie under an inactive root: the Molotov's flame and a puddle for each liquid.
+            s_Prefabs = new GameObject("Prefabs");
+            s_Prefabs.SetActive(false);
+            var flame = new GameObject("MolotovFireParticle");
+            flame.transform.SetParent(s_Prefabs.transform, false);
+            flame.AddComponent<FireSpreader>();
+            flame.AddComponent<Rigidbody>();
+            s_Liquids = new BloodEffectData[Enum.GetValues(typeof(DecalType)).Length];
+            for (int i = 0; i < s_Liquids.Length; i++)
+            {
+                var puddle = new GameObject(((DecalType)i) + "Decal") { layer = DecalLayer };
+                puddle.transform.SetParent(s_Prefabs.transform, false);
+                BloodDecal decal = puddle.AddComponent<BloodDecal>();
+                decal.trigger = puddle.AddComponent<SphereCollider>();
+                decal.trigger.isTrigger = true;
+                s_Liquids[i] = ScriptableObject.CreateInstance<BloodEffectData>();
+                s_Liquids[i].bloodType = (DecalType)i;
+                s_Liquids[i].decalPrefab = decal;
+                s_Liquids[i].radius = 1f;
+            }
+
+            s_UnitKinds["grunt"] = UnitKind("grunt", new UnitId(1), UnitType.Humanoid);
+            foreach (FieldInfo field in typeof(UnitIds).GetFields(BindingFlags.Public | BindingFlags.Static))
+            {
+                s_UnitKinds[field.Name] = UnitKind(field.Name, (UnitId)field.GetValue(null), UnitType.Humanoid);
+            }
+        }
+
+        private static UnitSO UnitKind(string name, UnitId id, UnitType type)
+        {
+            UnitSO unit = ScriptableObject.CreateInstance<UnitSO>();
+            unit.name = name;
+            unit.id = id;
+            unit.unitType = type;
+            return unit;
+        }
+
+        /// <summary>The level: the game's services, a floor, the player with a camera at the eyes, the HUD.</summary>
+        private void MakeLevel()
+        {
+            var services = new GameObject("Game");
+            GameManager game = services.AddComponent<GameManager>();
+            services.AddComponent<UIManager>();
+            services.AddComponent<UnitManager>();
+            services.AddComponent<LootManager>();
+            services.AddComponent<TradeManager>();
+            services.AddComponent<InteractionManager>();
+            services.AddComponent<ProjectileSystem>().collisionLayers = 1 << GeometryLayer;
+            services.AddComponent<BloodProjectileSystemNEW>().bloodEffectData = s_Liquids;
+            services.AddComponent<AutoPool>().registeredPrefabs.AddRange(s_Liquids.Select(l => l.decalPrefab.gameObject));
+            game.geometryLayer = 1 << GeometryLayer;
+            // Each host is another run of a level.
+            game.currentSeed = ++s_Runs;
+            game.gameState = GameState.Playing;
+            game.graphContext = new GraphContext { unitRoot = new GameObject("Units").transform };
+
+            var floor = new GameObject("Floor") { layer = GeometryLayer };
+            BoxCollider ground = floor.AddComponent<BoxCollider>();
+            ground.size = new Vector3(200f, 1f, 200f);
+            ground.center = new Vector3(0f, -0.5f, 0f);
+
+            var body = new GameObject("Player") { layer = PlayerLayer };
+            PlayerUnit = body.AddComponent<Unit>();
+            PlayerUnit.isPlayer = true;
+            PlayerUnit.faction = FactionIds.Player;
+            PlayerUnit.Stats.SetBaseAttribute(EntityAttributes.MaxHealth, 100f);
+            PlayerUnit.Initialize(null);
+            PlayerUnit.faction = FactionIds.Player;
+            CapsuleCollider capsule = body.AddComponent<CapsuleCollider>();
+            capsule.center = new Vector3(0f, 1f, 0f);
+            Equipment = body.AddComponent<EquipmentManager>();
+            Equipment.fireAction = _fire;
+            Equipment.altFireAction = _aim;
+            var eyes = new GameObject("Main Camera") { tag = "MainCamera" };
+            eyes.transform.SetParent(body.transform, false);
+            eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            eyes.AddComponent<Camera>();
+
+            game.PlayerUnit = PlayerUnit;
+            game.Players.Add(new Player { playerUnit = PlayerUnit });
+            game.EquipmentManager = Equipment;
+            new GameObject("HUD", typeof(RectTransform)).AddComponent<PlayerHUD>();
+        }
+
+        /// <summary>
+        /// Destroys the level and the plug-in (whose OnDestroy unhooks it); the game's assets and
+        /// the content library stay, as they do for the whole process in the game.
+        /// </summary>
+        public void Dispose()
+        {
+            var keep = new HashSet<GameObject> { s_Assets, s_Prefabs };
+            if (Chainloader.PluginInfos.TryGetValue(ContentLibPlugin.Guid, out PluginInfo library)) keep.Add(library.Instance.gameObject);
+            foreach (ItemDefinition item in AsyncAssetLoading.Instance.itemDatabase.items)
+            {
+                if (item != null && item.prefab != null) keep.Add(item.prefab.transform.root.gameObject);
+                if (item is WeaponSO gun && gun.ammoCounterPrefab != null) keep.Add(gun.ammoCounterPrefab.transform.root.gameObject);
+            }
+            foreach (GameObject go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            {
+                if (go != null && go.transform.parent == null && !keep.Contains(go)) UnityEngine.Object.DestroyImmediate(go);
+            }
+            Chainloader.PluginInfos.Remove(PluginGuid);
+            SulfurSaveState.active = null;
+            Keyboard.current = new Keyboard();
+            Console.SetOut(_oldOut);
+            Console.SetError(_oldError);
+            if (_tempRoot != null)
+            {
+                try { Directory.Delete(_tempRoot, true); } catch (IOException) { }
+            }
+        }
+    }
+}

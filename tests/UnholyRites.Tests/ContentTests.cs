@@ -1,0 +1,341 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using BepInEx.Bootstrap;
+using Branedor.Sulfur.ContentLib;
+using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.Items;
+using PerfectRandom.Sulfur.Core.UI;
+using PerfectRandom.Sulfur.Core.UI.Inventory;
+using UnholyRites.Content;
+using UnholyRites.Example;
+using UnityEngine;
+using Xunit;
+
+namespace UnholyRites.Tests
+{
+    /// <summary>The content jobs: declaring and building, loot and shops, the first staff, the hints, the texts.</summary>
+    public class ContentTests
+    {
+        private const string Ns = "branedor.sulfur.unholy_rites:";
+
+        [Fact]
+        public void ContentIsDeclaredInAwakeAndBuiltWhenASaveLoads()
+        {
+            string log = Fresh.Run(nameof(Isolated.FirstStart));
+            int declared = log.IndexOf("Spell content declared: 55 items, 28 enchantments, 25 recipes.", StringComparison.Ordinal);
+            Assert.True(declared >= 0, log);
+            Assert.True(declared < log.IndexOf("Manifest sealed", StringComparison.Ordinal));
+            Assert.Contains("Spell content ready: 55 of 55 items, 28 of 28 enchantments.", log);
+            Assert.Contains("Region pages: 8 of 8 teach their recipe.", log);
+
+            using (Start().host)
+            {
+                // Each built item is a copy in the game's database under an id of its own; the donors are untouched.
+                Assert.Equal(55, SpellContent.SpawnableItems.Count);
+                foreach (ItemDefinition item in SpellContent.SpawnableItems)
+                {
+                    Assert.Same(item, AssetAccess.GetAsset(item.id));
+                    Assert.True(ContentManifest.TryGetKey(item.id, out string key) && key == item.name);
+                }
+                Assert.Equal("MolotovCocktail", AssetAccess.GetAsset(ItemIds.Weapon_MolotovCocktail).displayName);
+                Assert.True(SpellContent.TryGetItem(Ns + "scroll_raise", out ItemDefinition raise));
+                Assert.True(SpellContent.TryGetSpell(raise.enchantment, out _));
+
+                // The icons beside the plug-in were read in.
+                Assert.Equal("rune_raise", raise.artwork.name);
+                Assert.True(SpellContent.TryGetItem(Ns + "vial_venom", out ItemDefinition vial) && vial.artwork.name == "vial_venom");
+            }
+        }
+
+        [Fact]
+        public void RecipesAreListedAtTheirStationsAndAPageTeachesItsRecipeWhenUsed()
+        {
+            using (Host host = Start().host)
+            {
+                RecipeDatabase crafting = AsyncAssetLoading.Instance.recipeDatabase;
+                RecipeData raise = null, lightning = null;
+                Assert.True(ContentManifest.TryGetRecipe(ScrollTiers.RecipeKey("raise"), ref raise));
+                Assert.True(ContentManifest.TryGetRecipe(ScrollTiers.RecipeKey("lightning"), ref lightning));
+                Assert.Contains(lightning, crafting.KnownAt(RecipeData.Types.transmutation));
+                Assert.DoesNotContain(raise, crafting.KnownAt(RecipeData.Types.transmutation));
+                Assert.Equal(3, crafting.KnownAt(RecipeData.Types.decoction).Count(r => ContentManifest.TryGetKey(r.createsItem, out _)));
+
+                SpellContent.TryGetItem(Ns + "page_raise", out ItemDefinition page);
+                new InventoryItem(page).Consume();
+                Assert.Contains(raise, crafting.KnownAt(RecipeData.Types.transmutation));
+
+                // Learned in this save only.
+                Run(host, "load");
+                Assert.DoesNotContain(raise, crafting.KnownAt(RecipeData.Types.transmutation));
+            }
+        }
+
+        [Fact]
+        public void LootAndShopsFollowTheirGatesAndANamedUnitPaysItsScroll()
+        {
+            using (Host host = Start().host)
+            {
+                UnityEngine.Random.InitState(7);
+                Vendor fex = TradeManager.Instance.Find(Acquisition.FexShuen), magus = TradeManager.Instance.Find(Acquisition.BlondMagus);
+
+                // No staff drawn yet: no scroll drops and only the ungated staff is sold.
+                Assert.DoesNotContain(Draws("Act_01_Sewers", 200), k => k != null && k.Contains("scroll_"));
+                Assert.DoesNotContain(Draws("Act_01_Dungeon", 2000), k => k != null && k.Contains("page_"));
+                Assert.Equal(new[] { Ns + "staff" }, Restocks(fex, 30).Distinct());
+                Assert.Empty(Restocks(magus, 30));
+
+                // Lucia pays her raise scroll all the same.
+                Run(host, "spawn BlackGuildLucia 0 0 5");
+                host.Units[0].Die();
+                Assert.Equal(Ns + "scroll_raise", SpellContent.ItemKeyOf(LootManager.Instance.spawnedPickups.Last().ItemSO));
+
+                Run(host, "give staff", "draw UNDEFINED1", "frames 1");
+                // Global is every table that holds the game's own scrolls: not the shanty's.
+                Assert.Equal(ScrollTiers.FirstTier.Select(SpellContent.ScrollKey).OrderBy(k => k),
+                    Draws("Act_01_Sewers", 200).Where(k => k != null && k.Contains("scroll_")).Distinct().OrderBy(k => k));
+                Assert.DoesNotContain(Draws("Act_01_Shanty", 200), k => k != null && k.Contains("scroll_"));
+                Assert.Contains(Ns + "page_raise", Draws("Act_01_Dungeon", 2000));
+                List<string> fexStock = Restocks(fex, 40), magusStock = Restocks(magus, 80);
+                Assert.Contains(Ns + "scroll_fireball", fexStock);
+                Assert.Equal(80, magusStock.Count(k => k == Ns + "twinstaff"));
+                Assert.Contains(Ns + "martyr_beads", magusStock);
+
+                // A learned page stays out of the draws.
+                SpellContent.TryGetItem(Ns + "page_raise", out ItemDefinition page);
+                new InventoryItem(page).Consume();
+                Assert.DoesNotContain(Ns + "page_raise", Draws("Act_01_Dungeon", 2000));
+            }
+        }
+
+        [Fact]
+        public void TheFirstStaffDrawnInASaveSetsItsCheckpointAndGetsTheStarterSpellOnce()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "give longstaff UNDEFINED2", "draw UNDEFINED1", "frames 1", "draw UNDEFINED2", "frames 1",
+                    "draw UNDEFINED1", "frames 1");
+                Assert.True(SulfurSaveState.active.CHECKPOINTS_REACHED[Acquisition.StaffDrawnCheckpoint]);
+                Assert.Equal("fireball", Spells(host, InventorySlot.UNDEFINED1));
+                Assert.Equal("", Spells(host, InventorySlot.UNDEFINED2));
+                Assert.Single(Lines(log, "First staff in this save: a fireball was inscribed on it."));
+
+                Run(host, "load", "draw UNDEFINED2", "frames 1");
+                Assert.Equal("fireball", Spells(host, InventorySlot.UNDEFINED2));
+                Assert.Equal(2, Lines(log, "First staff drawn in this save").Count());
+            }
+        }
+
+        [Fact]
+        public void FirstTimeHintsShowOncePerSave()
+        {
+            using (Host host = Start().host)
+            {
+                InventoryUI inventory = new GameObject("Inventory").AddComponent<InventoryUI>();
+                List<string> shown = UIManager.Instance.dialogsShown;
+                inventory.SetState(UIState.Inventory);
+                Assert.Empty(shown);
+
+                Run(host, "give staff");
+                inventory.SetState(UIState.Inventory);
+                inventory.SetState(UIState.Closed);
+                inventory.SetState(UIState.Inventory);
+                Run(host, "inscribe UNDEFINED1 fireball", "give longstaff UNDEFINED2", "inscribe UNDEFINED2 venom");
+                Assert.Equal(2, shown.Count);
+                Assert.Equal(new[] { FirstTimeHints.StaffKey, FirstTimeHints.OrderKey }, SulfurSaveState.active.INFORMATION_DIALOGS_SHOWN);
+
+                Run(host, "load");
+                inventory.SetState(UIState.Inventory);
+                Assert.Equal(3, shown.Count);
+            }
+        }
+
+        [Fact]
+        public void EveryItemAndEnchantmentShowsItsTextsInTheGamesLanguage()
+        {
+            using (Start().host)
+            {
+                var shown = new Dictionary<string, List<string>>();
+                foreach (string language in new[] { "zh-CN", "zh-TW", "en" })
+                {
+                    IEnumerator loading = AsyncAssetLoading.Instance.LoadLanguage(language);
+                    while (loading.MoveNext())
+                    {
+                    }
+                    shown[language] = SpellContent.SpawnableItems.SelectMany(i => new[] { i.LocalizedDisplayName, i.LocalizedDescription })
+                        .Concat(SpellContent.SpawnableItems.Where(i => i.enchantment != null).Select(i => i.enchantment.LocalizedName)).ToList();
+                }
+                Assert.Equal(55 * 2 + 28, shown["en"].Count);
+                Assert.All(shown["en"], t => Assert.False(string.IsNullOrEmpty(t)));
+                for (int i = 0; i < shown["en"].Count; i++)
+                {
+                    Assert.NotEqual(shown["en"][i], shown["zh-CN"][i]);
+                    Assert.NotEqual(shown["en"][i], shown["zh-TW"][i]);
+                }
+
+                // The English text wins over the one the builder set: the staff's description carries its edit hint.
+                SpellContent.TryGetItem(Ns + "staff", out ItemDefinition staff);
+                Assert.EndsWith(UnholyRites.Localization.SpellTerms.StaffEditHint.English, staff.description);
+            }
+        }
+
+        /// <summary>The library's rules, each from a fresh start: refusals, a throwing builder, the seal, the gates, a fault.</summary>
+        [Fact]
+        public void TheLibraryRefusesBadDeclarationsAndAThrowingBuilderLeavesOnlyItsKeyUnbuilt()
+        {
+            Assert.Equal(string.Join("\n",
+                "declared good True, again False, malformed False, broken True, its spell True",
+                "built good True, broken False, its spell False, faulted False, after the seal False",
+                "copy in the database True, key back True, donor untouched True",
+                "sealed 1, again on the next load 2, late subscriber 0",
+                "gate asked 3 times in 3 draws, drawn while closed 0, while open True"),
+                Fresh.Run(nameof(Isolated.LibraryRules)));
+            Assert.Equal("faulted True, sealed False, raised 0, declared after False", Fresh.Run(nameof(Isolated.LibraryFault)));
+        }
+
+        private static (Host host, StringWriter log) Start()
+        {
+            var log = new StringWriter();
+            return (new Host(log), log);
+        }
+
+        private static void Run(Host host, params string[] events)
+        {
+            foreach (string e in events)
+            {
+                Assert.True(host.Apply(e), e);
+            }
+        }
+
+        private static List<string> Draws(string table, int count)
+        {
+            var keys = new List<string>();
+            for (int i = 0; i < count; i++)
+            {
+                Pickup pickup = LootManager.Instance.SpawnLootFrom(LootManager.Instance.lootTables[table], Vector3.zero, false, null);
+                keys.Add(SpellContent.ItemKeyOf(pickup.ItemSO));
+                UnityEngine.Object.DestroyImmediate(pickup.gameObject);
+            }
+            LootManager.Instance.spawnedPickups.Clear();
+            return keys;
+        }
+
+        /// <summary>The library's items on the shelf over that many restocks.</summary>
+        private static List<string> Restocks(Vendor vendor, int count)
+        {
+            var keys = new List<string>();
+            for (int i = 0; i < count; i++)
+            {
+                vendor.Restock();
+                keys.AddRange(vendor.inStock.Select(SpellContent.ItemKeyOf).Where(k => k != null));
+            }
+            return keys;
+        }
+
+        private static string Spells(Host host, InventorySlot slot)
+            => string.Join(",", host.Equipment.EquippedItems[slot].enchantments.Select(e => SpellContent.TryGetSpell(e, out var k) ? k.Value : "?"));
+
+        private static IEnumerable<string> Lines(StringWriter log, string text)
+            => log.ToString().Split('\n').Where(l => l.Contains(text));
+    }
+
+    /// <summary>Scenarios that need the game, the library and the plug-in to start anew, each run in a fresh process.</summary>
+    public static class Isolated
+    {
+        public static string FirstStart()
+        {
+            var log = new StringWriter();
+            new Host(log).Dispose();
+            return log.ToString();
+        }
+
+        public static string LibraryRules()
+        {
+            new GameObject("Assets").AddComponent<AsyncAssetLoading>();
+            new GameObject("Game").AddComponent<LootManager>();
+            Chainloader.Load(Path.GetTempPath(), typeof(ContentLibPlugin));
+            ItemDefinition donor = AssetAccess.GetAsset(ItemIds.Item_Solution);
+            Func<ItemDefinition> good = () =>
+            {
+                ItemDefinition item = ItemTemplates.Clone(donor);
+                item.displayName = "Good";
+                return item;
+            };
+            string declared = $"declared good {ContentRegistry.DeclareItem("test.mod:good", good)}, "
+                + $"again {ContentRegistry.DeclareItem("test.mod:good", good)}, "
+                + $"malformed {ContentRegistry.DeclareItem("Test Mod:Good", good)}, "
+                + $"broken {ContentRegistry.DeclareItem("test.mod:broken", () => throw new InvalidOperationException("no donor"))}, "
+                + $"its spell {ContentRegistry.DeclareEnchantment("test.mod:broken_spell", "test.mod:broken", ScriptableObject.CreateInstance<EnchantmentDefinition>)}";
+            int asked = 0;
+            bool open = false;
+            ContentLoot.AddToLoot("test.mod:good", LootTableKind.Chapter1, 100000, () =>
+            {
+                asked++;
+                return open;
+            });
+            int raised = 0, late = 0;
+            ContentManifest.Sealed += () => raised++;
+
+            SulfurSaveState.Load(new SulfurSaveState());
+            ContentManifest.TryGetItem("test.mod:good", out ItemDefinition built);
+            string builtLine = $"built good {built != null}, broken {ContentManifest.TryGetItem("test.mod:broken", out _)}, "
+                + $"its spell {ContentManifest.TryGetEnchantment("test.mod:broken_spell", out _)}, faulted {ContentManifest.IsFaulted}, "
+                + $"after the seal {ContentRegistry.DeclareItem("test.mod:late", good)}";
+            string copy = $"copy in the database {AssetAccess.GetAsset(built.id) == built && built != donor}, "
+                + $"key back {ContentManifest.TryGetKey(built.id, out string key) && key == "test.mod:good"}, "
+                + $"donor untouched {donor.displayName == "Solution"}";
+            int first = raised;
+            SulfurSaveState.Load(new SulfurSaveState());
+            ContentManifest.Sealed += () => late++;
+
+            List<LootEntry> table = LootManager.Instance.lootTables["Act_01_Sewers"];
+            int closed = Enumerable.Range(0, 3).Count(_ => LootManager.Instance.SpawnLootFrom(table, Vector3.zero, false, null).ItemSO == built);
+            int askedClosed = asked;
+            open = true;
+            bool drawn = Enumerable.Range(0, 3).Any(_ => LootManager.Instance.SpawnLootFrom(table, Vector3.zero, false, null).ItemSO == built);
+            return string.Join("\n", declared, builtLine, copy,
+                $"sealed {first}, again on the next load {raised}, late subscriber {late}",
+                $"gate asked {askedClosed} times in 3 draws, drawn while closed {closed}, while open {drawn}");
+        }
+
+        public static string LibraryFault()
+        {
+            Chainloader.Load(Path.GetTempPath(), typeof(ContentLibPlugin));
+            int raised = 0;
+            ContentManifest.Sealed += () => raised++;
+            SulfurSaveState.Load(new SulfurSaveState());
+            return $"faulted {ContentManifest.IsFaulted}, sealed {ContentManifest.IsSealed}, raised {raised}, "
+                + $"declared after {ContentRegistry.DeclareItem("test.mod:late", () => null)}";
+        }
+    }
+
+    /// <summary>Runs an <see cref="Isolated"/> scenario in a process of its own, as the program starts: the test assembly's entry point.</summary>
+    internal static class Fresh
+    {
+        private const string Mark = "\n=== result ===\n";
+
+        internal static string Run(string scenario)
+        {
+            string dotnet = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
+            var start = new ProcessStartInfo(dotnet) { RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(typeof(Fresh).Assembly.Location);
+            start.ArgumentList.Add(scenario);
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                int mark = output.LastIndexOf(Mark, StringComparison.Ordinal);
+                return mark < 0 ? output : output.Substring(mark + Mark.Length);
+            }
+        }
+
+        private static void Main(string[] args)
+        {
+            Console.Out.Write(Mark + typeof(Isolated).GetMethod(args[0]).Invoke(null, null));
+        }
+    }
+}

@@ -1,0 +1,303 @@
+using System;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.Effects;
+using PerfectRandom.Sulfur.Core.Stats;
+using PerfectRandom.Sulfur.Core.Units;
+using PerfectRandom.Sulfur.Core.Weapons;
+using UnholyRites.Example;
+using UnholyRites.Localization;
+using Xunit;
+
+// The plug-in, Harmony and the stand-ins keep static state, so the hosts run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UnholyRites.Tests
+{
+    /// <summary>The jobs the plug-in does, each through the example host: plug-in loaded, events applied.</summary>
+    public class HostJobsTests
+    {
+        internal static (Host host, StringWriter log) Start(bool cheats = false)
+        {
+            var log = new StringWriter();
+            return (new Host(log, null, cheats), log);
+        }
+
+        internal static void Run(Host host, params string[] events)
+        {
+            foreach (string e in events)
+            {
+                Assert.True(host.Apply(e), e);
+            }
+        }
+
+        [Fact]
+        public void PluginLoadsWithItsConfigurationAndPatchesAndUnhooksOnDestroy()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                string config = File.ReadAllText(host.ConfigPath);
+                Assert.Contains("InstanceCount = 0", config);
+                Assert.Contains("SelfDamage = true", config);
+                Assert.Contains("Unholy Rites loaded.", log.ToString());
+                Assert.NotNull(Plugin.Session);
+                Assert.Contains("branedor.sulfur.unholy_rites",
+                    Harmony.GetPatchInfo(AccessTools.Method(typeof(Holdable), nameof(Holdable.SetTrigger))).Owners);
+
+                // A value outside the range is clamped to it.
+                Run(host, "set RenderProbe/InstanceCount 999999");
+                Assert.Equal(300_000, Plugin.ProbeInstanceCount.Value);
+                Run(host, "set RenderProbe/InstanceCount 0");
+
+                UnityEngine.Object.DestroyImmediate(host.PluginBehaviour.gameObject);
+                Assert.Null(Plugin.Session);
+                Assert.DoesNotContain(Harmony.GetAllPatchedMethods(),
+                    m => Harmony.GetPatchInfo(m).Owners.Contains("branedor.sulfur.unholy_rites"));
+            }
+        }
+
+        [Fact]
+        public void CastingTheDrawnStaffHurtsTheEnemyAndTheManaRefills()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 fireball", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 2",
+                    "fire 2");
+                Assert.Contains("Cast: 1 effects, 20 mana, left 1180/1200", log.ToString());
+                Run(host, "frames 240");
+                Assert.True(host.Units[0].Stats.GetStatus(EntityAttributes.Health) < 100f);
+                Assert.Equal(1200f, Plugin.Session.Mana.Current);
+            }
+        }
+            [Fact]
+        public void RefusalsGiveTheirAlertsAndTheBloodPriceIsPaidInHealth()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                // The first staff drawn in a save is given a fireball, so the second one is empty.
+                Run(host, "give staff", "draw UNDEFINED1", "frames 1", "give staff UNDEFINED2", "draw UNDEFINED2", "frames 1", "fire 2");
+                Assert.Contains("The staff has no spells.", log.ToString());
+                Assert.Contains(SpellTerms.StaffEmpty.English, host.Alerts);
+
+                Run(host, "inscribe UNDEFINED2 split", "frames 40", "fire 2");
+                Assert.Contains("None of the staff's spells can be cast.", log.ToString());
+                Assert.Contains(SpellTerms.AllLeftOut.English, host.Alerts);
+
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 meteor", "inscribe UNDEFINED2 split", "inscribe UNDEFINED2 split",
+                    "inscribe UNDEFINED2 empower", "draw UNDEFINED2", "look 0 30 100", "frames 40", "fire 2", "frames 120", "fire 2");
+                Assert.Contains("Cast: 4 effects, 720 mana, left 480/1200", log.ToString());
+                Assert.Contains("Not enough mana: need 720, have 541", log.ToString());
+                Assert.Contains(SpellTerms.ManaShort.English, host.Alerts);
+
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "inscribe UNDEFINED2 blood", "draw UNDEFINED2",
+                    "frames 40", "fire 2");
+                Assert.Contains("Cast: 1 effects, 0 mana, left 1200/1200, health -5", log.ToString());
+                Assert.Equal(95f, host.PlayerUnit.Stats.GetStatus(EntityAttributes.Health));
+                // A price that would leave less than a quarter of the player's health is refused.
+                Run(host, "hurt 70", "frames 60", "fire 2");
+                Assert.Contains("Not enough health to pay the blood price: 5", log.ToString());
+                Assert.Contains(SpellTerms.BloodShort.English, host.Alerts);
+                Assert.Equal(25f, host.PlayerUnit.Stats.GetStatus(EntityAttributes.Health));
+            }
+        }
+
+        [Fact]
+        public void PayloadsCastOnHitAndOnKillAndMarksBecomeStatuses()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 onhit", "inscribe UNDEFINED1 frostbolt",
+                    "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 60");
+                Npc grunt = host.Units[0];
+                Assert.Equal(100f - 20f - 12f, grunt.Stats.GetStatus(EntityAttributes.Health));
+                Assert.Equal(20f, grunt.Stats.GetStatus(EntityAttributes.Cold));
+
+                Run(host, "give longstaff UNDEFINED2", "inscribe UNDEFINED2 meteor", "inscribe UNDEFINED2 onkill", "inscribe UNDEFINED2 venom",
+                    "draw UNDEFINED2", "frames 1", "fire 2", "frames 120", "fire 2", "frames 120");
+                Assert.False(grunt.IsAlive);
+                Assert.Contains("mine=True, branch 1 played here.", log.ToString());
+            }
+        }
+
+        [Fact]
+        public void HexLinksHoldFourEnemiesPerCaster()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 hex", "draw UNDEFINED1", "frames 1");
+                for (int x = -4; x <= 4; x += 2)
+                {
+                    Run(host, $"spawn grunt {x} 0 8", $"look {x} 1 8", "fire 2", "frames 60");
+                }
+                float[] links = host.Units.Select(u => u.Stats.GetStatus(EntityAttributes.HexLink)).ToArray();
+                Assert.Equal(new[] { 0f, 100f, 100f, 100f, 100f }, links);
+            }
+        }
+
+        [Fact]
+        public void ConcussionPushesAwayAndGatherPullsTowardTheField()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 concussion", "draw UNDEFINED1",
+                    "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 60");
+                Assert.True(host.Units[0].lastKnockback.z > 0f);
+
+                // A pull works from a field on the ground, toward its centre.
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 sigil", "inscribe UNDEFINED2 gather", "draw UNDEFINED2",
+                    "spawn grunt 2 0 8", "look 0 0 8", "frames 1", "fire 60", "frames 60");
+                Npc second = host.Units[1];
+                Assert.True(second.lastKnockback.x < 0f, "pulled toward the sigil: " + second.lastKnockback);
+            }
+        }
+
+        [Fact]
+        public void RaisingTheDeadBuriesTheGoodsLyingThere()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "give longstaff", "inscribe UNDEFINED1 meteor", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1",
+                    "fire 2", "frames 120", "fire 2", "frames 120", "drop Weapon_Longboy 1 0 8", "give gravekeeper UNDEFINED2",
+                    "inscribe UNDEFINED2 sigil", "inscribe UNDEFINED2 raise", "inscribe UNDEFINED2 grave_goods", "draw UNDEFINED2",
+                    "look 0 0 8", "frames 1", "fire 60", "frames 300");
+                Assert.Contains("Grave goods: 1 in reach, 1 taken", log.ToString());
+                Npc raised = host.Units[1];
+                Assert.True(raised.IsAlive);
+                Assert.True(raised.Stats.GetAttribute(EntityAttributes.MaxHealth) > 50f);
+                Assert.Empty(UnityEngine.Object.FindObjectsByType<PerfectRandom.Sulfur.Core.Items.Pickup>(UnityEngine.FindObjectsSortMode.None));
+            }
+        }
+
+        [Fact]
+        public void PoisonSpillsWhereVenomLandsAndPoisonousEnemiesSpray()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 120");
+                var drops = BloodProjectileSystemNEW.Instance.drops;
+                Assert.Equal(3, drops.Count);
+                Assert.All(drops, d => Assert.Equal(DecalType.Acid, d.data.bloodType));
+
+                host.Units[0].Stats.SetStatus(EntityAttributes.PoisonOnTouch, 20f, true);
+                Run(host, "frames 180");
+                Assert.True(drops.Count >= 6, "the fountain threw " + (drops.Count - 3));
+            }
+        }
+
+        [Fact]
+        public void TheOathOfTheNailCashesWhatGunfireBankedOnABrandedEnemy()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                // Crusader damage is what the player's gear gives: each bullet deals it again, and a brand banks it.
+                host.PlayerUnit.Stats.SetBaseAttribute(EntityAttributes.CrusaderDamage, 10f);
+                Run(host, "give staff", "inscribe UNDEFINED1 brand", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 60",
+                    "give Weapon_FlickerZip UNDEFINED2", "draw UNDEFINED2", "ammo 50", "reload");
+                for (int shot = 0; shot < 3; shot++)
+                {
+                    Run(host, "fire 1", "frames 5");
+                }
+                Run(host, "give oath_nail PASSIVE_1", "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2",
+                    "frames 1", "fire 2", "frames 60");
+                Assert.Contains("Nail: cashed 30 banked on grunt for 15 holy.", log.ToString());
+            }
+        }
+
+        [Fact]
+        public void TheOathOfVigilPassesBlindnessOnFromTheDead()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "give oath_vigil PASSIVE_1", "give staff", "inscribe UNDEFINED1 radiance", "draw UNDEFINED1",
+                    "spawn grunt 0 0 3", "frames 1", "fire 2", "frames 60", "spawn grunt 0 0 7");
+                Npc blinded = host.Units[0], heir = host.Units[1];
+                Assert.True(blinded.Stats.GetStatus(EntityAttributes.Blind) > 0f);
+                Assert.Equal(0f, heir.Stats.GetStatus(EntityAttributes.Blind));
+
+                Run(host, "give Weapon_FlickerZip UNDEFINED2", "draw UNDEFINED2", "ammo 50", "reload", "look 0 1 3");
+                for (int shot = 0; shot < 10 && blinded.IsAlive; shot++)
+                {
+                    Run(host, "fire 1", "frames 5");
+                }
+                Run(host, "frames 5");
+                Assert.False(blinded.IsAlive);
+                Assert.True(heir.Stats.GetStatus(EntityAttributes.Blind) > 0f);
+                Assert.Contains("Vigil: Blind", log.ToString());
+            }
+        }
+
+        [Fact]
+        public void AMissCastsItsPayloadWhereTheShotLanded()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 onmiss", "inscribe UNDEFINED1 venom",
+                    "draw UNDEFINED1", "look 0 0 6", "frames 1", "fire 2", "frames 120");
+                Assert.Equal(3, BloodProjectileSystemNEW.Instance.drops.Count);
+            }
+        }
+
+        [Fact]
+        public void FireOnAChilledEnemyLeavesPuddles()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 frostbolt", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1");
+                for (int i = 0; i < 2; i++)
+                {
+                    Run(host, "fire 2", "frames 60");
+                }
+                Npc grunt = host.Units[0];
+                Assert.Equal(40f, grunt.Stats.GetStatus(EntityAttributes.Cold));
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2", "frames 1", "fire 2", "frames 60");
+                Assert.Equal(0f, grunt.Stats.GetStatus(EntityAttributes.Cold));
+                Assert.True(grunt.Stats.GetStatus(EntityAttributes.Wet) > 0f);
+                Assert.Equal(3, UnityEngine.Object.FindObjectsByType<BloodDecal>(UnityEngine.FindObjectsSortMode.None).Length);
+            }
+        }
+
+        [Fact]
+        public void TheTestProgramCastsWithTheDebugKeyOnlyOnASaveWithCheats()
+        {
+            var (host, log) = Start(cheats: true);
+            using (host)
+            {
+                Run(host, "set Developer/DeveloperMode true", "spawn grunt 0 0 8", "frames 1", "hold G 2", "frames 30");
+                Assert.Contains("Test staff ready [fireball > split > empower]", log.ToString());
+                Assert.Contains("Cast: 2 effects, 60 mana", log.ToString());
+                Assert.True(host.Units[0].Stats.GetStatus(EntityAttributes.Health) < 100f);
+
+                Run(host, "set Testing/StaffProgram frostbolt, nonsense", "frames 1");
+                Assert.Contains("Test staff skipped unknown spells: nonsense.", log.ToString());
+                Assert.Contains("Test staff ready [frostbolt, nonsense]", log.ToString());
+
+                Run(host, "load", "frames 1");
+                Assert.Contains("Developer tools are disarmed: this save was not started with cheats enabled.", log.ToString());
+                int casts = Count(log.ToString(), "Cast: ");
+                Run(host, "hold G 2", "frames 30");
+                Assert.Equal(casts, Count(log.ToString(), "Cast: "));
+            }
+        }
+
+        private static int Count(string text, string part)
+        {
+            int n = 0;
+            for (int i = text.IndexOf(part, StringComparison.Ordinal); i >= 0; i = text.IndexOf(part, i + 1, StringComparison.Ordinal)) n++;
+            return n;
+        }
+    }
+}
