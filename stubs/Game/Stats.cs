@@ -145,7 +145,7 @@ namespace PerfectRandom.Sulfur.Core.Stats
             unit.ReceiveDamage(damage, crusader, default, null);
         }
 
-        /// <summary>Shares a blow on a voodoo-marked unit with every other voodoo-marked unit.</summary>
+        /// <summary>Shares half of a blow on a linked unit with every other linked unit.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DistributeVoodooDamage(Unit unit, float damage, DamageSourceData sourceData)
         {
@@ -157,8 +157,8 @@ namespace PerfectRandom.Sulfur.Core.Stats
             for (int i = 0; i < all.Length; i++)
             {
                 Npc other = all[i];
-                if (other == null || other == unit || other.Stats.GetStatus(EntityAttributes.Voodoo) <= 0f) continue;
-                other.ReceiveDamage(damage, shared, default, null);
+                if (other == null || other == unit || other.Stats.GetStatus(EntityAttributes.HexLink) <= 0f) continue;
+                other.ReceiveDamage(damage * 0.5f, shared, default, null);
             }
         }
     }

@@ -154,7 +154,7 @@ namespace PerfectRandom.Sulfur.Core.Units
             if (!IsAlive || damage <= 0f || Time.time < invulnerableUntil) return;
             Stats.ModifyStatus(EntityAttributes.Health, -damage, false);
 
-            if (sourceData.sourceEffect != EntityAttributes.Voodoo && Stats.GetStatus(EntityAttributes.Voodoo) > 0f)
+            if (sourceData.sourceEffect != EntityAttributes.Voodoo && Stats.GetStatus(EntityAttributes.HexLink) > 0f)
                 AttributeEffect.DistributeVoodooDamage(this, damage, sourceData);
 
             Unit attacker = sourceData.sourceUnit;

@@ -138,6 +138,13 @@ namespace UnholyRites.Tests
                 }
                 float[] links = host.Units.Select(u => u.Stats.GetStatus(EntityAttributes.HexLink)).ToArray();
                 Assert.Equal(new[] { 0f, 100f, 100f, 100f, 100f }, links);
+
+                // A direct hit on one linked enemy deals half its damage to each of the others.
+                float[] before = host.Units.Select(u => u.Stats.GetStatus(EntityAttributes.Health)).ToArray();
+                Run(host, "look 4 1 8", "fire 2", "frames 60");
+                float[] lost = host.Units.Select((u, i) => before[i] - u.Stats.GetStatus(EntityAttributes.Health)).ToArray();
+                Assert.True(lost[4] > 0f);
+                Assert.Equal(new[] { 0f, lost[4] / 2, lost[4] / 2, lost[4] / 2 }, lost.Take(4));
             }
         }
 
