@@ -420,6 +420,12 @@ namespace UnholyRites.Example
                 s_Liquids[i].decalPrefab = decal;
                 s_Liquids[i].radius = 1f;
             }
+            // The corrosive liquid poisons what stands in it.
+            EntityAttribute poison = ScriptableObject.CreateInstance<EntityAttribute>();
+            poison.id = EntityAttributes.Poison;
+            s_Liquids[(int)DecalType.Acid].statusToApply = poison;
+            s_Liquids[(int)DecalType.Acid].value = 5f;
+            s_Liquids[(int)DecalType.Acid].period = 0.5f;
 
             s_UnitKinds["grunt"] = UnitKind("grunt", new UnitId(1), UnitType.Humanoid);
             foreach (FieldInfo field in typeof(UnitIds).GetFields(BindingFlags.Public | BindingFlags.Static))

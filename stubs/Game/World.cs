@@ -133,7 +133,10 @@ namespace PerfectRandom.Sulfur.Core.Effects
         }
     }
 
-    /// <summary>Flying drops of blood and other liquids.</summary>
+    /// <summary>
+    /// Flying drops of blood and other liquids. A drop falls under gravity until its path meets the
+    /// level's geometry, and there lays a puddle of its liquid taken from the pool.
+    /// </summary>
     public class BloodProjectileSystemNEW : StaticInstance<BloodProjectileSystemNEW>
     {
         public struct Drop
@@ -142,14 +145,54 @@ namespace PerfectRandom.Sulfur.Core.Effects
             public Vector3 velocity;
             public BloodEffectData data;
             public int roomIndex;
+            public float age;
         }
 
+        // A drop that has met nothing in this time is let go.
+        private const float MaxFlight = 10f;
+
         public BloodEffectData[] bloodEffectData = new BloodEffectData[0];
+        /// <summary>The drops in flight.</summary>
         public List<Drop> drops = new List<Drop>();
 
+        /// <summary>Launches a drop. Its velocity is given per physics step (×50), so it flies at velocity × fixedDeltaTime metres a second.</summary>
         public void Spawn(Vector3 from, Vector3 velocity, BloodEffectData data, int roomIndex)
         {
-            drops.Add(new Drop { position = from, velocity = velocity, data = data, roomIndex = roomIndex });
+            drops.Add(new Drop { position = from, velocity = velocity * Time.fixedDeltaTime, data = data, roomIndex = roomIndex });
+        }
+
+        public void Update()
+        {
+            GameManager game = StaticInstance<GameManager>.Instance;
+            int mask = game != null ? game.geometryLayer.value : 0;
+            float dt = Time.deltaTime;
+            for (int i = drops.Count - 1; i >= 0; i--)
+            {
+                Drop drop = drops[i];
+                drop.velocity += Physics.gravity * dt;
+                Vector3 step = drop.velocity * dt;
+                drop.age += dt;
+                if (Physics.Raycast(drop.position, step.normalized, out RaycastHit hit, step.magnitude, mask, QueryTriggerInteraction.Ignore))
+                {
+                    drops.RemoveAt(i);
+                    Land(drop.data, hit.point, hit.normal);
+                    continue;
+                }
+                drop.position += step;
+                if (drop.age > MaxFlight) drops.RemoveAt(i);
+                else drops[i] = drop;
+            }
+        }
+
+        // The puddle lies flat on the surface the drop met.
+        private static void Land(BloodEffectData data, Vector3 point, Vector3 normal)
+        {
+            AutoPool pool = StaticInstance<AutoPool>.Instance;
+            BloodDecal decal = null;
+            if (data == null || data.decalPrefab == null || pool == null || !pool.TryGetInstance(data.decalPrefab.gameObject, ref decal)) return;
+            decal.transform.SetLocalPositionAndRotation(point, Quaternion.LookRotation(-normal));
+            decal.gameObject.SetActive(true);
+            decal.Setup(data, 1f);
         }
     }
 }

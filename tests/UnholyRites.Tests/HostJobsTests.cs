@@ -33,6 +33,10 @@ namespace UnholyRites.Tests
             }
         }
 
+        /// <summary>The poison pools lying in the level.</summary>
+        internal static BloodDecal[] Pools() => UnityEngine.Object.FindObjectsByType<BloodDecal>(UnityEngine.FindObjectsSortMode.None)
+            .Where(d => d.data != null && d.data.bloodType == DecalType.Acid).ToArray();
+
         [Fact]
         public void PluginLoadsWithItsConfigurationAndPatchesAndUnhooksOnDestroy()
         {
@@ -191,13 +195,11 @@ namespace UnholyRites.Tests
             using (host)
             {
                 Run(host, "give staff", "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 120");
-                var drops = BloodProjectileSystemNEW.Instance.drops;
-                Assert.Equal(3, drops.Count);
-                Assert.All(drops, d => Assert.Equal(DecalType.Acid, d.data.bloodType));
+                Assert.Equal(3, Pools().Length);
 
                 host.Units[0].Stats.SetStatus(EntityAttributes.PoisonOnTouch, 20f, true);
-                Run(host, "frames 180");
-                Assert.True(drops.Count >= 6, "the fountain threw " + (drops.Count - 3));
+                Run(host, "frames 240");
+                Assert.True(Pools().Length >= 6, "the fountain's drops laid " + (Pools().Length - 3));
             }
         }
 
@@ -228,8 +230,8 @@ namespace UnholyRites.Tests
             using (host)
             {
                 Run(host, "give oath_vigil PASSIVE_1", "give staff", "inscribe UNDEFINED1 radiance", "draw UNDEFINED1",
-                    "spawn grunt 0 0 3", "frames 1", "fire 2", "frames 60", "spawn grunt 0 0 7");
-                Npc blinded = host.Units[0], heir = host.Units[1];
+                    "spawn grunt 0 0 3", "frames 1", "fire 2", "frames 60", "spawn grunt 2 0 7", "spawn grunt -3 0 7.5");
+                Npc blinded = host.Units[0], heir = host.Units[1], farther = host.Units[2];
                 Assert.True(blinded.Stats.GetStatus(EntityAttributes.Blind) > 0f);
                 Assert.Equal(0f, heir.Stats.GetStatus(EntityAttributes.Blind));
 
@@ -242,6 +244,17 @@ namespace UnholyRites.Tests
                 Assert.False(blinded.IsAlive);
                 Assert.True(heir.Stats.GetStatus(EntityAttributes.Blind) > 0f);
                 Assert.Contains("Vigil: Blind", log.ToString());
+
+                // Passed once, to the nearest: the heir is not watched, so its death passes nothing on.
+                Run(host, "reload", "frames 60", "look 2 1 7");
+                for (int shot = 0; shot < 10 && heir.IsAlive; shot++)
+                {
+                    Run(host, "fire 1", "frames 5");
+                }
+                Run(host, "frames 5");
+                Assert.False(heir.IsAlive);
+                Assert.Equal(0f, farther.Stats.GetStatus(EntityAttributes.Blind));
+                Assert.Equal(1, Count(log.ToString(), "Vigil: "));
             }
         }
 
@@ -253,7 +266,7 @@ namespace UnholyRites.Tests
             {
                 Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 onmiss", "inscribe UNDEFINED1 venom",
                     "draw UNDEFINED1", "look 0 0 6", "frames 1", "fire 2", "frames 120");
-                Assert.Equal(3, BloodProjectileSystemNEW.Instance.drops.Count);
+                Assert.Equal(3, Pools().Length);
             }
         }
 
@@ -272,7 +285,8 @@ namespace UnholyRites.Tests
                 Assert.Equal(40f, grunt.Stats.GetStatus(EntityAttributes.Cold));
                 Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2", "frames 1", "fire 2", "frames 60");
                 Assert.Equal(0f, grunt.Stats.GetStatus(EntityAttributes.Cold));
-                Assert.True(grunt.Stats.GetStatus(EntityAttributes.Wet) > 0f);
+                // 40 chill at 0.6 a point.
+                Assert.Equal(24f, grunt.Stats.GetStatus(EntityAttributes.Wet));
                 Assert.Equal(3, UnityEngine.Object.FindObjectsByType<BloodDecal>(UnityEngine.FindObjectsSortMode.None).Length);
             }
         }

@@ -1,0 +1,80 @@
+using System.Linq;
+using PerfectRandom.Sulfur.Core.Effects;
+using PerfectRandom.Sulfur.Core.Stats;
+using PerfectRandom.Sulfur.Core.Units;
+using PerfectRandom.Sulfur.Core.World;
+using Xunit;
+using static UnholyRites.Tests.HostJobsTests;
+
+namespace UnholyRites.Tests
+{
+    /// <summary>The element-and-mark reactions and the caster's own flash, through the host.</summary>
+    public class CombatReactionTests
+    {
+        [Fact]
+        public void ElectricChainsAlongSoakedUnitsNoFurtherThanItsHops()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                // A dry unit beside the first is passed over; the fifth soaked one is a hop too far.
+                Run(host, "spawn grunt 0 0 8", "spawn grunt 4 0 8", "spawn grunt 8 0 8", "spawn grunt 12 0 8", "spawn grunt 16 0 8",
+                    "spawn grunt -3 0 8");
+                for (int i = 0; i < 5; i++)
+                {
+                    host.Units[i].Stats.SetStatus(EntityAttributes.Wet, 30f, true);
+                }
+                Run(host, "give staff", "inscribe UNDEFINED1 lightning", "draw UNDEFINED1", "look 0 1 8", "frames 1", "fire 30", "frames 10");
+                float[] health = host.Units.Select(u => u.Stats.GetStatus(EntityAttributes.Health)).ToArray();
+                // 12 on the beam's first tick hops on as 7.2, 4.32 and 2.59, once: the first unit is then shocked.
+                float[] expected = { 100f - 7.2f, 100f - 4.32f, 100f - 2.592f, 100f, 100f };
+                for (int i = 0; i < expected.Length; i++)
+                {
+                    Assert.Equal(expected[i], health[i + 1], 0.01f);
+                }
+                Assert.True(health[0] < 100f);
+            }
+        }
+
+        [Fact]
+        public void FireDetonatesPoisonAndItsPoolsBurnOnFromPoolToPool()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 120");
+                Npc grunt = host.Units[0];
+                Assert.Equal(12f, grunt.Stats.GetStatus(EntityAttributes.Poison));
+                Assert.Equal(3, Pools().Length);
+
+                // 12 poison detonate for 42 on top of the fireball's 20, and the pools around go up.
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2", "frames 1", "fire 2", "frames 60");
+                Assert.Equal(0f, grunt.Stats.GetStatus(EntityAttributes.Poison));
+                Assert.Equal(100f - 10f - 20f - 42f, grunt.Stats.GetStatus(EntityAttributes.Health));
+                Assert.Empty(Pools());
+                Assert.Equal(3, Fires());
+
+                // Fire landing on poison lights it; poison that lands by the flames before they spread burns too.
+                Run(host, "draw UNDEFINED1", "look -3 0 2", "frames 1", "fire 2", "frames 120", "give staff UNDEFINED2",
+                    "inscribe UNDEFINED2 fireball", "inscribe UNDEFINED2 venom", "draw UNDEFINED2", "frames 1", "fire 2", "frames 60");
+                Assert.Empty(Pools());
+                Assert.Equal(3 + 6, Fires());
+            }
+        }
+
+        [Fact]
+        public void RadianceFlashesItsCasterAndAFireballDoesNot()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 fireball", "draw UNDEFINED1", "frames 1", "fire 2", "frames 60");
+                Assert.Equal(0f, host.PlayerUnit.Stats.GetStatus(EntityAttributes.Blind));
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 radiance", "draw UNDEFINED2", "frames 1", "fire 2");
+                Assert.Equal(1.5f, host.PlayerUnit.Stats.GetStatus(EntityAttributes.Blind));
+            }
+        }
+
+        private static int Fires() => UnityEngine.Object.FindObjectsByType<FireSpreader>(UnityEngine.FindObjectsSortMode.None).Length;
+    }
+}
