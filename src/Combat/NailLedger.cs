@@ -65,8 +65,8 @@ namespace UnholyRites.Combat
             float owed = entry.Banked * Share;
             if (owed > Cap) owed = Cap;
 
-            // The status is zeroed and the entry removed so each bank pays out only once.
-            target.Stats.SetStatus(EntityAttributes.NailedDamageBank, 0f, false);
+            // The brand is zeroed and the entry removed so each bank pays out only once.
+            target.Stats.SetStatus(SpellMarks.ToStatus(MarkKind.Brand), 0f, false);
             Accounts.Remove(target);
             Plugin.Log.LogInfo(
                 $"Nail: cashed {entry.Banked:0.#} banked on {target.name} for {owed:0.#} holy.");

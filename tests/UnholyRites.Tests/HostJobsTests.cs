@@ -220,6 +220,8 @@ namespace UnholyRites.Tests
                 Run(host, "give oath_nail PASSIVE_1", "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2",
                     "frames 1", "fire 2", "frames 60");
                 Assert.Contains("Nail: cashed 30 banked on grunt for 15 holy.", log.ToString());
+                // The payout removes the brand.
+                Assert.Equal(0f, host.Units[0].Stats.GetStatus(EntityAttributes.Bleed));
             }
         }
 
