@@ -228,11 +228,11 @@ namespace UnholyRites.Localization
                 traditional += Colored(element.Color, element.Name.Traditional) + "<br>";
             }
 
-            // Transform gets the transform line, Curse and Healing get the payload line, and every
-            // other category gets the projectile line.
+            // Transform gets the transform line, the triggers (Payload and Segment) get the payload
+            // line, and every other category gets the projectile line.
             SpellTerms.Entry kindLine =
                 definition.Category == SpellCategory.Transform ? SpellTerms.CategoryTransform :
-                definition.Category == SpellCategory.Curse || definition.Category == SpellCategory.Healing
+                definition.Category == SpellCategory.Payload || definition.Category == SpellCategory.Segment
                     ? SpellTerms.CategoryPayload
                     : SpellTerms.CategoryProjectile;
 

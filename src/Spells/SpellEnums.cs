@@ -19,9 +19,6 @@ public enum SpellCategory
 
     /// <summary>Sets a <see cref="CastFlags"/> on the cast; never cast itself.</summary>
     Flag,
-
-    Curse,
-    Healing,
 }
 
 /// <summary>

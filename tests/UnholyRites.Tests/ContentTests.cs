@@ -180,6 +180,12 @@ namespace UnholyRites.Tests
                 // The English text wins over the one the builder set: the staff's description carries its edit hint.
                 SpellContent.TryGetItem(Ns + "staff", out ItemDefinition staff);
                 Assert.EndsWith(UnholyRites.Localization.SpellTerms.StaffEditHint.English, staff.description);
+
+                // A trigger's scroll is labelled as a trigger, a base spell's as a base spell.
+                SpellContent.TryGetItem(Ns + "scroll_onhit", out ItemDefinition onHit);
+                SpellContent.TryGetItem(Ns + "scroll_fireball", out ItemDefinition fireball);
+                Assert.Contains(UnholyRites.Localization.SpellTerms.CategoryPayload.English, onHit.description);
+                Assert.Contains(UnholyRites.Localization.SpellTerms.CategoryProjectile.English, fireball.description);
             }
         }
 
