@@ -290,7 +290,6 @@ namespace PerfectRandom.Sulfur.Core
 
         /// <summary>Prefabs the pool serves.</summary>
         public List<GameObject> registeredPrefabs = new List<GameObject>();
-        public List<AutoPooledObject> released = new List<AutoPooledObject>();
 
         public bool TryGetInstance<T>(GameObject prefab, ref T instance) where T : Component
         {
@@ -308,7 +307,6 @@ namespace PerfectRandom.Sulfur.Core
         {
             if (pooled == null) return;
             pooled.gameObject.SetActive(false);
-            released.Add(pooled);
         }
     }
 

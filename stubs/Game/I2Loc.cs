@@ -7,9 +7,6 @@ namespace I2.Loc
     public enum eTermType
     {
         Text,
-        Font,
-        Texture,
-        Object,
     }
 
     public class LanguageData
@@ -119,9 +116,6 @@ namespace I2.Loc
         public static string CurrentLanguage { get; set; } = "English";
         public static string CurrentLanguageCode { get; set; } = "en";
 
-        /// <summary>How many times everything on screen was re-localised.</summary>
-        public static int LocalizeAllCount;
-
         public static void AddSource(LanguageSourceData source)
         {
             if (source != null && !Sources.Contains(source)) Sources.Add(source);
@@ -134,7 +128,6 @@ namespace I2.Loc
 
         public static void LocalizeAll(bool Force = false)
         {
-            LocalizeAllCount++;
         }
 
         /// <summary>The term in the current language from the first source that has it, or null.</summary>

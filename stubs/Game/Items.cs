@@ -18,7 +18,6 @@ namespace PerfectRandom.Sulfur.Core.Items
         None,
         Weapon,
         Spell,
-        Consumable,
     }
 
     public enum UseType
@@ -36,7 +35,6 @@ namespace PerfectRandom.Sulfur.Core.Items
         Weapon,
         Enhancement,
         Chest,
-        Gadget,
     }
 
     public enum ItemAttributes
@@ -109,12 +107,6 @@ namespace PerfectRandom.Sulfur.Core.Items
         }
 
         public bool Equals(RecipeId other) => value == other.value;
-        public override bool Equals(object obj) => obj is RecipeId other && Equals(other);
-        public override int GetHashCode() => value;
-        public override string ToString() => value.ToString();
-
-        public static bool operator ==(RecipeId a, RecipeId b) => a.value == b.value;
-        public static bool operator !=(RecipeId a, RecipeId b) => a.value != b.value;
     }
 
     public struct IngredientDefinition

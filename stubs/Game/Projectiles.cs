@@ -52,9 +52,6 @@ namespace PerfectRandom.Sulfur.Core
     {
         None,
         Default,
-        Pistol,
-        Rifle,
-        Shotgun,
     }
 
     public enum ExplosionTypes
@@ -177,8 +174,6 @@ namespace PerfectRandom.Sulfur.Core
     {
         public struct Data
         {
-            public int shapeIndex;
-            public Parts part;
         }
 
         public struct Sphere
@@ -199,7 +194,7 @@ namespace PerfectRandom.Sulfur.Core
                 float reach = shapes[i].radius + radius;
                 if (offset.sqrMagnitude <= reach * reach)
                 {
-                    shape = new ShapeId { part = shapes[i].part, index = i };
+                    shape = new ShapeId { part = shapes[i].part };
                     closestPoint = offset.sqrMagnitude > 0f
                         ? shapes[i].center + offset.normalized * Mathf.Min(offset.magnitude, shapes[i].radius)
                         : shapes[i].center;
@@ -297,14 +292,11 @@ namespace PerfectRandom.Sulfur.Core.HitboxColliders
     public enum Parts
     {
         Body,
-        Head,
-        Limb,
         Shield,
     }
 
     public struct ShapeId
     {
         public Parts part;
-        public int index;
     }
 }

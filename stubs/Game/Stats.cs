@@ -73,7 +73,6 @@ namespace PerfectRandom.Sulfur.Core.Stats
     {
         None,
         Ammunition,
-        Money,
     }
 
     /// <summary>A resource asset, such as the ammunition pool.</summary>
@@ -109,13 +108,6 @@ namespace PerfectRandom.Sulfur.Core.Stats
         public List<T> items = new List<T>();
 
         public bool Contains(T item) => items.Contains(item);
-
-        public void Add(T item)
-        {
-            if (!items.Contains(item)) items.Add(item);
-        }
-
-        public bool Remove(T item) => items.Remove(item);
     }
 
     /// <summary>Who and what a blow came from.</summary>
@@ -130,7 +122,6 @@ namespace PerfectRandom.Sulfur.Core.Stats
     /// <summary>A status's definition, and the shared-damage effects.</summary>
     public class AttributeEffect : ScriptableObject
     {
-        public EntityAttributes id;
         public SoundEvent loopEvent;
         public SoundEvent activateEvent;
 

@@ -12,8 +12,6 @@ namespace PerfectRandom.Sulfur.Core.UI
     public enum UISounds
     {
         None,
-        Positive,
-        Negative,
     }
 
     public class UIManager : StaticInstance<UIManager>
@@ -60,8 +58,6 @@ namespace PerfectRandom.Sulfur.Core.UI.Inventory
     {
         Closed,
         Inventory,
-        Trade,
-        Crafting,
     }
 }
 

@@ -21,13 +21,11 @@ namespace PerfectRandom.Sulfur.Core.Units
     public enum UnitState
     {
         Alive,
-        Unconscious,
         Dead,
     }
 
     public enum FactionIds
     {
-        None = 0,
         Player = 1,
         Monsters = 2,
         Neutral = 3,
@@ -36,9 +34,7 @@ namespace PerfectRandom.Sulfur.Core.Units
     [Flags]
     public enum UnitType
     {
-        None = 0,
         Humanoid = 1,
-        Beast = 2,
         Undead = 4,
     }
 
@@ -55,7 +51,6 @@ namespace PerfectRandom.Sulfur.Core.Units
         public bool Equals(UnitId other) => value == other.value;
         public override bool Equals(object obj) => obj is UnitId other && Equals(other);
         public override int GetHashCode() => value;
-        public override string ToString() => value.ToString();
 
         public static bool operator ==(UnitId a, UnitId b) => a.value == b.value;
         public static bool operator !=(UnitId a, UnitId b) => a.value != b.value;

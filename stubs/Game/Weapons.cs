@@ -29,7 +29,6 @@ namespace PerfectRandom.Sulfur.Core.Weapons
         public WeaponSO weaponDefinition;
         public Unit owner;
         public int ammoInMagazine;
-        public int shotsFired;
 
         public ItemDefinition ItemDefinition
         {
@@ -42,7 +41,6 @@ namespace PerfectRandom.Sulfur.Core.Weapons
         {
             if (ammoInMagazine <= 0) return;
             ammoInMagazine--;
-            shotsFired++;
             Camera eye = Camera.main;
             if (eye == null || !Physics.Raycast(eye.transform.position, eye.transform.forward, out RaycastHit hit, 200f)) return;
             Unit target = hit.collider.GetComponentInParent<Unit>();
@@ -74,14 +72,12 @@ namespace PerfectRandom.Sulfur.Core.Weapons
     public class ThrowableWeapon : Holdable
     {
         public bool ignoreThrowing;
-        public bool thrown;
 
         /// <summary>Throws the held item, which uses it up.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Throw()
         {
             if (ignoreThrowing) return;
-            thrown = true;
             ConsumeWithoutThrowing();
         }
 

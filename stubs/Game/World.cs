@@ -78,12 +78,10 @@ namespace PerfectRandom.Sulfur.Core.World
     public class FireSpreader : MonoBehaviour
     {
         public int size;
-        public bool initialized;
 
         public void Initialize(int size)
         {
             this.size = size;
-            initialized = true;
         }
     }
 }
