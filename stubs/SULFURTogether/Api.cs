@@ -27,14 +27,6 @@ namespace SULFURTogether.Api
     /// <summary>One player in the session's roster.</summary>
     public sealed class ExternalPeer
     {
-        public ExternalPeer(string peerId, int playerIndex, bool isLocal, bool isHost)
-        {
-            PeerId = peerId;
-            PlayerIndex = playerIndex;
-            IsLocal = isLocal;
-            IsHost = isHost;
-        }
-
         public string PeerId { get; }
 
         public int PlayerIndex { get; }

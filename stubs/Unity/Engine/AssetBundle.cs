@@ -10,12 +10,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, Object[]> s_Registered = new Dictionary<string, Object[]>(StringComparer.OrdinalIgnoreCase);
         private Object[] m_Assets = Array.Empty<Object>();
 
-        /// <summary>Stand-in only: the assets that <see cref="LoadFromFile"/> gives for the file at <paramref name="path"/>.</summary>
-        public static void Register(string path, params Object[] assets)
-        {
-            s_Registered[Path.GetFullPath(path)] = (Object[])assets.Clone();
-        }
-
         /// <summary>The bundle registered for the path; null (as the engine gives for a missing or unreadable file) otherwise.</summary>
         public static AssetBundle LoadFromFile(string path)
         {
@@ -49,18 +43,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Object LoadAsset(string name, Type type)
-        {
-            foreach (Object a in m_Assets)
-            {
-                if (type.IsInstanceOfType(a) && NameMatches(a, name))
-                {
-                    return a;
-                }
-            }
-            return null;
-        }
-
         public T[] LoadAllAssets<T>() where T : Object
         {
             var list = new List<T>();
@@ -82,18 +64,6 @@ namespace UnityEngine
                 names[i] = ((object)m_Assets[i] != null ? m_Assets[i].name : "").ToLowerInvariant();
             }
             return names;
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (Object a in m_Assets)
-                {
-                    DestroyImmediate(a);
-                }
-            }
-            DestroyImmediate(this);
         }
     }
 }

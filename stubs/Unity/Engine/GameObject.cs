@@ -31,8 +31,6 @@ namespace UnityEngine
 
         public Transform transform => m_Components.Count > 0 ? m_Components[0] as Transform : null;
 
-        public GameObject gameObject => this;
-
         public int layer
         {
             get => m_Layer;
@@ -46,8 +44,6 @@ namespace UnityEngine
         }
 
         public bool CompareTag(string tag) => m_Tag == tag;
-
-        public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy
         {
@@ -67,10 +63,6 @@ namespace UnityEngine
                 return true;
             }
         }
-
-        public bool isStatic { get; set; }
-
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public void SetActive(bool value)
         {
@@ -179,60 +171,10 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if ((c.GetType().Name == type || c.GetType().FullName == type) && Live(c))
-                {
-                    return c;
-                }
-            }
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return (object)component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            foreach (Component c in m_Components)
-            {
-                if (c is T t && Live(c))
-                {
-                    results.Add(t);
-                }
-            }
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (type.IsInstanceOfType(c) && Live(c))
-                {
-                    list.Add(c);
-                }
-            }
-            return list.ToArray();
         }
 
         private void CollectInChildren(Type type, bool includeInactive, List<Component> into, bool firstOnly)
@@ -304,113 +246,17 @@ namespace UnityEngine
             CollectInChildren(typeof(T), includeInactive, into, true);
             return into.Count > 0 ? (T)(object)into[0] : default;
         }
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            var into = new List<Component>();
-            CollectInChildren(type, includeInactive, into, true);
-            return into.Count > 0 ? into[0] : null;
-        }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var into = new List<Component>();
             CollectInChildren(typeof(T), includeInactive, into, false);
             return CastAll<T>(into);
         }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var into = new List<Component>();
-            CollectInChildren(type, includeInactive, into, false);
-            return into.ToArray();
-        }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
             List<Component> into = InParents(typeof(T), includeInactive, true);
             return into.Count > 0 ? (T)(object)into[0] : default;
-        }
-        public Component GetComponentInParent(Type type)
-        {
-            List<Component> into = InParents(type, false, true);
-            return into.Count > 0 ? into[0] : null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => CastAll<T>(InParents(typeof(T), includeInactive, false));
-
-        public void SendMessage(string methodName)
-        {
-            foreach (Component c in m_Components.ToArray())
-            {
-                if (c is MonoBehaviour && !c.m_Destroyed)
-                {
-                    Lifecycle.Send(c, methodName);
-                }
-            }
-        }
-
-        // ---- finding ----
-
-        public static GameObject Find(string name)
-        {
-            foreach (Object o in Snapshot())
-            {
-                if (o is GameObject go && !go.m_Destroyed && go.activeInHierarchy && go.m_NameRaw == name)
-                {
-                    return go;
-                }
-            }
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            GameObject[] all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (Object o in Snapshot())
-            {
-                if (o is GameObject go && !go.m_Destroyed && go.activeInHierarchy && go.m_Tag == tag)
-                {
-                    list.Add(go);
-                }
-            }
-            return list.ToArray();
-        }
-
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
-            switch (type)
-            {
-                case PrimitiveType.Sphere:
-                    go.AddComponent<SphereCollider>();
-                    break;
-                case PrimitiveType.Capsule:
-                    go.AddComponent<CapsuleCollider>();
-                    break;
-                case PrimitiveType.Cube:
-                    go.AddComponent<BoxCollider>();
-                    break;
-                default:
-                    go.AddComponent<BoxCollider>().size = new Vector3(1f, 0f, 1f);
-                    break;
-            }
-            return go;
         }
 
         // ---- destruction ----
@@ -450,15 +296,5 @@ namespace UnityEngine
             }
             MarkDestroyed();
         }
-    }
-
-    public enum PrimitiveType
-    {
-        Sphere = 0,
-        Capsule = 1,
-        Cylinder = 2,
-        Cube = 3,
-        Plane = 4,
-        Quad = 5,
     }
 }

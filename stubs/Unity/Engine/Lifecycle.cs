@@ -31,8 +31,6 @@ namespace UnityEngine
             }
         }
 
-        internal static bool Has(Object target, string name) => Find(target.GetType(), name) != null;
-
         /// <summary>Calls a message method if the object has one; an exception is logged, as Unity does, and does not stop the caller.</summary>
         internal static void Send(Object target, string name)
         {

@@ -7,14 +7,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
     }
 
@@ -27,7 +19,6 @@ namespace UnityEngine
     public enum FindObjectsSortMode
     {
         None = 0,
-        InstanceID = 1,
     }
 
     public class Object
@@ -117,7 +108,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => CompareBaseObjects(x, y);
         public static bool operator !=(Object x, Object y) => !CompareBaseObjects(x, y);
-        public static implicit operator bool(Object exists) => !CompareBaseObjects(exists, null);
 
         // ---- destruction ----
 
@@ -139,7 +129,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -183,19 +172,9 @@ namespace UnityEngine
             }
         }
 
-        // ---- cloning ----
-
-        public static Object Instantiate(Object original) => Cloning.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloning.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloning.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloning.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloning.Clone(original, parent, true, position, rotation);
-
         public static T Instantiate<T>(T original) where T : Object => (T)Cloning.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloning.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloning.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloning.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloning.Clone(original, parent, true, position, rotation);
 
         /// <summary>Copies the engine-side state that field copying does not reach (textures, meshes, materials).</summary>
         internal virtual void CopyNativeStateFrom(Object original)
@@ -251,30 +230,14 @@ namespace UnityEngine
             }
             return arr;
         }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object
         {
             List<Object> all = FindAll(typeof(T), includeInactive, true);
             return all.Count > 0 ? (T)all[0] : null;
         }
-        public static Object FindObjectOfType(Type type)
-        {
-            List<Object> all = FindAll(type, false, true);
-            return all.Count > 0 ? all[0] : null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object => Cast<T>(FindAll(typeof(T), false, true));
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Cast<T>(FindAll(typeof(T), includeInactive, true));
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false, true).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Cast<T>(FindAll(typeof(T), false, true));
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Cast<T>(FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include, true));
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindAll(type, false, true).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => FindAll(type, findObjectsInactive == FindObjectsInactive.Include, true).ToArray();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectOfType<T>(findObjectsInactive == FindObjectsInactive.Include);
     }
 }

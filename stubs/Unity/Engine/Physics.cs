@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: colliders and Physics queries, tested simply against the live colliders (sphere, box, capsule, mesh bounds).
+// Stand-in for the Unity engine: colliders and Physics queries, tested simply against the live colliders (sphere, box, capsule).
 using System;
 using System.Collections.Generic;
 
@@ -13,18 +13,9 @@ namespace UnityEngine
 
     public enum ForceMode
     {
-        Force = 0,
         Impulse = 1,
         VelocityChange = 2,
         Acceleration = 5,
-    }
-
-    public enum PhysicMaterialCombine
-    {
-        Average = 0,
-        Multiply = 1,
-        Minimum = 2,
-        Maximum = 3,
     }
 
     public class PhysicMaterial : Object
@@ -32,15 +23,6 @@ namespace UnityEngine
         public PhysicMaterial()
         {
         }
-
-        public PhysicMaterial(string name)
-        {
-            this.name = name;
-        }
-
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 
     public struct RaycastHit
@@ -54,8 +36,6 @@ namespace UnityEngine
         public Vector3 point { get => m_Point; set => m_Point = value; }
         public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
-        public Transform transform => (object)m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => (object)m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -80,28 +60,6 @@ namespace UnityEngine
 
         public bool isTrigger { get; set; }
         public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
-        public float contactOffset { get; set; } = 0.01f;
-
-        public Rigidbody attachedRigidbody
-        {
-            get
-            {
-                for (Transform t = transform; (object)t != null; t = t.parent)
-                {
-                    Rigidbody rb = t.gameObject.GetComponent<Rigidbody>();
-                    if ((object)rb != null)
-                    {
-                        return rb;
-                    }
-                }
-                return null;
-            }
-        }
 
         /// <summary>World-space box around the collider.</summary>
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -113,25 +71,12 @@ namespace UnityEngine
             return b.ClosestPoint(position);
         }
 
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
         /// <summary>Casts a sphere of <paramref name="radius"/> (0 for a ray) along a unit direction; entry distance and surface normal.</summary>
         internal virtual bool Cast(Vector3 origin, Vector3 dir, float radius, out float t, out Vector3 normal)
         {
             Bounds b = bounds;
             b.Expand(radius * 2f);
             return Shapes.RayAabb(origin, dir, b.min, b.max, out t, out normal);
-        }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Cast(ray.origin, ray.direction, 0f, out float t, out Vector3 n) || t < 0f || t > maxDistance)
-            {
-                return false;
-            }
-            hitInfo = new RaycastHit { m_Collider = this, m_Distance = t, m_Point = ray.GetPoint(t), m_Normal = n };
-            return true;
         }
 
         internal bool IsLive => !m_Destroyed && m_Enabled && (object)m_GameObject != null && m_GameObject.activeInHierarchy;
@@ -268,81 +213,11 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-
-        /// <summary>The mesh is approximated by its bounds, turned with the transform.</summary>
-        public override Bounds bounds
-        {
-            get
-            {
-                if ((object)sharedMesh == null)
-                {
-                    return new Bounds(transform.position, Vector3.zero);
-                }
-                Bounds local = sharedMesh.bounds;
-                Matrix4x4 m = transform.localToWorldMatrix;
-                var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
-                Vector3 e = local.extents;
-                for (int i = 0; i < 8; i++)
-                {
-                    b.Encapsulate(m.MultiplyPoint3x4(local.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
-                }
-                return b;
-            }
-        }
-    }
-
-    public class CharacterController : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public Vector3 center { get; set; }
-        public Vector3 velocity { get; private set; }
-        public bool isGrounded { get; private set; }
-
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 c = transform.TransformPoint(center);
-                return new Bounds(c, new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f));
-            }
-        }
-    }
-
     public class Rigidbody : Component
     {
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity
-        {
-            get => linearVelocity;
-            set => linearVelocity = value;
-        }
-        public Vector3 angularVelocity { get; set; }
-
-        public Vector3 position
-        {
-            get => transform.position;
-            set => transform.position = value;
-        }
-
-        public Quaternion rotation
-        {
-            get => transform.rotation;
-            set => transform.rotation = value;
-        }
-
-        public void MovePosition(Vector3 position) => transform.position = position;
-        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
 
         /// <summary>Changes the kept velocity as the force would over one physics step; the stand-in does not integrate motion.</summary>
         public void AddForce(Vector3 force, ForceMode mode)
@@ -367,18 +242,11 @@ namespace UnityEngine
                     break;
             }
         }
-
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddTorque(Vector3 torque, ForceMode mode) { }
-        public void Sleep() { }
-        public void WakeUp() { }
     }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
@@ -442,36 +310,10 @@ namespace UnityEngine
             hitInfo = hits.Count > 0 ? hits[0] : default;
             return hits.Count > 0;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-            => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
             => Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
-            => Raycast(origin, direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
             => Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance)
-            => Raycast(origin, direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask)
-            => Linecast(start, end, out _, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Sweep(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Fill(Sweep(origin, 0f, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -480,19 +322,8 @@ namespace UnityEngine
             return hits.Count > 0;
         }
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-            => SphereCast(origin, radius, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-            => SphereCast(origin, radius, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Sweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
-
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Fill(Sweep(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)
-            => SphereCastNonAlloc(origin, radius, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         private static int Fill(List<RaycastHit> hits, RaycastHit[] results)
         {
@@ -519,10 +350,6 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Overlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
-            => OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapSphere(Vector3 position, float radius)
-            => OverlapSphere(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal);
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -534,16 +361,6 @@ namespace UnityEngine
             }
             return n;
         }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
-            => OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results)
-            => OverlapSphereNonAlloc(position, radius, results, AllLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Overlap(position, radius, layerMask, queryTriggerInteraction).Count > 0;
-
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
     }
 
     /// <summary>Ray and point tests for the simple shapes (stand-in helpers).</summary>

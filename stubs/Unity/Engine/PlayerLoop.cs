@@ -22,8 +22,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
-            Input.BeginFrame();
-            InputSystem.InputAction.BeginFrame();
             InputSystem.ButtonControl.BeginFrame();
 
             List<MonoBehaviour> live = LiveBehaviours();
@@ -78,8 +76,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        private static readonly System.Diagnostics.Stopwatch s_Clock = System.Diagnostics.Stopwatch.StartNew();
-
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
@@ -87,8 +83,6 @@ namespace UnityEngine
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => time;
 
         internal static void Advance(float dt)
         {
@@ -103,8 +97,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
-        Warning = 2,
         Log = 3,
         Exception = 4,
     }
@@ -113,29 +105,10 @@ namespace UnityEngine
     {
         private static void Write(LogType type, string text)
         {
-            Console.Error.WriteLine(type == LogType.Log ? text : "[" + type + "] " + text);
+            Console.Out.WriteLine(type == LogType.Log ? text : "[" + type + "] " + text);
             Application.Raise(text, type == LogType.Exception ? Environment.StackTrace : "", type);
         }
-
-        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-
-        public static bool isDebugBuild => false;
     }
 }

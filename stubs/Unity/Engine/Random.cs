@@ -25,12 +25,6 @@ namespace UnityEngine
             return st;
         }
 
-        public static State state
-        {
-            get => s_State;
-            set => s_State = value;
-        }
-
         public static void InitState(int seed) { s_State = Seeded(seed); }
 
         private static uint NextUInt()
@@ -59,40 +53,6 @@ namespace UnityEngine
                 return minInclusive - (int)(NextUInt() % (uint)(minInclusive - maxExclusive));
             }
             return minInclusive + (int)(NextUInt() % (uint)(maxExclusive - minInclusive));
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = Range(-1f, 1f);
-                float t = Range(0f, 2f * Mathf.PI);
-                float r = (float)Math.Sqrt(Math.Max(0f, 1f - z * z));
-                return new Vector3(r * (float)Math.Cos(t), r * (float)Math.Sin(t), z);
-            }
-        }
-
-        public static Vector3 insideUnitSphere => onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0);
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                float t = Range(0f, 2f * Mathf.PI);
-                float r = (float)Math.Sqrt(value);
-                return new Vector2(r * (float)Math.Cos(t), r * (float)Math.Sin(t));
-            }
-        }
-
-        public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
-
-        public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
-
-        public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax, float valueMin, float valueMax, float alphaMin, float alphaMax)
-        {
-            Color c = Color.HSVToRGB(Mathf.Lerp(hueMin, hueMax, value), Mathf.Lerp(saturationMin, saturationMax, value), Mathf.Lerp(valueMin, valueMax, value), true);
-            c.a = Mathf.Lerp(alphaMin, alphaMax, value);
-            return c;
         }
     }
 }

@@ -35,21 +35,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get
-            {
-                Vector2 a = anchoredPosition;
-                return new Vector3(a.x, a.y, localPosition.z);
-            }
-            set
-            {
-                anchoredPosition = new Vector2(value.x, value.y);
-                Vector3 lp = localPosition;
-                localPosition = new Vector3(lp.x, lp.y, value.z);
-            }
-        }
-
         public Vector2 anchorMin
         {
             get => m_AnchorMin;

@@ -6,9 +6,7 @@ namespace UnityEngine.Playables
 {
     public enum DirectorUpdateMode
     {
-        DSPClock = 0,
         GameTime = 1,
-        UnscaledGameTime = 2,
         Manual = 3,
     }
 
@@ -30,36 +28,17 @@ namespace UnityEngine.Playables
     public struct PlayableGraph
     {
         internal GraphData m_Data;
-
-        public static PlayableGraph Create() => Create(null);
         public static PlayableGraph Create(string name) => new PlayableGraph { m_Data = new GraphData { name = name } };
 
         public bool IsValid() => m_Data != null && m_Data.valid;
         public void SetTimeUpdateMode(DirectorUpdateMode value) => m_Data.mode = value;
-        public DirectorUpdateMode GetTimeUpdateMode() => m_Data.mode;
-        public int GetOutputCount() => m_Data.outputs.Count;
         public PlayableOutput GetOutput(int index) => m_Data.outputs[index];
-        public void Play() { }
-        public void Stop() { }
         public void Evaluate() { }
-        public void Evaluate(float deltaTime) { }
-
-        public void Destroy()
-        {
-            if (m_Data != null)
-            {
-                m_Data.valid = false;
-            }
-        }
     }
 
     public struct Playable
     {
         internal PlayableData m_Data;
-
-        public static Playable Null => default;
-
-        public bool IsValid() => m_Data != null && m_Data.valid;
     }
 
     public struct PlayableOutput
@@ -68,19 +47,6 @@ namespace UnityEngine.Playables
         internal string m_Name;
         internal object m_Target;
         internal Playable m_Source;
-
-        public bool IsOutputValid() => m_Graph.IsValid();
-    }
-
-    public static class PlayableExtensions
-    {
-        public static void Destroy(this Playable playable)
-        {
-            if (playable.m_Data != null)
-            {
-                playable.m_Data.valid = false;
-            }
-        }
     }
 }
 
@@ -94,13 +60,7 @@ namespace UnityEngine.Animations
 
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip)
             => new AnimationClipPlayable { m_Playable = new Playable { m_Data = new PlayableData { payload = clip } } };
-
-        public AnimationClip GetAnimationClip() => m_Playable.m_Data?.payload as AnimationClip;
-        public bool IsValid() => m_Playable.IsValid();
         public void SetTime(double value) => m_Playable.m_Data.time = value;
-        public double GetTime() => m_Playable.m_Data.time;
-        public void SetDuration(double value) { }
-        public void SetSpeed(double value) { }
 
         public void Destroy()
         {
@@ -109,8 +69,6 @@ namespace UnityEngine.Animations
                 m_Playable.m_Data.valid = false;
             }
         }
-
-        public static implicit operator Playable(AnimationClipPlayable playable) => playable.m_Playable;
     }
 
     public struct AnimationPlayableOutput
@@ -124,16 +82,12 @@ namespace UnityEngine.Animations
             return new AnimationPlayableOutput { m_Graph = graph, m_Index = graph.m_Data.outputs.Count - 1 };
         }
 
-        public Animator GetTarget() => m_Graph.m_Data.outputs[m_Index].m_Target as Animator;
-
         public void SetSourcePlayable<T>(T value) where T : struct
         {
             PlayableOutput o = m_Graph.m_Data.outputs[m_Index];
             o.m_Source = value is AnimationClipPlayable a ? a.m_Playable : (value is Playable p ? p : default);
             m_Graph.m_Data.outputs[m_Index] = o;
         }
-
-        public static implicit operator PlayableOutput(AnimationPlayableOutput output) => output.m_Graph.m_Data.outputs[output.m_Index];
 
         public static explicit operator AnimationPlayableOutput(PlayableOutput output)
         {
