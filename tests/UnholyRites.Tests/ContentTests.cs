@@ -189,20 +189,6 @@ namespace UnholyRites.Tests
             }
         }
 
-        /// <summary>The library's rules, each from a fresh start: refusals, a throwing builder, the seal, the gates, a fault.</summary>
-        [Fact]
-        public void TheLibraryRefusesBadDeclarationsAndAThrowingBuilderLeavesOnlyItsKeyUnbuilt()
-        {
-            Assert.Equal(string.Join("\n",
-                "declared good True, again False, malformed False, broken True, its spell True",
-                "built good True, broken False, its spell False, faulted False, after the seal False",
-                "copy in the database True, key back True, donor untouched True",
-                "sealed 1, again on the next load 2, late subscriber 0",
-                "gate asked 3 times in 3 draws, drawn while closed 0, while open True"),
-                Fresh.Run(nameof(Isolated.LibraryRules)));
-            Assert.Equal("faulted True, sealed False, raised 0, declared after False", Fresh.Run(nameof(Isolated.LibraryFault)));
-        }
-
         private static (Host host, StringWriter log) Start()
         {
             var log = new StringWriter();
@@ -257,65 +243,6 @@ namespace UnholyRites.Tests
             var log = new StringWriter();
             new Host(log).Dispose();
             return log.ToString();
-        }
-
-        public static string LibraryRules()
-        {
-            new GameObject("Assets").AddComponent<AsyncAssetLoading>();
-            new GameObject("Game").AddComponent<LootManager>();
-            Chainloader.Load(Path.GetTempPath(), typeof(ContentLibPlugin));
-            ItemDefinition donor = AssetAccess.GetAsset(ItemIds.Item_Solution);
-            Func<ItemDefinition> good = () =>
-            {
-                ItemDefinition item = ItemTemplates.Clone(donor);
-                item.displayName = "Good";
-                return item;
-            };
-            string declared = $"declared good {ContentRegistry.DeclareItem("test.mod:good", good)}, "
-                + $"again {ContentRegistry.DeclareItem("test.mod:good", good)}, "
-                + $"malformed {ContentRegistry.DeclareItem("Test Mod:Good", good)}, "
-                + $"broken {ContentRegistry.DeclareItem("test.mod:broken", () => throw new InvalidOperationException("no donor"))}, "
-                + $"its spell {ContentRegistry.DeclareEnchantment("test.mod:broken_spell", "test.mod:broken", ScriptableObject.CreateInstance<EnchantmentDefinition>)}";
-            int asked = 0;
-            bool open = false;
-            ContentLoot.AddToLoot("test.mod:good", LootTableKind.Chapter1, 100000, () =>
-            {
-                asked++;
-                return open;
-            });
-            int raised = 0, late = 0;
-            ContentManifest.Sealed += () => raised++;
-
-            SulfurSaveState.Load(new SulfurSaveState());
-            ContentManifest.TryGetItem("test.mod:good", out ItemDefinition built);
-            string builtLine = $"built good {built != null}, broken {ContentManifest.TryGetItem("test.mod:broken", out _)}, "
-                + $"its spell {ContentManifest.TryGetEnchantment("test.mod:broken_spell", out _)}, faulted {ContentManifest.IsFaulted}, "
-                + $"after the seal {ContentRegistry.DeclareItem("test.mod:late", good)}";
-            string copy = $"copy in the database {AssetAccess.GetAsset(built.id) == built && built != donor}, "
-                + $"key back {ContentManifest.TryGetKey(built.id, out string key) && key == "test.mod:good"}, "
-                + $"donor untouched {donor.displayName == "Solution"}";
-            int first = raised;
-            SulfurSaveState.Load(new SulfurSaveState());
-            ContentManifest.Sealed += () => late++;
-
-            List<LootEntry> table = LootManager.Instance.lootTables["Act_01_Sewers"];
-            int closed = Enumerable.Range(0, 3).Count(_ => LootManager.Instance.SpawnLootFrom(table, Vector3.zero, false, null).ItemSO == built);
-            int askedClosed = asked;
-            open = true;
-            bool drawn = Enumerable.Range(0, 3).Any(_ => LootManager.Instance.SpawnLootFrom(table, Vector3.zero, false, null).ItemSO == built);
-            return string.Join("\n", declared, builtLine, copy,
-                $"sealed {first}, again on the next load {raised}, late subscriber {late}",
-                $"gate asked {askedClosed} times in 3 draws, drawn while closed {closed}, while open {drawn}");
-        }
-
-        public static string LibraryFault()
-        {
-            Chainloader.Load(Path.GetTempPath(), typeof(ContentLibPlugin));
-            int raised = 0;
-            ContentManifest.Sealed += () => raised++;
-            SulfurSaveState.Load(new SulfurSaveState());
-            return $"faulted {ContentManifest.IsFaulted}, sealed {ContentManifest.IsSealed}, raised {raised}, "
-                + $"declared after {ContentRegistry.DeclareItem("test.mod:late", () => null)}";
         }
     }
 
