@@ -38,6 +38,8 @@ namespace UnholyRites.Example
     /// <item><c>reload</c> — the reload key. <c>ammo N</c> — the player carries N rounds.</item>
     /// <item><c>spawn UNIT X Y Z</c> — a unit (grunt, or a named game unit) at a point; the player stands at 0 0 0 looking along +Z.</item>
     /// <item><c>look X Y Z</c> — the player turns to look at a point.</item>
+    /// <item><c>walk X Z</c> — the movement stick held that way (X right, Z ahead) through the frames that follow,
+    /// until <c>walk 0 0</c>; the player walks at the speed the game's walker controller gives.</item>
     /// <item><c>drop ITEM X Y Z</c> — an item lying on the floor.</item>
     /// <item><c>hurt N</c> — the player takes N damage through the game's damage path.</item>
     /// <item><c>set SECTION/KEY VALUE</c> — edits the configuration file, which the plug-in reloads.</item>
@@ -153,6 +155,7 @@ namespace UnholyRites.Example
                 case "inscribe/3": return Inscribe(Slot(a[1]), a[2]);
                 case "drop/5": return Drop(a[1], new Vector3(Float(a[2]), Float(a[3]), Float(a[4])));
                 case "look/4": Look(new Vector3(Float(a[1]), Float(a[2]), Float(a[3]))); return true;
+                case "walk/3": GameManager.Instance.InputActions.OnFoot.Movement.SetValue(new Vector2(Float(a[1]), Float(a[2]))); return true;
                 case "reload/1": Equipment.Reload(); return true;
                 case "ammo/2": PlayerUnit.Stats.worldResources[WorldResources.Ammunition] = Int(a[1]); return true;
                 case "spawn/5": return Spawn(a[1], new Vector3(Float(a[2]), Float(a[3]), Float(a[4])));
@@ -479,6 +482,7 @@ namespace UnholyRites.Example
             Equipment = body.AddComponent<EquipmentManager>();
             Equipment.fireAction = _fire;
             Equipment.altFireAction = _aim;
+            Equipment.controller = body.AddComponent<PerfectRandom.Sulfur.Core.Movement.ExtendedAdvancedWalkerController>();
             var eyes = new GameObject("Main Camera") { tag = "MainCamera" };
             eyes.transform.SetParent(body.transform, false);
             eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);

@@ -24,6 +24,17 @@ namespace PerfectRandom.Sulfur.Core.Movement
         {
             isSprinting = state;
         }
+
+        /// <summary>Walks the body the way the movement stick points, at the movement speed.</summary>
+        private void Update()
+        {
+            GameManager game = StaticInstance<GameManager>.Instance;
+            if (game == null || game.InputActions == null) return;
+            Vector2 stick = game.InputActions.OnFoot.Movement.ReadValue<Vector2>();
+            Vector3 way = transform.TransformDirection(new Vector3(stick.x, 0f, stick.y));
+            if (way.sqrMagnitude > 1f) way.Normalize();
+            transform.position += way * GetMovementSpeed() * Time.deltaTime;
+        }
     }
 
     public class ExtendedCameraController : MonoBehaviour

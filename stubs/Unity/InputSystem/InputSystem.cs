@@ -90,10 +90,11 @@ namespace UnityEngine.InputSystem
         public KeyControl pKey => this[Key.P];
     }
 
-    /// <summary>An action whose state the host sets (stand-in): a pressed flag.</summary>
+    /// <summary>An action whose state the host sets (stand-in): a pressed flag, or a value such as a stick's direction.</summary>
     public class InputAction
     {
         private bool m_Pressed;
+        private object m_Value;
 
         public InputAction(string name)
         {
@@ -106,6 +107,9 @@ namespace UnityEngine.InputSystem
         /// <summary>Stand-in only: the host presses or releases the action's button.</summary>
         public void SetPressed(bool pressed) { m_Pressed = pressed; }
 
+        /// <summary>Stand-in only: the host sets the action's value, e.g. a stick's direction.</summary>
+        public void SetValue<TValue>(TValue value) where TValue : struct { m_Value = value; }
+
         public bool IsPressed() => enabled && m_Pressed;
 
         public TValue ReadValue<TValue>() where TValue : struct
@@ -113,6 +117,10 @@ namespace UnityEngine.InputSystem
             if (!enabled)
             {
                 return default;
+            }
+            if (m_Value is TValue value)
+            {
+                return value;
             }
             if (typeof(TValue) == typeof(float))
             {
