@@ -532,6 +532,9 @@ namespace PerfectRandom.Sulfur.Core.Items
                         shell.transform.SetParent(counter.transform, false);
                         readout.bullets[b] = shell.AddComponent<UnityEngine.UI.Image>();
                     }
+                    var storage = new GameObject("Storage", typeof(RectTransform));
+                    storage.transform.SetParent(counter.transform, false);
+                    readout.storageText = storage.AddComponent<TMPro.TextMeshProUGUI>();
                     w.ammoCounterPrefab = readout;
                 }
             });

@@ -36,11 +36,13 @@ namespace UnholyRites.Tests
             using (host)
             {
                 Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 next", "inscribe UNDEFINED1 frostbolt",
-                    "draw UNDEFINED1", "frames 1", "fire 2", "frames 30", "fire 2", "frames 30", "fire 2", "frames 30",
+                    "draw UNDEFINED1", "frames 1", "fire 2", "frames 30", "fire 2", "frames 30", "fire 2", "frames 30", "status",
                     "reload", "fire 2", "frames 30");
                 string[] costs = Regex.Matches(log.ToString(), @"Cast: \d+ effects, (\d+) mana").Select(m => m.Groups[1].Value).ToArray();
                 // Fireball, frostbolt, fireball again; after the reload the fireball once more instead of the frostbolt.
                 Assert.Equal(new[] { "20", "12", "20", "20" }, costs);
+                // The mana gauge's label shows the segment the next press casts.
+                Assert.Contains("mana gauge '2/2'", log.ToString());
             }
         }
 
