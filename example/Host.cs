@@ -35,6 +35,7 @@ namespace UnholyRites.Example
     /// into an equipment slot (default UNDEFINED1).</item>
     /// <item><c>draw SLOT</c> / <c>holster</c> — takes the slot's weapon in hand / puts it away.</item>
     /// <item><c>inscribe SLOT SPELL</c> — uses the spell's scroll on the item in the slot.</item>
+    /// <item><c>fit SLOT ITEM</c> — fits an attachment to the item in the slot. <c>throw SLOT</c> — the throw key on the slot's throwable.</item>
     /// <item><c>reload</c> — the reload key. <c>ammo N</c> — the player carries N rounds.</item>
     /// <item><c>spawn UNIT X Y Z</c> — a unit (grunt, or a named game unit) at a point; the player stands at 0 0 0 looking along +Z.</item>
     /// <item><c>look X Y Z</c> — the player turns to look at a point.</item>
@@ -153,6 +154,8 @@ namespace UnholyRites.Example
                 case "draw/2": return Draw(Slot(a[1]));
                 case "holster/1": Holster(); return true;
                 case "inscribe/3": return Inscribe(Slot(a[1]), a[2]);
+                case "fit/3": return Fit(Slot(a[1]), a[2]);
+                case "throw/2": return Throw(Slot(a[1]));
                 case "drop/5": return Drop(a[1], new Vector3(Float(a[2]), Float(a[3]), Float(a[4])));
                 case "look/4": Look(new Vector3(Float(a[1]), Float(a[2]), Float(a[3]))); return true;
                 case "walk/3": GameManager.Instance.InputActions.OnFoot.Movement.SetValue(new Vector2(Float(a[1]), Float(a[2]))); return true;
@@ -314,6 +317,40 @@ namespace UnholyRites.Example
                 return true;
             }
             item.AddEnchantment(scroll, false);
+            return true;
+        }
+
+        /// <summary>Fits an attachment to an item, as the inventory does: only where it fits.</summary>
+        private bool Fit(InventorySlot slot, string name)
+        {
+            ItemDefinition part = FindItem(name);
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || part == null)
+            {
+                _out.WriteLine("? nothing in " + slot + " or no item named " + name);
+                return true;
+            }
+            if (!item.IsAttachmentCompatible(part))
+            {
+                _out.WriteLine(name + " does not fit " + item.itemDefinition.name + ".");
+                return true;
+            }
+            item.attachments.Add(part);
+            return true;
+        }
+
+        /// <summary>The throw key: the slot's throwable comes to hand and is thrown.</summary>
+        private bool Throw(InventorySlot slot)
+        {
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
+            {
+                _out.WriteLine("? nothing in " + slot);
+                return true;
+            }
+            var held = new GameObject(item.itemDefinition.name);
+            ThrowableWeapon throwable = held.AddComponent<ThrowableWeapon>();
+            throwable.inventoryItem = item;
+            throwable.Throw();
+            UnityEngine.Object.Destroy(held);
             return true;
         }
 

@@ -253,6 +253,8 @@ namespace PerfectRandom.Sulfur.Core.Items
         {
             this.itemDefinition = itemDefinition;
             durability = itemDefinition != null ? itemDefinition.maxDurability : 0f;
+            // A new item learns which attachments fit it; the stock kinds name none of their own.
+            SetCompatibleAttachments(new List<ItemDefinition>());
         }
 
         /// <summary>Uses one up; the recipes the item teaches are learned by the active save.</summary>
@@ -435,7 +437,7 @@ namespace PerfectRandom.Sulfur.Core.Items
 
     /// <summary>
     /// The game's own item assets as the asset loader reads them in: every item named in code, a
-    /// passive enhancement, and each enchanting scroll with the enchantment it inscribes.
+    /// passive enhancement, a box of ammunition, and each enchanting scroll with the enchantment it inscribes.
     /// </summary>
     public static class ItemAssets
     {
@@ -470,6 +472,12 @@ namespace PerfectRandom.Sulfur.Core.Items
                 {
                     i.slotType = SlotType.Enhancement;
                     i.modifiersOnInventoryNew.Add(new ModifierContainer());
+                }),
+                Item<ItemDefinition>(new ItemId(41), "Ammo_Box", i =>
+                {
+                    i.useType = UseType.Consumable;
+                    i.basePrice = 30;
+                    i.resourceOnConsume.Add(new WorldResourceModifierContainer { resource = WorldResources.Ammunition, amount = 10 });
                 }),
             };
             ItemId[] scrolls =
