@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -8,6 +9,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Branedor.Sulfur.ContentLib;
 using PerfectRandom.Sulfur.Core;
+using PerfectRandom.Sulfur.Core.Audio;
 using PerfectRandom.Sulfur.Core.DataStorage;
 using PerfectRandom.Sulfur.Core.Effects;
 using PerfectRandom.Sulfur.Core.World;
@@ -38,12 +40,16 @@ namespace UnholyRites.Example
     /// <item><c>fit SLOT ITEM</c> — fits an attachment to the item in the slot. <c>throw SLOT</c> — the throw key on the slot's throwable.</item>
     /// <item><c>reload</c> — the reload key. <c>ammo N</c> — the player carries N rounds.</item>
     /// <item><c>spawn UNIT X Y Z</c> — a unit (grunt, or a named game unit) at a point; the player stands at 0 0 0 looking along +Z.</item>
+    /// <item><c>wall X Y Z</c> — a wall of the level standing on a point: 4 m wide (X), 3 m high, 0.2 m thick (Z).</item>
     /// <item><c>look X Y Z</c> — the player turns to look at a point.</item>
     /// <item><c>walk X Z</c> — the movement stick held that way (X right, Z ahead) through the frames that follow,
     /// until <c>walk 0 0</c>; the player walks at the speed the game's walker controller gives.</item>
     /// <item><c>drop ITEM X Y Z</c> — an item lying on the floor.</item>
     /// <item><c>hurt N</c> — the player takes N damage through the game's damage path.</item>
     /// <item><c>set SECTION/KEY VALUE</c> — edits the configuration file, which the plug-in reloads.</item>
+    /// <item><c>language NAME</c> — the game loads a language (its name or code) as its options menu does.</item>
+    /// <item><c>click TEXT</c> — the mouse clicks the on-screen button showing TEXT; <c>type TEXT</c> — clicks into the
+    /// next text field drawn and types TEXT over what it holds. Each takes one frame.</item>
     /// <item><c>load [cheats]</c> — loads another save, with cheats on or off.</item>
     /// <item><c>status</c> — the player's health, the mana gauge's text, each unit's health and statuses.</item>
     /// </list>
@@ -144,6 +150,10 @@ namespace UnholyRites.Example
                 // A value may hold spaces: it is the rest of the line.
                 a = new[] { a[0], a[1], string.Join(" ", a, 2, a.Length - 2) };
             }
+            else if ((a[0] == "click" || a[0] == "type") && a.Length > 2)
+            {
+                a = new[] { a[0], string.Join(" ", a, 1, a.Length - 1) };
+            }
             switch (a[0] + "/" + a.Length)
             {
                 case "frames/2": Frames(Int(a[1])); return true;
@@ -162,10 +172,14 @@ namespace UnholyRites.Example
                 case "reload/1": Equipment.Reload(); return true;
                 case "ammo/2": PlayerUnit.Stats.worldResources[WorldResources.Ammunition] = Int(a[1]); return true;
                 case "spawn/5": return Spawn(a[1], new Vector3(Float(a[2]), Float(a[3]), Float(a[4])));
+                case "wall/4": Wall(new Vector3(Float(a[1]), Float(a[2]), Float(a[3]))); return true;
                 case "hurt/2":
                     PlayerUnit.ReceiveDamage(Float(a[1]), new DamageSourceData { damageType = DamageTypes.SwordDamage }, default, null);
                     return true;
                 case "set/3": return Set(a[1], a[2]);
+                case "language/2": Language(a[1]); return true;
+                case "click/2": GUI.Click(a[1]); Frames(1); return true;
+                case "type/2": GUI.Type(a[1]); Frames(1); return true;
                 case "load/1": case "load/2": LoadSave(a.Length > 1 && a[1] == "cheats"); return true;
                 case "status/1": Status(); return true;
             }
@@ -367,6 +381,15 @@ namespace UnholyRites.Example
             return true;
         }
 
+        private static void Wall(Vector3 at)
+        {
+            var wall = new GameObject("Wall") { layer = GeometryLayer };
+            wall.transform.position = at;
+            BoxCollider box = wall.AddComponent<BoxCollider>();
+            box.size = new Vector3(4f, 3f, 0.2f);
+            box.center = new Vector3(0f, 1.5f, 0f);
+        }
+
         private void Status()
         {
             _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "player health {0:0.#}/{1:0.#}",
@@ -389,6 +412,15 @@ namespace UnholyRites.Example
         }
 
         // ------------------------------------------------------------ configuration and saves
+
+        /// <summary>The game's language loading routine, run to its end.</summary>
+        private static void Language(string language)
+        {
+            IEnumerator routine = AsyncAssetLoading.Instance.LoadLanguage(language);
+            while (routine.MoveNext())
+            {
+            }
+        }
 
         /// <summary>Writes the value into the configuration file, then has the plug-in read it again.</summary>
         private bool Set(string sectionKey, string value)
@@ -439,6 +471,10 @@ namespace UnholyRites.Example
             UnityEngine.Object.DontDestroyOnLoad(s_Assets);
             // The database fills itself with the game's stock items.
             s_Assets.AddComponent<AsyncAssetLoading>();
+            // The game's shared sounds.
+            SoundBank bank = s_Assets.AddComponent<SoundBank>();
+            bank.soundUiOptionsMenuOpen = Sound("OptionsMenuOpen", 0.4f);
+            bank.soundLadderStep = Sound("LadderStep", 0.25f);
 
             // Prefabs lie under an inactive root: the Molotov's flame and a puddle for each liquid.
             s_Prefabs = new GameObject("Prefabs");
@@ -472,6 +508,14 @@ namespace UnholyRites.Example
             {
                 s_UnitKinds[field.Name] = UnitKind(field.Name, (UnitId)field.GetValue(null), UnitType.Humanoid);
             }
+        }
+
+        private static Sonity.SoundEvent Sound(string name, float length)
+        {
+            Sonity.SoundEvent sound = ScriptableObject.CreateInstance<Sonity.SoundEvent>();
+            sound.name = name;
+            sound.maxLength = length;
+            return sound;
         }
 
         private static UnitSO UnitKind(string name, UnitId id, UnitType type)

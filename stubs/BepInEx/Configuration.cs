@@ -64,31 +64,25 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        /// <summary>Reads the file again; bound entries whose value changed raise SettingChanged.</summary>
+        /// <summary>Reads the file again; bound entries whose value changed raise SettingChanged and save, as any change does.</summary>
         public void Reload()
         {
+            // Orphans first, so a save made by a changed value (or its handlers) keeps them.
             Dictionary<(string, string), string> read = Read(ConfigFilePath);
-            bool save = SaveOnConfigSet;
-            SaveOnConfigSet = false;
-            try
-            {
-                foreach (ConfigEntryBase entry in _entries)
-                {
-                    if (read.TryGetValue((entry.Section, entry.Key), out string text))
-                    {
-                        read.Remove((entry.Section, entry.Key));
-                        entry.SetSerializedValue(text, raise: true);
-                    }
-                }
-            }
-            finally
-            {
-                SaveOnConfigSet = save;
-            }
             _orphans.Clear();
             foreach (KeyValuePair<(string, string), string> pair in read)
             {
-                _orphans[pair.Key] = pair.Value;
+                if (!_entries.Any(e => e.Section == pair.Key.Item1 && e.Key == pair.Key.Item2))
+                {
+                    _orphans[pair.Key] = pair.Value;
+                }
+            }
+            foreach (ConfigEntryBase entry in _entries.ToList())
+            {
+                if (read.TryGetValue((entry.Section, entry.Key), out string text))
+                {
+                    entry.SetSerializedValue(text, raise: true);
+                }
             }
         }
 

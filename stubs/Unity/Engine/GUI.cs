@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: IMGUI. Nothing is drawn; controls hand back the value they were given.
+// Stand-in for the Unity engine: IMGUI. Nothing is drawn; controls hand back the value they were given, or what the host clicked or typed.
 using System;
 
 namespace UnityEngine
@@ -33,6 +33,8 @@ namespace UnityEngine
         private static GUISkin s_Skin;
         private static string s_NextControlName;
         private static string s_Focused = "";
+        private static string s_Click;
+        private static string s_Typed;
 
         public static GUISkin skin
         {
@@ -47,6 +49,39 @@ namespace UnityEngine
         {
             enabled = true;
             changed = false;
+        }
+
+        /// <summary>A click or typing lasts one OnGUI pass: what no control took is lost.</summary>
+        internal static void EndOnGUI()
+        {
+            s_Click = null;
+            s_Typed = null;
+        }
+
+        /// <summary>Stand-in only: the host clicks the button showing this text in the next OnGUI pass.</summary>
+        public static void Click(string text) { s_Click = text; }
+
+        /// <summary>Stand-in only: the host clicks into the next text field drawn and types this over its text.</summary>
+        public static void Type(string text) { s_Typed = text; }
+
+        /// <summary>The next text field takes the typing, and with it the keyboard focus.</summary>
+        internal static string TakeTyped(string text)
+        {
+            string name = s_NextControlName;
+            s_NextControlName = null;
+            if (s_Typed == null) return text;
+            text = s_Typed;
+            s_Typed = null;
+            s_Focused = name ?? "";
+            changed = true;
+            return text;
+        }
+
+        internal static bool TakeClick(string text)
+        {
+            if (s_Click == null || s_Click != text) return false;
+            s_Click = null;
+            return true;
         }
 
         public delegate void WindowFunction(int id);
@@ -79,14 +114,14 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(GUIContent content, params GUILayoutOption[] options) { }
 
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => false;
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.TakeClick(text);
+        public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.TakeClick(content.text);
 
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
         public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
         public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => value;
 
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
+        public static string TextField(string text, params GUILayoutOption[] options) => GUI.TakeTyped(text);
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
     }

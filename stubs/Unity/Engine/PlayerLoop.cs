@@ -37,6 +37,7 @@ namespace UnityEngine
             Send(live, "LateUpdate");
             GUI.BeginOnGUI();
             Send(live, "OnGUI");
+            GUI.EndOnGUI();
 
             for (int i = s_PendingDestroys.Count - 1; i >= 0; i--)
             {
