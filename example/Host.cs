@@ -540,6 +540,10 @@ namespace UnholyRites.Example
             services.AddComponent<ProjectileSystem>().collisionLayers = 1 << GeometryLayer;
             services.AddComponent<BloodProjectileSystemNEW>().bloodEffectData = s_Liquids;
             services.AddComponent<AutoPool>().registeredPrefabs.AddRange(s_Liquids.Select(l => l.decalPrefab.gameObject));
+            // The game's own rendering: the mesh and material its instanced projectiles are drawn with.
+            SulfurCustomRendering rendering = services.AddComponent<SulfurCustomRendering>();
+            rendering.projectileMesh = new Mesh { name = "ProjectileMesh" };
+            rendering.projectileMaterial = new Material(Shader.Find("Sulfur/Projectiles")) { name = "ProjectileMaterial" };
             game.geometryLayer = 1 << GeometryLayer;
             // Each host is another run of a level.
             game.currentSeed = ++s_Runs;

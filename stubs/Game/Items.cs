@@ -330,10 +330,11 @@ namespace PerfectRandom.Sulfur.Core.Items
                 && EmptyEnchantmentSlots() > 0 && !enchantments.Contains(enchantment);
         }
 
+        /// <summary>Any gun takes a calibre mod.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool CanRecieveCaliberMod()
         {
-            return itemDefinition is WeaponSO weapon && weapon.caliber != CaliberTypes.None;
+            return itemDefinition is WeaponSO;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -445,13 +445,12 @@ namespace UnityEngine
         public int stride { get; }
         public void SetData<T>(Unity.Collections.NativeArray<T> data, int nativeBufferStartIndex, int computeBufferStartIndex, int count) where T : struct
         {
-            T[] src = data.ToArray();
             if (!(m_Data is T[] dst) || dst.Length < this.count)
             {
                 dst = new T[this.count];
                 m_Data = dst;
             }
-            Array.Copy(src, nativeBufferStartIndex, dst, computeBufferStartIndex, count);
+            for (int i = 0; i < count; i++) dst[computeBufferStartIndex + i] = data[nativeBufferStartIndex + i];
         }
 
         public void Release() { }
