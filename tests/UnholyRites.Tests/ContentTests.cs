@@ -14,6 +14,7 @@ using UnholyRites.Content;
 using UnholyRites.Example;
 using UnityEngine;
 using Xunit;
+using static UnholyRites.Tests.HostJobsTests;
 
 namespace UnholyRites.Tests
 {
@@ -186,20 +187,6 @@ namespace UnholyRites.Tests
                 SpellContent.TryGetItem(Ns + "scroll_fireball", out ItemDefinition fireball);
                 Assert.Contains(UnholyRites.Localization.SpellTerms.CategoryPayload.English, onHit.description);
                 Assert.Contains(UnholyRites.Localization.SpellTerms.CategoryProjectile.English, fireball.description);
-            }
-        }
-
-        private static (Host host, StringWriter log) Start()
-        {
-            var log = new StringWriter();
-            return (new Host(log), log);
-        }
-
-        private static void Run(Host host, params string[] events)
-        {
-            foreach (string e in events)
-            {
-                Assert.True(host.Apply(e), e);
             }
         }
 
