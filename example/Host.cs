@@ -251,7 +251,7 @@ namespace UnholyRites.Example
             return true;
         }
 
-        /// <summary>Takes a weapon in hand the way the game does: its object, its counter on the HUD.</summary>
+        /// <summary>Takes a weapon in hand the way the game does: a copy of its prefab at the eyes, its counter on the HUD.</summary>
         private bool Draw(InventorySlot slot)
         {
             if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || !(item.itemDefinition is WeaponSO definition))
@@ -260,12 +260,12 @@ namespace UnholyRites.Example
                 return true;
             }
             Holster();
-            var held = new GameObject(definition.name);
-            held.transform.SetParent(Camera.main.transform, false);
-            Weapon weapon = held.AddComponent<Weapon>();
+            GameObject held = UnityEngine.Object.Instantiate(definition.prefab, Camera.main.transform);
+            Weapon weapon = held.GetComponent<Weapon>();
             weapon.inventoryItem = item;
             weapon.weaponDefinition = definition;
             weapon.owner = PlayerUnit;
+            held.SetActive(true);
             Equipment.CurrentHoldable = weapon;
             Equipment.lastEquippedWeapon = weapon;
             Equipment.weaponCurrentSlot = slot;
@@ -594,7 +594,8 @@ namespace UnholyRites.Example
             }
             foreach (GameObject go in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
-                if (go != null && go.transform.parent == null && !keep.Contains(go)) UnityEngine.Object.DestroyImmediate(go);
+                // Objects hidden and kept out of saves outlive the level, as in the engine.
+                if (go != null && go.transform.parent == null && !keep.Contains(go) && go.hideFlags != HideFlags.HideAndDontSave) UnityEngine.Object.DestroyImmediate(go);
             }
             Chainloader.PluginInfos.Remove(PluginGuid);
             SulfurSaveState.active = null;

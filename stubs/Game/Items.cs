@@ -528,6 +528,8 @@ namespace PerfectRandom.Sulfur.Core.Items
                 var prefab = new GameObject(name);
                 prefab.SetActive(false);
                 prefab.AddComponent<Weapon>().weaponDefinition = w;
+                Rig(prefab, w.artwork.texture);
+                if (id == ItemIds.Weapon_Bo) prefab.AddComponent<Animator>().runtimeAnimatorController = BoMoves();
                 w.prefab = prefab;
                 if (rounds > 0)
                 {
@@ -548,6 +550,57 @@ namespace PerfectRandom.Sulfur.Core.Items
                 }
             });
         }
+
+        /// <summary>
+        /// The first-person rig of a weapon prefab: the arms' root bone with the arm bones, the weapon's own root bone,
+        /// the arm and hand meshes, and the weapon's mesh bound to its root bone with a material showing its texture.
+        /// The meshes are blank: their bounds only, the weapon's lying along its x axis.
+        /// </summary>
+        private static void Rig(GameObject prefab, Texture2D texture)
+        {
+            Transform arms = Child(prefab.transform, "RootBone");
+            Transform weapon = Child(prefab.transform, "WeaponRootBone");
+            var skin = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = "Arms" };
+            foreach (string side in new[] { "L", "R" })
+            {
+                Transform forearm = Child(arms, "Forearm." + side);
+                Transform palm = Child(forearm, "Palm." + side);
+                Skin(prefab, "Arm." + side, skin, new Vector3(0.1f, 0.1f, 0.4f), forearm);
+                Skin(prefab, "Hand." + side, skin, new Vector3(0.1f, 0.05f, 0.1f), palm);
+            }
+            var look = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = prefab.name };
+            look.SetTexture("_BaseMap", texture);
+            Skin(prefab, prefab.name + "_Mesh", look, new Vector3(1.6f, 0.05f, 0.05f), weapon);
+        }
+
+        private static Transform Child(Transform parent, string name)
+        {
+            var bone = new GameObject(name);
+            bone.transform.SetParent(parent, false);
+            return bone.transform;
+        }
+
+        /// <summary>A renderer of its own object under the prefab, bound to one bone.</summary>
+        private static void Skin(GameObject prefab, string name, Material material, Vector3 size, Transform bone)
+        {
+            SkinnedMeshRenderer renderer = Child(prefab.transform, name).gameObject.AddComponent<SkinnedMeshRenderer>();
+            renderer.sharedMesh = new Mesh { name = name, vertices = new[] { size * -0.5f, size * 0.5f }, bindposes = new[] { Matrix4x4.identity } };
+            renderer.sharedMaterial = material;
+            renderer.bones = new[] { bone };
+        }
+
+        /// <summary>The Bo's animator controller: its two-handed clips.</summary>
+        private static RuntimeAnimatorController BoMoves() => new RuntimeAnimatorController
+        {
+            name = "Bo",
+            animationClips = new[]
+            {
+                Clip("Bo_aIdle2Handed", 2.5f), Clip("Bo_Equip2Handed", 0.5f), Clip("Bo_Thrust2Handed", 0.6f),
+                Clip("Bo_Swing2Handed", 0.8f), Clip("Bo_Sprint2Handed", 0.7f),
+            },
+        };
+
+        private static AnimationClip Clip(string name, float length) => new AnimationClip { name = name, length = length };
     }
 
     /// <summary>The ids of the game's own items that are named in code.</summary>
