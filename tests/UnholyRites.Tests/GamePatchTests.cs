@@ -11,6 +11,7 @@ using UnholyRites.Content;
 using UnholyRites.Example;
 using UnholyRites.Rendering;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.UI;
 using Xunit;
 using static UnholyRites.Tests.HostJobsTests;
@@ -99,20 +100,34 @@ namespace UnholyRites.Tests
             var (host, log) = Start(cheats: true);
             using (host)
             {
-                // Each pattern's own look, whatever an earlier host left chosen.
+                // Each pattern's own look, whatever an earlier host left chosen; then J once round every look: the fifth
+                // is the game's projectile material, which the stand-in backend draws, and the sixth the custom one again.
                 Run(host, "set Developer/DeveloperMode true", "frames 1");
                 for (int i = 0; i < 11 && VoxelLooks.Override != null; i++) Run(host, "hold J 1", "frames 1");
+                int at = log.ToString().Length;
+                for (int i = 0; i < 11; i++) Run(host, "hold J 1", "frames 1");
+                foreach (string step in new[]
+                {
+                    "Render 5/10: the game's own projectile material", "Voxel backend is now 'standin' — configuration asked for 'standin'.",
+                    "Render 6/10", "Voxel backend is now 'custom' — configuration asked for 'custom'.", "Render 0/10: per spell",
+                })
+                {
+                    at = log.ToString().IndexOf(step, at, System.StringComparison.Ordinal);
+                    Assert.True(at >= 0, step);
+                }
                 Run(host, "load", "frames 1");
 
                 Run(host, "set RenderProbe/InstanceCount 5000", "frames 130");
                 Assert.Single(Regex.Matches(log.ToString(),
-                    @"Render probe \[standin\]: 5000 instances \| frame 16\.67 ms \(60 fps\) \| fill \d+\.\d\d ms \| upload \d+\.\d\d ms"));
+                    @"Render probe \[custom\]: 5000 instances \| frame 16\.67 ms \(60 fps\) \| fill \d+\.\d\d ms \| upload \d+\.\d\d ms"));
                 Run(host, "set RenderProbe/InstanceCount 0");
 
-                // While a sigil is chanted, its converging vortex (the first look) and the sigil (the second, drawn from
-                // where the first ends) are live: the stand-in draws the first range and cannot draw the second.
+                // While a sigil is chanted, its converging vortex (the default look) and the sigil (the inscribed look, drawn
+                // from where the first ends) are live: each is drawn from its own range with its own settings.
                 Run(host, "give staff", "inscribe UNDEFINED1 sigil", "draw UNDEFINED1", "look 0 0 8", "frames 1", "fire 10");
-                Assert.Contains("Voxel backend 'standin' was asked to draw from offset 400 and cannot.", log.ToString());
+                Assert.Contains("Voxel backend 'custom' ready", log.ToString());
+                Assert.Equal(new[] { (0f, 1f, 0f), (400f, 0f, 1f) }, ScriptableRenderContext.Executed.Select(d =>
+                    (d.material.GetFloat("_InstanceOffset"), d.material.GetFloat("_Spin"), d.material.GetFloat("_AlignToOffset"))));
             }
         }
     }

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.Rendering and the Universal Render Pipeline: command buffers and passes are accepted and draw nothing.
+// Stand-in for UnityEngine.Rendering and the Universal Render Pipeline: command buffers and passes are accepted and draw
+// nothing; the draws a frame executes are kept.
 using System;
 using System.Collections.Generic;
 
@@ -39,10 +40,12 @@ namespace UnityEngine.Rendering
 
     public class CommandBuffer : IDisposable
     {
+        internal readonly List<(Mesh mesh, Material material, int count)> m_Draws = new List<(Mesh, Material, int)>();
+
         public string name { get; set; } = "";
 
-        public void Clear() { }
-        public void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, int shaderPass, int count) { }
+        public void Clear() => m_Draws.Clear();
+        public void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, int shaderPass, int count) => m_Draws.Add((mesh, material, count));
         public void Dispose() { }
     }
 
@@ -66,7 +69,10 @@ namespace UnityEngine.Rendering
 
     public struct ScriptableRenderContext
     {
-        public void ExecuteCommandBuffer(CommandBuffer commandBuffer) { }
+        /// <summary>Stand-in only: the instanced draws executed in this frame, in order.</summary>
+        public static readonly List<(Mesh mesh, Material material, int count)> Executed = new List<(Mesh, Material, int)>();
+
+        public void ExecuteCommandBuffer(CommandBuffer commandBuffer) => Executed.AddRange(commandBuffer.m_Draws);
     }
 
     public static class RenderPipelineManager
