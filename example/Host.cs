@@ -46,10 +46,14 @@ namespace UnholyRites.Example
     /// until <c>walk 0 0</c>; the player walks at the speed the game's walker controller gives.</item>
     /// <item><c>drop ITEM X Y Z</c> — an item lying on the floor.</item>
     /// <item><c>hurt N</c> — the player takes N damage through the game's damage path.</item>
+    /// <item><c>stat UNIT ATTRIBUTE VALUE</c> — sets one of the game's numbers on a unit (0 is the player, then as <c>status</c>
+    /// counts them) as the game's own effects do: a status such as StatusIsBurning or Wet, or an attribute that gear
+    /// gives, such as CrusaderDamage.</item>
     /// <item><c>set SECTION/KEY VALUE</c> — edits the configuration file, which the plug-in reloads.</item>
     /// <item><c>language NAME</c> — the game loads a language (its name or code) as its options menu does.</item>
     /// <item><c>click TEXT</c> — the mouse clicks the on-screen button showing TEXT; <c>type TEXT</c> — clicks into the
-    /// next text field drawn and types TEXT over what it holds. Each takes one frame.</item>
+    /// next text field drawn and types TEXT over what it holds; <c>slide TEXT VALUE</c> — drags the slider beside the label
+    /// TEXT to VALUE; <c>toggle TEXT</c> — clicks the toggle showing TEXT, or the one beside the label TEXT. Each takes one frame.</item>
     /// <item><c>load [cheats]</c> — loads another save, with cheats on or off.</item>
     /// <item><c>status</c> — the player's health, the mana gauge's text, each unit's health and statuses.</item>
     /// </list>
@@ -150,9 +154,13 @@ namespace UnholyRites.Example
                 // A value may hold spaces: it is the rest of the line.
                 a = new[] { a[0], a[1], string.Join(" ", a, 2, a.Length - 2) };
             }
-            else if ((a[0] == "click" || a[0] == "type") && a.Length > 2)
+            else if ((a[0] == "click" || a[0] == "type" || a[0] == "toggle") && a.Length > 2)
             {
                 a = new[] { a[0], string.Join(" ", a, 1, a.Length - 1) };
+            }
+            else if (a[0] == "slide" && a.Length > 3)
+            {
+                a = new[] { a[0], string.Join(" ", a, 1, a.Length - 2), a[a.Length - 1] };
             }
             switch (a[0] + "/" + a.Length)
             {
@@ -176,10 +184,13 @@ namespace UnholyRites.Example
                 case "hurt/2":
                     PlayerUnit.ReceiveDamage(Float(a[1]), new DamageSourceData { damageType = DamageTypes.SwordDamage }, default, null);
                     return true;
+                case "stat/4": return Stat(Int(a[1]), a[2], Float(a[3]));
                 case "set/3": return Set(a[1], a[2]);
                 case "language/2": Language(a[1]); return true;
                 case "click/2": GUI.Click(a[1]); Frames(1); return true;
                 case "type/2": GUI.Type(a[1]); Frames(1); return true;
+                case "slide/3": GUI.Slide(a[1], Float(a[2])); Frames(1); return true;
+                case "toggle/2": GUI.Toggle(a[1]); Frames(1); return true;
                 case "load/1": case "load/2": LoadSave(a.Length > 1 && a[1] == "cheats"); return true;
                 case "status/1": Status(); return true;
             }
@@ -390,6 +401,24 @@ namespace UnholyRites.Example
             box.center = new Vector3(0f, 1.5f, 0f);
         }
 
+        // What the game keeps as attributes, with gear's modifiers on top; its other numbers are statuses.
+        private static readonly EntityAttributes[] s_Attributes =
+            { EntityAttributes.MaxHealth, EntityAttributes.DamageOutput, EntityAttributes.MissileDamageOutput, EntityAttributes.CrusaderDamage, EntityAttributes.Volatility };
+
+        /// <summary>Sets a unit's attribute, or its status within the status's cap, as the game's effects do.</summary>
+        private bool Stat(int index, string name, float value)
+        {
+            Unit unit = index == 0 ? PlayerUnit : index <= Units.Count ? Units[index - 1] : null;
+            if (unit == null || !Enum.TryParse(name, true, out EntityAttributes attribute))
+            {
+                _out.WriteLine("? no unit " + index + " or no attribute named " + name);
+                return true;
+            }
+            if (Array.IndexOf(s_Attributes, attribute) >= 0) unit.Stats.SetBaseAttribute(attribute, value);
+            else unit.Stats.SetStatus(attribute, value, false);
+            return true;
+        }
+
         private void Status()
         {
             _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "player health {0:0.#}/{1:0.#}",
@@ -508,6 +537,8 @@ namespace UnholyRites.Example
             {
                 s_UnitKinds[field.Name] = UnitKind(field.Name, (UnitId)field.GetValue(null), UnitType.Humanoid);
             }
+            // The poison wizard carries poison on its skin.
+            s_UnitKinds[nameof(UnitIds.GoblinWizardPoison)].poisonOnTouch = 30f;
         }
 
         private static Sonity.SoundEvent Sound(string name, float length)

@@ -830,10 +830,10 @@ namespace UnholyRites.Combat
                 ownerInstID = caster.GetInstanceID(),
                 playImpactSounds = true
             };
-            // The caster takes only its own share; lightning scales with oil; all else hits in full.
+            // The caster takes only its own share; fire on a burning target doubles; all else hits in full.
             float hitAmount = self
                 ? e.Damage * SpellDamage.PlayerShare(e.Element)
-                : type == DamageTypes.Lightning ? e.Damage * SpellDamage.OilFactor(e.Element, target) : e.Damage;
+                : e.Damage * SpellDamage.OilFactor(e.Element, target);
             ProjectileDamage damage = new ProjectileDamage(hitAmount, type, 0f);
             ray.damageComps.Add(ref damage);
             ProjectileData data = new ProjectileData
@@ -922,7 +922,8 @@ namespace UnholyRites.Combat
                 // cashes the nail again.
                 StrikeUnit(target, caster, in cashout, point);
             }
-            if (generatedStatus && e.Mark == MarkKind.Hex)
+            // Every hex hit renews the link, so a re-struck target becomes the newest.
+            if (e.Mark == MarkKind.Hex && !self && !calmHex && target.IsAlive)
             {
                 HexLinks.Linked(caster, target);
             }

@@ -2,12 +2,14 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using I2.Loc;
 using PerfectRandom.Sulfur.Core.Effects;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Stats;
 using PerfectRandom.Sulfur.Core.Units;
+using Sonity;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -90,21 +92,58 @@ namespace PerfectRandom.Sulfur.Core
     {
         public delegate void OnLanguageChange();
 
-        /// <summary>The loaded asset arrays, each indexed by its enum.</summary>
+        /// <summary>The loaded asset arrays, each indexed by its enum, with the sounds each definition plays.</summary>
         public class AssetSets
         {
-            public ProjectileEffectDefinition[] projectileEffects = new ProjectileEffectDefinition[0];
-            public AttributeEffect[] attributeEffects = new AttributeEffect[0];
-            public ExplosionDefinition[] explosionDefinitions = new ExplosionDefinition[0];
+            public ProjectileEffectDefinition[] projectileEffects = Enum.GetNames(typeof(ProjectileEffect)).Select(n => Named<ProjectileEffectDefinition>(n, d =>
+            {
+                d.soundEventShot = Sound(n + "Shot");
+                d.soundEventImpact = Sound(n + "Impact");
+            })).ToArray();
+            // Every status but UNSET, numbered or named, has a sound as it takes hold and one that loops while it lasts.
+            public AttributeEffect[] attributeEffects = Enumerable.Range(0, (int)EntityAttributes.Count).Select(i => i == 0 ? null
+                : Named<AttributeEffect>("Status" + (EntityAttributes)i, d =>
+                {
+                    d.activateEvent = Sound(d.name + "Activate");
+                    d.loopEvent = Sound(d.name + "Loop", true);
+                })).ToArray();
+            public ExplosionDefinition[] explosionDefinitions = Enum.GetNames(typeof(ExplosionTypes))
+                .Select(n => Named<ExplosionDefinition>(n, d => d.soundEventExplosion = Sound("Explosion" + n))).ToArray();
             public ProjectileDefinition[] projectileTypes = new ProjectileDefinition[0];
-            public List<EntityAttribute> entityAttributes = new List<EntityAttribute>();
+            public List<EntityAttribute> entityAttributes = ((EntityAttributes[])Enum.GetValues(typeof(EntityAttributes)))
+                .Where(a => a != EntityAttributes.UNSET && a != EntityAttributes.Count)
+                .Select(a => Named<EntityAttribute>(a.ToString(), d => d.id = a)).ToList();
+
+            public AssetSets()
+            {
+                // Loaded with the effects, though no definition lists it: the dark bullet effect's loop.
+                Sound("SFX_Bullet_Effect_Dark_Loop_SE", true);
+            }
+
+            internal static T Named<T>(string name, Action<T> fill) where T : ScriptableObject
+            {
+                T asset = ScriptableObject.CreateInstance<T>();
+                asset.name = name;
+                fill(asset);
+                return asset;
+            }
+
+            private static SoundEvent Sound(string name, bool loop = false) =>
+                Named<SoundEvent>(name, s => { s.containsLoop = loop; s.maxLength = loop ? 2f : 1f; });
         }
+
+        // The surfaces the game tells apart, each with its physic material at the same index.
+        private static readonly string[] Surfaces = { "Default", "Stone", "Metal", "Wood" };
 
         public AssetSets assetSets = new AssetSets();
         public ItemDatabase itemDatabase = new ItemDatabase { items = ItemAssets.Load() };
         public RecipeDatabase recipeDatabase = new RecipeDatabase();
-        public List<MaterialSetting> materialSettings = new List<MaterialSetting>();
-        public List<PhysicMaterial> physicMaterials = new List<PhysicMaterial>();
+        public List<MaterialSetting> materialSettings = Surfaces.Select(n => AssetSets.Named<MaterialSetting>(n, m =>
+        {
+            m.soundImpactBullet = AssetSets.Named<SoundEvent>(n + "BulletImpact", s => s.maxLength = 1f);
+            m.soundFootstepPlayer = AssetSets.Named<SoundEvent>(n + "Footstep", s => s.maxLength = 1f);
+        })).ToList();
+        public List<PhysicMaterial> physicMaterials = Surfaces.Select(n => new PhysicMaterial { name = n }).ToList();
         public int defaultPhysicMaterialIndex;
 
         public event OnLanguageChange onLanguageChange;

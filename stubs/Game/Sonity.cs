@@ -1,4 +1,7 @@
-// Stand-in for the Sonity sound library the game ships: sound events and parameters; nothing is played.
+// Stand-in for the Sonity sound library the game ships: sound events and parameters; a play or a stop is printed, nothing is heard.
+using System;
+using System.Globalization;
+using System.Linq;
 using UnityEngine;
 
 namespace Sonity.Internal
@@ -10,24 +13,31 @@ namespace Sonity.Internal
         public bool valueBool;
         public int valueInt;
         public UpdateMode updateMode;
+        private readonly string _shown;
 
         protected SoundParameterInternals(float value, UpdateMode updateMode)
         {
             valueFloat = value;
             this.updateMode = updateMode;
+            _shown = value.ToString("0.##", CultureInfo.InvariantCulture);
         }
 
         protected SoundParameterInternals(bool value, UpdateMode updateMode)
         {
             valueBool = value;
             this.updateMode = updateMode;
+            _shown = value.ToString();
         }
 
         protected SoundParameterInternals(int value, UpdateMode updateMode)
         {
             valueInt = value;
             this.updateMode = updateMode;
+            _shown = value.ToString(CultureInfo.InvariantCulture);
         }
+
+        /// <summary>The parameter's kind and the value it was given, such as "PitchSemitone -4".</summary>
+        public override string ToString() => GetType().Name.Substring("SoundParameter".Length) + " " + _shown;
     }
 }
 
@@ -42,34 +52,40 @@ namespace Sonity
         UpdatePlaying,
     }
 
-    /// <summary>A sound asset. Playing and stopping make no sound here.</summary>
+    /// <summary>A sound asset. Each play and stop writes a line: the sound, where, and the parameters passed.</summary>
     public class SoundEvent : ScriptableObject
     {
         public float maxLength;
         public bool containsLoop;
 
-        public void Play(Transform owner)
-        {
-        }
+        public void Play(Transform owner) => Play(owner, null);
 
         public void Play(Transform owner, SoundParameterInternals[] soundParameters)
         {
+            Print("plays on " + owner.name + " at " + owner.position, soundParameters);
         }
 
-        public void PlayAtPosition(Transform owner, Vector3 position)
-        {
-        }
+        public void PlayAtPosition(Transform owner, Vector3 position) => PlayAtPosition(owner, position, null);
 
         public void PlayAtPosition(Transform owner, Vector3 position, SoundParameterInternals[] soundParameters)
         {
+            Print("plays at " + position, soundParameters);
         }
 
         public void Stop(Transform owner, bool allowFadeOut)
         {
+            Print("stops on " + owner.name, null);
         }
 
         public void StopEverywhere(bool allowFadeOut)
         {
+            Print("stops everywhere", null);
+        }
+
+        private void Print(string what, SoundParameterInternals[] soundParameters)
+        {
+            Console.Out.WriteLine("Sound " + name + " " + what
+                + (soundParameters != null && soundParameters.Length > 0 ? ": " + string.Join(", ", soundParameters.Select(p => p.ToString())) : ""));
         }
 
         public float GetMaxLength() => maxLength;

@@ -64,6 +64,10 @@ namespace PerfectRandom.Sulfur.Core.Units
         public UnitType unitType;
         public FactionIds faction = FactionIds.Monsters;
         public float maxHealth = 100f;
+        /// <summary>How much a body of this kind holds, an attribute of each unit.</summary>
+        public float volatility = 1f;
+        /// <summary>The poison a unit of this kind carries on its skin, a status it is born with.</summary>
+        public float poisonOnTouch;
 
         /// <summary>Creates a living unit of this kind at the position.</summary>
         public Task<Unit> SpawnUnitAsync(MonoBehaviour owner, Vector3 position, Quaternion rotation)
@@ -122,6 +126,8 @@ namespace PerfectRandom.Sulfur.Core.Units
             {
                 faction = definition.faction;
                 Stats.SetBaseAttribute(EntityAttributes.MaxHealth, definition.maxHealth);
+                Stats.SetBaseAttribute(EntityAttributes.Volatility, definition.volatility);
+                Stats.SetStatus(EntityAttributes.PoisonOnTouch, definition.poisonOnTouch, false);
             }
             Stats.SetStatus(EntityAttributes.Health, Stats.GetAttribute(EntityAttributes.MaxHealth), true);
             UnitState = UnitState.Alive;
@@ -225,8 +231,10 @@ namespace PerfectRandom.Sulfur.Core.Units
             bonusMoveSpeed = bonus;
         }
 
+        /// <summary>Bursts the body: nothing of it is left.</summary>
         public void SpawnGibExplosion()
         {
+            Destroy(gameObject);
         }
 
         public void RequestUnitOpacity(float value)
@@ -234,12 +242,13 @@ namespace PerfectRandom.Sulfur.Core.Units
             opacity = value;
         }
 
-        /// <summary>Stand-in only: the last push received, its direction scaled by its force.</summary>
-        public Vector3 lastKnockback;
+        // The force that moves a unit one metre.
+        private const float ForcePerMetre = 200f;
 
+        /// <summary>The unit is pushed along the direction, further the greater the force.</summary>
         public void ReceiveKnockback(Vector3 direction, float force, float orientationSpeed, bool interrupt, bool ragdoll)
         {
-            lastKnockback = direction.normalized * force;
+            transform.position += direction.normalized * (force / ForcePerMetre);
         }
     }
 

@@ -19,12 +19,8 @@ namespace UnholyRites.Tests
             {
                 // A dry unit beside the first is passed over; the fifth soaked one is a hop too far.
                 Run(host, "spawn grunt 0 0 8", "spawn grunt 4 0 8", "spawn grunt 8 0 8", "spawn grunt 12 0 8", "spawn grunt 16 0 8",
-                    "spawn grunt -3 0 8");
-                for (int i = 0; i < 5; i++)
-                {
-                    host.Units[i].Stats.SetStatus(EntityAttributes.Wet, 30f, true);
-                }
-                Run(host, "give staff", "inscribe UNDEFINED1 lightning", "draw UNDEFINED1", "look 0 1 8", "frames 1", "fire 30", "frames 10");
+                    "spawn grunt -3 0 8", "stat 1 Wet 30", "stat 2 Wet 30", "stat 3 Wet 30", "stat 4 Wet 30", "stat 5 Wet 30",
+                    "give staff", "inscribe UNDEFINED1 lightning", "draw UNDEFINED1", "look 0 1 8", "frames 1", "fire 30", "frames 10");
                 float[] health = host.Units.Select(u => u.Stats.GetStatus(EntityAttributes.Health)).ToArray();
                 // 12 on the beam's first tick hops on as 7.2, 4.32 and 2.59, once: the first unit is then shocked.
                 float[] expected = { 100f - 7.2f, 100f - 4.32f, 100f - 2.592f, 100f, 100f };

@@ -23,7 +23,7 @@ namespace UnholyRites.Tests
                 Assert.Contains("Preset 2/" + SpellPresets.All.Length + ": split: two fireballs", log.ToString());
                 Assert.Matches(@"Render \d+/\d+: ", log.ToString());
                 // K steps the sound catalogue on from wherever an earlier bench left it.
-                Assert.Matches(@"\[sound \d+/\d+\] bank/sound\w+  asset=", log.ToString());
+                Assert.Matches(@"\[sound \d+/\d+\] \w+/[\w/]+  asset=", log.ToString());
 
                 // The sound workbench, then the spell workbench, takes the keyboard: the debug cast does nothing.
                 Run(host, "hold L 1", "hold G 2", "frames 30", "hold L 1", "hold P 1", "hold G 2", "frames 30");

@@ -155,18 +155,18 @@ namespace UnholyRites.Tests
         [Fact]
         public void ConcussionPushesAwayAndGatherPullsTowardTheField()
         {
-            var (host, _) = Start();
+            var (host, log) = Start();
             using (host)
             {
+                // Pushed on along the shot, from 8 m out.
                 Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 concussion", "draw UNDEFINED1",
-                    "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 60");
-                Assert.True(host.Units[0].lastKnockback.z > 0f);
+                    "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 60", "status");
+                Assert.Contains("unit 1 grunt Alive health 80/100 at (0, 0, 10.4)", log.ToString());
 
-                // A pull works from a field on the ground, toward its centre.
+                // A pull works from a field on the ground, toward its centre: from 2 m beside it to half a metre.
                 Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 sigil", "inscribe UNDEFINED2 gather", "draw UNDEFINED2",
-                    "spawn grunt 2 0 8", "look 0 0 8", "frames 1", "fire 60", "frames 60");
-                Npc second = host.Units[1];
-                Assert.True(second.lastKnockback.x < 0f, "pulled toward the sigil: " + second.lastKnockback);
+                    "spawn grunt 2 0 8", "look 0 0 8", "frames 1", "fire 60", "frames 60", "status");
+                Assert.Contains("unit 2 grunt Alive health 88/100 at (0.5, 0, 8)", log.ToString());
             }
         }
 
@@ -197,8 +197,8 @@ namespace UnholyRites.Tests
                 Run(host, "give staff", "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 120");
                 Assert.Equal(3, Pools().Length);
 
-                host.Units[0].Stats.SetStatus(EntityAttributes.PoisonOnTouch, 20f, true);
-                Run(host, "frames 240");
+                // The poison wizard carries poison on its skin and sprays it about while it lives.
+                Run(host, "spawn GoblinWizardPoison 20 0 20", "frames 240");
                 Assert.True(Pools().Length >= 6, "the fountain's drops laid " + (Pools().Length - 3));
             }
         }
@@ -210,8 +210,7 @@ namespace UnholyRites.Tests
             using (host)
             {
                 // Crusader damage is what the player's gear gives: each bullet deals it again, and a brand banks it.
-                host.PlayerUnit.Stats.SetBaseAttribute(EntityAttributes.CrusaderDamage, 10f);
-                Run(host, "give staff", "inscribe UNDEFINED1 brand", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 60",
+                Run(host, "stat 0 CrusaderDamage 10", "give staff", "inscribe UNDEFINED1 brand", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 60",
                     "give Weapon_FlickerZip UNDEFINED2", "draw UNDEFINED2", "ammo 50", "reload");
                 for (int shot = 0; shot < 3; shot++)
                 {

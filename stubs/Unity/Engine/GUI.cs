@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: IMGUI. Nothing is drawn; controls hand back the value they were given, or what the host clicked or typed.
+// Stand-in for the Unity engine: IMGUI. Nothing is drawn; controls hand back the value they were given, or what the host clicked, typed, slid or toggled.
 using System;
 
 namespace UnityEngine
@@ -35,6 +35,10 @@ namespace UnityEngine
         private static string s_Focused = "";
         private static string s_Click;
         private static string s_Typed;
+        private static string s_Slid;
+        private static float s_SlideTo;
+        private static string s_Toggled;
+        private static string s_Label = "";
 
         public static GUISkin skin
         {
@@ -56,6 +60,8 @@ namespace UnityEngine
         {
             s_Click = null;
             s_Typed = null;
+            s_Slid = null;
+            s_Toggled = null;
         }
 
         /// <summary>Stand-in only: the host clicks the button showing this text in the next OnGUI pass.</summary>
@@ -63,6 +69,37 @@ namespace UnityEngine
 
         /// <summary>Stand-in only: the host clicks into the next text field drawn and types this over its text.</summary>
         public static void Type(string text) { s_Typed = text; }
+
+        /// <summary>Stand-in only: the host drags the slider beside the label TEXT to this value in the next OnGUI pass.</summary>
+        public static void Slide(string text, float value) { s_Slid = text; s_SlideTo = value; }
+
+        /// <summary>Stand-in only: the host clicks the toggle showing TEXT, or the one beside the label TEXT, in the next OnGUI pass.</summary>
+        public static void Toggle(string text) { s_Toggled = text; }
+
+        /// <summary>A control is known by its text, or else by the label drawn before it, without the marks that show its state.</summary>
+        private static bool Names(string wanted, string text)
+        {
+            string shown = string.IsNullOrWhiteSpace(text) ? s_Label : text;
+            return wanted != null && shown.TrimStart(' ', '●', '▼', '▶').Trim() == wanted;
+        }
+
+        internal static void Labelled(string text) { s_Label = text ?? ""; }
+
+        internal static float TakeSlide(float value, float left, float right)
+        {
+            if (!Names(s_Slid, null)) return value;
+            s_Slid = null;
+            changed = true;
+            return Mathf.Clamp(s_SlideTo, Mathf.Min(left, right), Mathf.Max(left, right));
+        }
+
+        internal static bool TakeToggle(bool value, string text)
+        {
+            if (!Names(s_Toggled, text)) return value;
+            s_Toggled = null;
+            changed = true;
+            return !value;
+        }
 
         /// <summary>The next text field takes the typing, and with it the keyboard focus.</summary>
         internal static string TakeTyped(string text)
@@ -111,19 +148,19 @@ namespace UnityEngine
         public static void FlexibleSpace() { }
         public static void Space(float pixels) { }
 
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, params GUILayoutOption[] options) { }
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Labelled(text);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Labelled(content.text);
 
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.TakeClick(text);
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.TakeClick(content.text);
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => value;
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.TakeToggle(value, text);
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.TakeToggle(value, text);
+        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => GUI.TakeToggle(value, content.text);
 
         public static string TextField(string text, params GUILayoutOption[] options) => GUI.TakeTyped(text);
 
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => GUI.TakeSlide(value, leftValue, rightValue);
     }
 
     public static class GUIUtility
