@@ -59,6 +59,23 @@ namespace UnholyRites.Tests
         }
 
         [Fact]
+        public void FrostTurnsSoakBackToChillExceptOnAUnitStandingInWater()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                // Fire on the first, chilled twice, soaks it and lays water at its feet; the second is as soaked, on dry ground.
+                Run(host, "spawn grunt 0 0 8", "spawn grunt 4 0 8", "give staff", "inscribe UNDEFINED1 frostbolt", "draw UNDEFINED1",
+                    "frames 1", "fire 2", "frames 60", "fire 2", "frames 60", "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball",
+                    "draw UNDEFINED2", "frames 1", "fire 2", "frames 60", "stat 2 Wet 24",
+                    "draw UNDEFINED1", "frames 1", "fire 2", "frames 60", "look 4 1 8", "fire 2", "frames 60", "status");
+                // Frost takes 24 soak as 4.8 chill on top of its own 20, but not from a unit standing in water.
+                Assert.Contains("unit 1 grunt Alive health 44/100 at (0, 0, 8), Cold 20, Wet 24\n", log.ToString());
+                Assert.Contains("unit 2 grunt Alive health 88/100 at (4, 0, 8), Cold 24.8\n", log.ToString());
+            }
+        }
+
+        [Fact]
         public void RadianceFlashesItsCasterAndAFireballDoesNot()
         {
             var (host, _) = Start();

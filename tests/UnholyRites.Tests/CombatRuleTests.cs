@@ -42,6 +42,19 @@ namespace UnholyRites.Tests
         }
 
         [Fact]
+        public void FireDoesDoubleDamageToABurningUnit()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "spawn grunt 0 0 8", "spawn grunt 4 0 8", "stat 1 StatusIsBurning 1", "give staff", "inscribe UNDEFINED1 fireball",
+                    "draw UNDEFINED1", "frames 1", "fire 2", "frames 60", "look 4 1 8", "fire 2", "frames 60", "status");
+                Assert.Contains("unit 1 grunt Alive health 60/100", log.ToString());
+                Assert.Contains("unit 2 grunt Alive health 80/100", log.ToString());
+            }
+        }
+
+        [Fact]
         public void AnOwnBlastCostsTheCasterAFifthUnlessSelfDamageIsOffOrTheProgramSpares()
         {
             var (host, log) = Start(cheats: true);

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnholyRites.Example;
 using UnholyRites.Localization;
 using UnholyRites.Spells;
@@ -33,6 +34,25 @@ namespace UnholyRites.Tests
                 Run(host, "load", "frames 1", "load cheats", "frames 1", "hold G 2", "frames 30");
                 Assert.Equal(1, Count(log, "Cast: "));
                 // Left disarmed: the tools' state outlives the host, as it does the plug-in.
+                Run(host, "load", "frames 1");
+            }
+        }
+
+        [Fact]
+        public void TheSoundWorkbenchsKnobsChangeWhatItPlays()
+        {
+            var (host, log) = Start(cheats: true);
+            using (host)
+            {
+                // The bench plays whichever sound an earlier bench left it at, at the camera, as authored.
+                Run(host, "set Developer/DeveloperMode true", "frames 1", "hold L 1", "click ▶ 播放");
+                string sound = Regex.Match(log.ToString(), @"Sound (\w+) plays at \(0\.00, 1\.60, 0\.00\)\n").Groups[1].Value;
+                Assert.NotEmpty(sound);
+
+                // Two sliders and a toggle, played; held on, it plays at once again; closed, it stops.
+                Run(host, "slide 音高 -12", "toggle 倒放", "slide 音量 6", "click ▶ 播放", "toggle 持续播放", "frames 1", "hold L 1");
+                Assert.Equal(2, Count(log, "Sound " + sound + " plays at (0.00, 1.60, 0.00): PitchSemitone -12, Reverse True, StartPosition 1, VolumeDecibel 6"));
+                Assert.Contains("Sound " + sound + " stops everywhere", log.ToString());
                 Run(host, "load", "frames 1");
             }
         }

@@ -77,7 +77,34 @@ namespace UnholyRites.Tests
                 Assert.Equal(1200f, Plugin.Session.Mana.Current);
             }
         }
-            [Fact]
+        [Fact]
+        public void SpellsPlayTheirElementsSoundsScaledByCostAndADarkSigilHumsWhileItStands()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                // A fireball costs a third of the reference cast: quieter, higher and nearer, where it leaves and where it hits.
+                // A meteor costs twice as much: louder, lower and further, and it lands with the explosion.
+                Run(host, "give staff", "inscribe UNDEFINED1 fireball", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2",
+                    "frames 60", "give longstaff UNDEFINED2", "inscribe UNDEFINED2 meteor", "draw UNDEFINED2", "frames 1", "fire 2", "frames 120");
+                Assert.Contains("Sound FireShot plays at (0.00, 1.60, 1.20): VolumeDecibel -4.75, PitchSemitone 3.17, DistanceScale 0.7\n", log.ToString());
+                Assert.Contains("Sound FireImpact plays at (0.00, 1.56, 7.50): VolumeDecibel -4.75, PitchSemitone 3.17, DistanceScale 0.7\n", log.ToString());
+                Assert.Contains("Sound ExplosionLarge plays at (0.00, 0.00, 4.84): VolumeDecibel 3, PitchSemitone -2, DistanceScale 1.41\n", log.ToString());
+                // With the scaling off every sound plays as authored.
+                Run(host, "set Sound/PowerScaling 0", "fire 2", "frames 120");
+                Assert.Contains("Sound ExplosionLarge plays at (0.00, 0.00, 4.84)\n", log.ToString());
+
+                // The dark sigil's chant, then its loop on the ground for as long as the sigil stands.
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 sigil", "draw UNDEFINED2", "look 0 0 8", "frames 1", "fire 60");
+                Assert.Contains("Sound Status32Activate plays at (0.00, 0.00, 7.81)\n", log.ToString());
+                Assert.Contains("Sound SFX_Bullet_Effect_Dark_Loop_SE plays on UnholyRites ambience at (0.00, 0.00, 7.81)\n", log.ToString());
+                Assert.DoesNotContain("Sound SFX_Bullet_Effect_Dark_Loop_SE stops", log.ToString());
+                Run(host, "frames 600");
+                Assert.Contains("Sound SFX_Bullet_Effect_Dark_Loop_SE stops on UnholyRites ambience", log.ToString());
+            }
+        }
+
+        [Fact]
         public void RefusalsGiveTheirAlertsAndTheBloodPriceIsPaidInHealth()
         {
             var (host, log) = Start();
@@ -149,6 +176,10 @@ namespace UnholyRites.Tests
                 float[] lost = host.Units.Select((u, i) => before[i] - u.Stats.GetStatus(EntityAttributes.Health)).ToArray();
                 Assert.True(lost[4] > 0f);
                 Assert.Equal(new[] { 0f, lost[4] / 2, lost[4] / 2, lost[4] / 2 }, lost.Take(4));
+
+                // Struck again, the oldest link becomes the newest: a sixth hex releases the one after it.
+                Run(host, "look -2 1 8", "fire 2", "frames 60", "spawn grunt 6 0 8", "look 6 1 8", "fire 2", "frames 60");
+                Assert.Equal(new[] { 0f, 100f, 0f, 100f, 100f, 100f }, host.Units.Select(u => u.Stats.GetStatus(EntityAttributes.HexLink)));
             }
         }
 
@@ -189,17 +220,42 @@ namespace UnholyRites.Tests
         }
 
         [Fact]
-        public void PoisonSpillsWhereVenomLandsAndPoisonousEnemiesSpray()
+        public void ThePoisonWizardSpraysPoolsUntilASpellKillsIt()
         {
             var (host, _) = Start();
             using (host)
             {
-                Run(host, "give staff", "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 120");
-                Assert.Equal(3, Pools().Length);
+                // It carries poison on its skin and lobs it about while it lives.
+                Run(host, "spawn GoblinWizardPoison 0 0 8", "frames 240");
+                Assert.True(Pools().Length >= 3, "the fountain's drops laid " + Pools().Length);
 
-                // The poison wizard carries poison on its skin and sprays it about while it lives.
-                Run(host, "spawn GoblinWizardPoison 20 0 20", "frames 240");
-                Assert.True(Pools().Length >= 6, "the fountain's drops laid " + (Pools().Length - 3));
+                Run(host, "give longstaff", "inscribe UNDEFINED1 meteor", "draw UNDEFINED1", "frames 1", "fire 2", "frames 120", "fire 2", "frames 120");
+                Assert.False(host.Units[0].IsAlive);
+                int laid = Pools().Length;
+                Run(host, "frames 240");
+                Assert.Equal(laid, Pools().Length);
+            }
+        }
+
+        [Fact]
+        public void ARiteRaisesEachBodyOnceAndSutureStitchesThreeIntoOneStrongerBody()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "give longstaff", "inscribe UNDEFINED1 meteor", "draw UNDEFINED1", "spawn grunt 0 0 8", "spawn grunt 1 0 8",
+                    "spawn grunt -1 0 8", "frames 1", "fire 2", "frames 120", "fire 2", "frames 120", "give oath_suture PASSIVE_1",
+                    "give gravekeeper UNDEFINED2", "inscribe UNDEFINED2 sigil", "inscribe UNDEFINED2 raise", "draw UNDEFINED2",
+                    "look 0 0 8", "frames 1", "fire 60", "frames 300");
+                Assert.Contains("A rite takes 3 of the dead (mine=True authoritative=True consumes=False, stitched into one x3).", log.ToString());
+                // The bodies burst as they rise: one stitched body stands, three times as strong as one raised alone.
+                Assert.Equal(new[] { false, false, false, true }, host.Units.Select(u => u != null));
+                Assert.Equal(150f, host.Units[3].Stats.GetAttribute(EntityAttributes.MaxHealth));
+
+                // A second rite over the same ground finds none of them.
+                Run(host, "fire 60", "frames 300");
+                Assert.Equal(1, Count(log.ToString(), "A rite takes"));
+                Assert.Equal(4, host.Units.Count);
             }
         }
 
