@@ -128,7 +128,7 @@ namespace PerfectRandom.Sulfur.Core
                 return asset;
             }
 
-            private static SoundEvent Sound(string name, bool loop = false) =>
+            internal static SoundEvent Sound(string name, bool loop = false) =>
                 Named<SoundEvent>(name, s => { s.containsLoop = loop; s.maxLength = loop ? 2f : 1f; });
         }
 
@@ -140,8 +140,8 @@ namespace PerfectRandom.Sulfur.Core
         public RecipeDatabase recipeDatabase = new RecipeDatabase();
         public List<MaterialSetting> materialSettings = Surfaces.Select(n => AssetSets.Named<MaterialSetting>(n, m =>
         {
-            m.soundImpactBullet = AssetSets.Named<SoundEvent>(n + "BulletImpact", s => s.maxLength = 1f);
-            m.soundFootstepPlayer = AssetSets.Named<SoundEvent>(n + "Footstep", s => s.maxLength = 1f);
+            m.soundImpactBullet = AssetSets.Sound(n + "BulletImpact");
+            m.soundFootstepPlayer = AssetSets.Sound(n + "Footstep");
         })).ToList();
         public List<PhysicMaterial> physicMaterials = Surfaces.Select(n => new PhysicMaterial { name = n }).ToList();
         public int defaultPhysicMaterialIndex;
