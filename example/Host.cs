@@ -10,27 +10,35 @@ using BepInEx.Bootstrap;
 using Branedor.Sulfur.ContentLib;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Audio;
+using PerfectRandom.Sulfur.Core.DevTools;
 using PerfectRandom.Sulfur.Core.DataStorage;
 using PerfectRandom.Sulfur.Core.Effects;
 using PerfectRandom.Sulfur.Core.World;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Stats;
 using PerfectRandom.Sulfur.Core.UI;
+using PerfectRandom.Sulfur.Core.UI.Inventory;
+using PerfectRandom.Sulfur.Core.UI.ItemDescription;
 using PerfectRandom.Sulfur.Core.Units;
 using PerfectRandom.Sulfur.Core.Weapons;
 using PerfectRandom.Sulfur.Gameplay;
+using PerfectRandom.Sulfur.Core.Movement;
+using I2.Loc;
+using UnholyRites.Spells.Casting;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
+using UnityEngine.UI;
 
 namespace UnholyRites.Example
 {
     /// <summary>
     /// Plays the host's part: the mod loader loads the content library and the plug-in, the game
-    /// makes a level with the player and loads a save, then events run one per line:
+    /// loads its language, makes a level with the player and loads a save, then events run one per line:
     /// <list type="bullet">
-    /// <item><c>frames N</c> — N frames of 1/60 s: Update, LateUpdate, OnGUI, then the render pass.</item>
+    /// <item><c>frames N</c> — N frames of 1/60 s: Update, LateUpdate (the HUD's refresh among them), OnGUI, then the render pass.</item>
     /// <item><c>hold KEY N</c> — a keyboard key (a letter, F1..F12) held for N frames.</item>
     /// <item><c>fire N</c> / <c>aim N</c> — the attack / aim button held for N frames.</item>
     /// <item><c>give ITEM [SLOT]</c> — an item (content key, its name after "unholy_rites:", or a game item)
@@ -45,14 +53,29 @@ namespace UnholyRites.Example
     /// <item><c>walk X Z</c> — the movement stick held that way (X right, Z ahead) through the frames that follow,
     /// until <c>walk 0 0</c>; the player walks at the speed the game's walker controller gives.</item>
     /// <item><c>drop ITEM X Y Z</c> — an item lying on the floor.</item>
-    /// <item><c>hurt N</c> — the player takes N damage through the game's damage path.</item>
+    /// <item><c>hurt N [UNIT]</c> — the player takes N damage through the game's damage path: a sword's blow, or a blow from
+    /// that unit (numbered as <c>status</c> lists them).</item>
+    /// <item><c>inventory open</c> / <c>inventory close</c> — the inventory screen is shown / hidden.</item>
+    /// <item><c>describe SLOT</c> — the inventory's item description for the slot's item, printed row by row.
+    /// <c>hover ITEM</c> — the description of a carried item, such as a scroll, printed the same way.</item>
+    /// <item><c>drag SLOT FROM TO</c> — the mouse drags the described staff's inscribed row FROM onto row TO (counted from 1),
+    /// then the redrawn description is printed.</item>
+    /// <item><c>price SLOT</c> — the slot's item's price as a shop shows it.</item>
+    /// <item><c>bench SLOT ITEM</c> — the slot's item and a carried item are put on the oil reroll bench, each in the first free
+    /// slot that takes it; what the bench took and would reroll is printed.</item>
+    /// <item><c>loot TABLE [N]</c> / <c>restock VENDOR [N]</c> — N draws from a loot table, the pickups falling ahead of the
+    /// player / N restocks of a vendor; what came out is printed with its count.</item>
+    /// <item><c>mouse DX DY</c> — the mouse turns the view through the camera controller.</item>
+    /// <item><c>menu</c> — the developer spawn menu is filled; its categories are printed with their item counts.</item>
     /// <item><c>set SECTION/KEY VALUE</c> — edits the configuration file, which the plug-in reloads.</item>
     /// <item><c>language NAME</c> — the game loads a language (its name or code) as its options menu does.</item>
     /// <item><c>click TEXT</c> — the mouse clicks the on-screen button showing TEXT; <c>type TEXT</c> — clicks into the
     /// next text field drawn and types TEXT over what it holds. Each takes one frame.</item>
     /// <item><c>load [cheats]</c> — loads another save, with cheats on or off.</item>
-    /// <item><c>status</c> — the player's health, the mana gauge's text, each unit's health and statuses.</item>
+    /// <item><c>status</c> — the player's health and rounds, the view and crosshair, the mana gauge's text, the drawn staff's
+    /// mana, what lies on the floor, the pools and fires, each unit's health, statuses and knockback.</item>
     /// </list>
+    /// The game's alerts and dialogs print a line when they are shown.
     /// Blank lines and lines starting with '#' are skipped; an unknown or malformed line is reported.
     /// </summary>
     public sealed class Host : IDisposable
@@ -78,6 +101,10 @@ namespace UnholyRites.Example
         private readonly string _tempRoot;
         private readonly InputAction _fire = new InputAction("Fire");
         private readonly InputAction _aim = new InputAction("AltFire");
+        private InventoryUI _inventory;
+        private OilRerollStation _bench;
+        private DevToolsManager _devTools;
+        private ExtendedCameraController _view;
 
         public Host(TextWriter output, string root = null, bool cheats = false)
         {
@@ -98,6 +125,8 @@ namespace UnholyRites.Example
             Type[] plugins = new[] { typeof(ContentLibPlugin), typeof(global::UnholyRites.Plugin) }
                 .Where(t => !Chainloader.PluginInfos.ContainsKey(t.GetCustomAttribute<BepInPlugin>().GUID)).ToArray();
             Chainloader.Load(root, plugins);
+            // At boot the game loads its language: on a first start, the device's.
+            Language(LocalizationManager.GetCurrentDeviceLanguage());
             MakeLevel();
             LoadSave(cheats);
         }
@@ -150,7 +179,7 @@ namespace UnholyRites.Example
                 // A value may hold spaces: it is the rest of the line.
                 a = new[] { a[0], a[1], string.Join(" ", a, 2, a.Length - 2) };
             }
-            else if ((a[0] == "click" || a[0] == "type") && a.Length > 2)
+            else if ((a[0] == "click" || a[0] == "type" || a[0] == "language") && a.Length > 2)
             {
                 a = new[] { a[0], string.Join(" ", a, 1, a.Length - 1) };
             }
@@ -173,13 +202,24 @@ namespace UnholyRites.Example
                 case "ammo/2": PlayerUnit.Stats.worldResources[WorldResources.Ammunition] = Int(a[1]); return true;
                 case "spawn/5": return Spawn(a[1], new Vector3(Float(a[2]), Float(a[3]), Float(a[4])));
                 case "wall/4": Wall(new Vector3(Float(a[1]), Float(a[2]), Float(a[3]))); return true;
-                case "hurt/2":
-                    PlayerUnit.ReceiveDamage(Float(a[1]), new DamageSourceData { damageType = DamageTypes.SwordDamage }, default, null);
-                    return true;
+                case "hurt/2": case "hurt/3": return Hurt(Float(a[1]), a.Length > 2 ? Int(a[2]) : 0);
                 case "set/3": return Set(a[1], a[2]);
                 case "language/2": Language(a[1]); return true;
                 case "click/2": GUI.Click(a[1]); Frames(1); return true;
                 case "type/2": GUI.Type(a[1]); Frames(1); return true;
+                case "inventory/2":
+                    if (a[1] != "open" && a[1] != "close") return false;
+                    _inventory.SetState(a[1] == "open" ? UIState.Inventory : UIState.Closed);
+                    return true;
+                case "describe/2": return Describe(Slot(a[1]));
+                case "hover/2": return Hover(a[1]);
+                case "drag/4": return Drag(Slot(a[1]), Int(a[2]), Int(a[3]));
+                case "price/2": return Price(Slot(a[1]));
+                case "bench/3": return Bench(Slot(a[1]), a[2]);
+                case "loot/2": case "loot/3": return Loot(a[1], a.Length > 2 ? Int(a[2]) : 1);
+                case "restock/2": case "restock/3": return Restock(a[1], a.Length > 2 ? Int(a[2]) : 1);
+                case "mouse/3": _view.RotateCamera(Float(a[1]), Float(a[2])); return true;
+                case "menu/1": Menu(); return true;
                 case "load/1": case "load/2": LoadSave(a.Length > 1 && a[1] == "cheats"); return true;
                 case "status/1": Status(); return true;
             }
@@ -368,6 +408,167 @@ namespace UnholyRites.Example
             return true;
         }
 
+        /// <summary>Sets the item description up for an item and prints its rows top to bottom.</summary>
+        private void Describe(InventoryItem item)
+        {
+            _inventory.itemDescription.Setup(item);
+            PrintPanel();
+        }
+
+        private void PrintPanel()
+        {
+            Transform rows = _inventory.itemDescription.transform;
+            for (int i = 0; i < rows.childCount; i++)
+            {
+                ItemDescriptionText row = rows.GetChild(i).GetComponent<ItemDescriptionText>();
+                if (row != null) _out.WriteLine("| " + row.textComp.text);
+            }
+        }
+
+        private bool Describe(InventorySlot slot)
+        {
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
+            {
+                _out.WriteLine("? nothing in " + slot);
+                return true;
+            }
+            Describe(item);
+            return true;
+        }
+
+        /// <summary>The pointer rests on a carried item: its description shows.</summary>
+        private bool Hover(string name)
+        {
+            ItemDefinition definition = FindItem(name);
+            if (definition == null)
+            {
+                _out.WriteLine("? no item named " + name);
+                return true;
+            }
+            Describe(new InventoryItem(definition));
+            return true;
+        }
+
+        /// <summary>
+        /// The mouse takes the described staff's inscribed row FROM and lets it go over row TO: just above
+        /// that row's middle when moving up, just below it when moving down.
+        /// </summary>
+        private bool Drag(InventorySlot slot, int from, int to)
+        {
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
+            {
+                _out.WriteLine("? nothing in " + slot);
+                return true;
+            }
+            ItemDescription panel = _inventory.itemDescription;
+            panel.Setup(item);
+            List<ItemDescriptionText> rows = panel.enchantmentInUse;
+            if (from < 1 || to < 1 || from > rows.Count || to > rows.Count)
+            {
+                _out.WriteLine("? the description of " + slot + " has " + rows.Count + " inscribed rows");
+                return true;
+            }
+            var corners = new Vector3[4];
+            ((RectTransform)rows[to - 1].transform).GetWorldCorners(corners);
+            float height = corners[1].y - corners[0].y;
+            Vector3 over = (corners[0] + corners[1]) / 2f + new Vector3(0f, to < from ? height / 4f : -height / 4f, 0f);
+            var pointer = new PointerEventData
+            {
+                button = PointerEventData.InputButton.Left,
+                position = RectTransformUtility.WorldToScreenPoint(null, over),
+            };
+            ItemDescriptionText held = rows[from - 1];
+            held.GetComponent<IBeginDragHandler>()?.OnBeginDrag(pointer);
+            _out.WriteLine("held: " + held.textComp.text);
+            held.GetComponent<IDragHandler>()?.OnDrag(pointer);
+            held.GetComponent<IEndDragHandler>()?.OnEndDrag(pointer);
+            PrintPanel();
+            return true;
+        }
+
+        private bool Price(InventorySlot slot)
+        {
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
+            {
+                _out.WriteLine("? nothing in " + slot);
+                return true;
+            }
+            _out.WriteLine("price of " + item.itemDefinition.name + ": " + item.PriceBase);
+            return true;
+        }
+
+        /// <summary>Empties the oil reroll bench, then offers it the slot's item and a carried item, each to the first free slot that takes it.</summary>
+        private bool Bench(InventorySlot slot, string name)
+        {
+            ItemDefinition other = FindItem(name);
+            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || other == null)
+            {
+                _out.WriteLine("? nothing in " + slot + " or no item named " + name);
+                return true;
+            }
+            _bench.grids.ForEach(g => g.items.Clear());
+            var placed = new List<string>();
+            foreach (InventoryItem offered in new[] { item, new InventoryItem(other) })
+            {
+                SingleItemPerSlotGrid grid = _bench.grids.FirstOrDefault(g => g.items.Count == 0 && g.PassesFilter(offered));
+                grid?.items.Add(offered);
+                placed.Add(offered.itemDefinition.name + (grid == null ? " refused"
+                    : grid.filterType == ItemFilterType.Oil ? " in the oil slot" : " in the any slot"));
+            }
+            _bench.UpdateCombination();
+            _out.WriteLine("bench: " + string.Join(", ", placed) + "; reroll "
+                + (_bench.itemsToReroll.Count == 0 ? "nothing" : string.Join(", ", _bench.itemsToReroll.Select(i => i.itemDefinition.name)))
+                + ", confirm " + (_bench.rerollConfirmButton.interactable ? "on" : "off"));
+            return true;
+        }
+
+        // ------------------------------------------------------------ loot, vendors and the developer menu
+
+        private bool Loot(string table, int count)
+        {
+            if (!LootManager.Instance.lootTables.TryGetValue(table, out List<LootEntry> entries))
+            {
+                _out.WriteLine("? no loot table named " + table + " (" + string.Join(", ", LootManager.Instance.lootTables.Keys) + ")");
+                return true;
+            }
+            Vector3 ahead = PlayerUnit.transform.position + PlayerUnit.transform.forward * 2f;
+            var drawn = new List<ItemDefinition>();
+            for (int i = 0; i < count; i++)
+            {
+                Pickup pickup = LootManager.Instance.SpawnLootFrom(entries, ahead, false, null);
+                if (pickup != null) drawn.Add(pickup.ItemSO);
+            }
+            _out.WriteLine("loot " + table + ", " + count + " draws: " + Tally(drawn));
+            return true;
+        }
+
+        private bool Restock(string vendorId, int count)
+        {
+            Vendor vendor = TradeManager.Instance.Find(vendorId);
+            if (vendor == null)
+            {
+                _out.WriteLine("? no vendor named " + vendorId + " (" + string.Join(", ", TradeManager.Instance.vendors.Select(v => v.vendorId)) + ")");
+                return true;
+            }
+            var stocked = new List<ItemDefinition>();
+            for (int i = 0; i < count; i++)
+            {
+                vendor.Restock();
+                stocked.AddRange(vendor.inStock);
+            }
+            _out.WriteLine("restock " + vendorId + ", " + count + " times: " + Tally(stocked));
+            return true;
+        }
+
+        private static string Tally(List<ItemDefinition> items)
+            => items.Count == 0 ? "nothing" : string.Join(", ", items.GroupBy(i => i.name).Select(g => g.Key + " x" + g.Count()));
+
+        private void Menu()
+        {
+            _devTools.PopulateSpawnMenuItems();
+            _out.WriteLine("menu: " + string.Join(", ", _devTools.itemListsByCategory.Select(c => c.Key + " " + c.Value.Count)));
+        }
+
         // ------------------------------------------------------------ units and status
 
         private bool Spawn(string kind, Vector3 at)
@@ -378,6 +579,19 @@ namespace UnholyRites.Example
                 return true;
             }
             definition.SpawnUnitAsync(PluginBehaviour, at, Quaternion.LookRotation(-at.normalized == Vector3.zero ? Vector3.back : -at.normalized)).Wait();
+            return true;
+        }
+
+        /// <summary>A blow on the player: a sword's, or one from a unit numbered as the status lists them.</summary>
+        private bool Hurt(float damage, int unit)
+        {
+            if (unit < 0 || unit > Units.Count)
+            {
+                _out.WriteLine("? no unit " + unit + " (" + Units.Count + " spawned)");
+                return true;
+            }
+            PlayerUnit.ReceiveDamage(damage, unit == 0 ? new DamageSourceData { damageType = DamageTypes.SwordDamage }
+                : new DamageSourceData { damageType = DamageTypes.Default, sourceUnit = Units[unit - 1] }, default, null);
             return true;
         }
 
@@ -392,11 +606,33 @@ namespace UnholyRites.Example
 
         private void Status()
         {
-            _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "player health {0:0.#}/{1:0.#}",
-                PlayerUnit.Stats.GetStatus(EntityAttributes.Health), PlayerUnit.Stats.GetAttribute(EntityAttributes.MaxHealth)));
-            AmmoCounter counter = UnityEngine.Object.FindAnyObjectByType<PlayerHUD>()._lastActiveAmmoCounter;
+            _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "player health {0:0.#}/{1:0.#}, rounds {2}",
+                PlayerUnit.Stats.GetStatus(EntityAttributes.Health), PlayerUnit.Stats.GetAttribute(EntityAttributes.MaxHealth),
+                PlayerUnit.Stats.GetWorldResource(WorldResources.Ammunition)));
+            PlayerHUD hud = UnityEngine.Object.FindAnyObjectByType<PlayerHUD>();
+            _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "view yaw {0:0.#} pitch {1:0.#}, crosshair {2}",
+                _view.currentYAngle, _view.currentXAngle, hud.crosshairVisible ? "on" : "off"));
+            AmmoCounter counter = hud._lastActiveAmmoCounter;
             _out.WriteLine("mana gauge " + (counter == null ? "(none)"
                 : counter.storageText != null && counter.storageText.enabled ? "'" + counter.storageText.text + "'" : "(no text)"));
+            if (global::UnholyRites.Staves.HeldStaff.Item != null)
+            {
+                ManaPool mana = global::UnholyRites.Plugin.Session.Mana;
+                _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "staff mana {0:0}/{1:0}", mana.Current, mana.Capacity));
+            }
+            foreach (var lying in UnityEngine.Object.FindObjectsByType<Pickup>(FindObjectsSortMode.None)
+                .GroupBy(p => p.ItemSO.name + " at " + p.transform.position.ToString("0.#")))
+            {
+                _out.WriteLine("pickup " + lying.Key + (lying.Count() > 1 ? " x" + lying.Count() : ""));
+            }
+            foreach (BloodDecal pool in UnityEngine.Object.FindObjectsByType<BloodDecal>(FindObjectsSortMode.None))
+            {
+                if (pool.data != null) _out.WriteLine("pool " + pool.data.bloodType + " at " + pool.transform.position.ToString("0.#"));
+            }
+            foreach (FireSpreader fire in UnityEngine.Object.FindObjectsByType<FireSpreader>(FindObjectsSortMode.None))
+            {
+                _out.WriteLine("fire " + fire.size + " at " + fire.transform.position.ToString("0.#"));
+            }
             for (int i = 0; i < Units.Count; i++)
             {
                 Npc unit = Units[i];
@@ -404,10 +640,11 @@ namespace UnholyRites.Example
                 string statuses = string.Join(", ", unit.Stats.statuses
                     .Where(s => s.Key != EntityAttributes.Health && s.Value != 0f)
                     .Select(s => s.Key + " " + s.Value.ToString("0.#", CultureInfo.InvariantCulture)));
-                _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "unit {0} {1} {2} health {3:0.#}/{4:0.#} at {5}{6}",
+                _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "unit {0} {1} {2} health {3:0.#}/{4:0.#} at {5}{6}{7}",
                     i + 1, unit.name, unit.UnitState, unit.Stats.GetStatus(EntityAttributes.Health),
                     unit.Stats.GetAttribute(EntityAttributes.MaxHealth), unit.transform.position.ToString("0.#"),
-                    statuses.Length > 0 ? ", " + statuses : ""));
+                    statuses.Length > 0 ? ", " + statuses : "",
+                    unit.lastKnockback != Vector3.zero ? ", knockback " + unit.lastKnockback.ToString("0.#") : ""));
             }
         }
 
@@ -572,11 +809,27 @@ namespace UnholyRites.Example
             eyes.transform.SetParent(body.transform, false);
             eyes.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             eyes.AddComponent<Camera>();
+            _view = eyes.AddComponent<ExtendedCameraController>();
 
             game.PlayerUnit = PlayerUnit;
             game.Players.Add(new Player { playerUnit = PlayerUnit });
             game.EquipmentManager = Equipment;
             new GameObject("HUD", typeof(RectTransform)).AddComponent<PlayerHUD>();
+
+            // The inventory screen with its item description, the oil reroll bench (an oil slot and a slot
+            // for anything) and the developer menu.
+            _inventory = new GameObject("Inventory").AddComponent<InventoryUI>();
+            _inventory.itemDescription = new GameObject("Description", typeof(RectTransform)).AddComponent<ItemDescription>();
+            UIManager.Instance.InventoryUI = _inventory;
+            _bench = new GameObject("OilRerollStation").AddComponent<OilRerollStation>();
+            _bench.rerollConfirmButton = _bench.gameObject.AddComponent<Button>();
+            foreach (ItemFilterType filter in new[] { ItemFilterType.Oil, ItemFilterType.None })
+            {
+                SingleItemPerSlotGrid grid = _bench.gameObject.AddComponent<SingleItemPerSlotGrid>();
+                grid.filterType = filter;
+                _bench.grids.Add(grid);
+            }
+            _devTools = new GameObject("DevTools").AddComponent<DevToolsManager>();
         }
 
         /// <summary>

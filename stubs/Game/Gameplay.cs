@@ -34,6 +34,12 @@ namespace PerfectRandom.Sulfur.Gameplay
             ItemDefinition definition = item != null ? item.itemDefinition : null;
             crosshairVisible = definition != null && definition.showCrosshair;
         }
+
+        /// <summary>The game refreshes the HUD once a frame.</summary>
+        private void LateUpdate()
+        {
+            ManualUpdate();
+        }
     }
 
     /// <summary>The bench that rerolls oils: the items in its grids make the combination.</summary>

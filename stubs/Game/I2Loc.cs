@@ -116,6 +116,20 @@ namespace I2.Loc
         public static string CurrentLanguage { get; set; } = "English";
         public static string CurrentLanguageCode { get; set; } = "en";
 
+        /// <summary>The device's language, by the name the game's languages go by.</summary>
+        public static string GetCurrentDeviceLanguage(bool force = false)
+        {
+            switch (Application.systemLanguage)
+            {
+                case SystemLanguage.Chinese:
+                case SystemLanguage.ChineseSimplified:
+                    return "Chinese (Simplified)";
+                case SystemLanguage.ChineseTraditional:
+                    return "Chinese (Traditional)";
+            }
+            return Application.systemLanguage.ToString();
+        }
+
         public static void AddSource(LanguageSourceData source)
         {
             if (source != null && !Sources.Contains(source)) Sources.Add(source);

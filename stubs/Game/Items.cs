@@ -253,8 +253,10 @@ namespace PerfectRandom.Sulfur.Core.Items
         {
             this.itemDefinition = itemDefinition;
             durability = itemDefinition != null ? itemDefinition.maxDurability : 0f;
-            // A new item learns which attachments fit it; the stock kinds name none of their own.
-            SetCompatibleAttachments(new List<ItemDefinition>());
+            // A new item learns which attachments fit it: the insurance fits every gun; the stock kinds name no other.
+            var fits = new List<ItemDefinition>();
+            if (itemDefinition is WeaponSO) fits.Add(AssetAccess.GetAsset(ItemIds.Attachment_Insurance));
+            SetCompatibleAttachments(fits);
         }
 
         /// <summary>Uses one up; the recipes the item teaches are learned by the active save.</summary>
@@ -438,7 +440,7 @@ namespace PerfectRandom.Sulfur.Core.Items
 
     /// <summary>
     /// The game's own item assets as the asset loader reads them in: every item named in code, a
-    /// passive enhancement, a box of ammunition, and each enchanting scroll with the enchantment it inscribes.
+    /// passive enhancement, a calibre mod, a box of ammunition, and each enchanting scroll with the enchantment it inscribes.
     /// </summary>
     public static class ItemAssets
     {
@@ -474,6 +476,7 @@ namespace PerfectRandom.Sulfur.Core.Items
                     i.slotType = SlotType.Enhancement;
                     i.modifiersOnInventoryNew.Add(new ModifierContainer());
                 }),
+                Item<ItemDefinition>(new ItemId(42), "CaliberMod_Default", i => i.modifiesCaliber = CaliberTypes.Default),
                 Item<ItemDefinition>(new ItemId(41), "Ammo_Box", i =>
                 {
                     i.useType = UseType.Consumable;

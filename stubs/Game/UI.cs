@@ -1,4 +1,4 @@
-// Stand-in for the game's UI: alerts and dialogs as records, the inventory screen state and the item description's rows.
+// Stand-in for the game's UI: alerts and dialogs as records and printed lines, the inventory screen state and the item description's rows.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using I2.Loc;
@@ -26,6 +26,7 @@ namespace PerfectRandom.Sulfur.Core.UI
         public void ShowSmallAlert(string text, float duration, UISounds sound = default)
         {
             alertsShown.Add(text);
+            System.Console.Out.WriteLine("Alert: " + text);
         }
 
         /// <summary>Shows the "TutorialHints/" term of the key and records the key as shown in the save.</summary>
@@ -33,6 +34,7 @@ namespace PerfectRandom.Sulfur.Core.UI
         {
             string text = LocalizationManager.GetTermTranslation("TutorialHints/" + key) ?? key;
             dialogsShown.Add(text);
+            System.Console.Out.WriteLine("Dialog: " + text);
             SulfurSaveState save = SulfurSaveState.active;
             if (save != null && save.INFORMATION_DIALOGS_SHOWN != null && !save.INFORMATION_DIALOGS_SHOWN.Contains(key))
                 save.INFORMATION_DIALOGS_SHOWN.Add(key);
@@ -63,9 +65,11 @@ namespace PerfectRandom.Sulfur.Core.UI.Inventory
 
 namespace PerfectRandom.Sulfur.Core.UI.ItemDescription
 {
-    /// <summary>The item panel: one text row per line, enchantment rows kept apart.</summary>
+    /// <summary>The item panel: one text row per line, enchantment rows kept apart, stacked top to bottom.</summary>
     public class ItemDescription : MonoBehaviour
     {
+        private const float RowHeight = 30f;
+
         /// <summary>The row labels in the current language.</summary>
         public class LocalizedTexts
         {
@@ -114,7 +118,16 @@ namespace PerfectRandom.Sulfur.Core.UI.ItemDescription
             ItemDescriptionText row = go.AddComponent<ItemDescriptionText>();
             row.textComp = go.AddComponent<TextMeshProUGUI>();
             row.textComp.text = text;
+            ((RectTransform)go.transform).sizeDelta = new Vector2(400f, RowHeight);
+            Layout();
             return row;
+        }
+
+        /// <summary>The panel's vertical layout: each row one row height below the one before it.</summary>
+        private void Layout()
+        {
+            for (int i = 0; i < Parent.childCount; i++)
+                Parent.GetChild(i).localPosition = new Vector3(0f, -i * RowHeight, 0f);
         }
 
         /// <summary>Fills the panel for an item, over whatever is already there.</summary>
@@ -163,6 +176,7 @@ namespace PerfectRandom.Sulfur.Core.UI.ItemDescription
         {
             ItemDescriptionText row = NewRow(text);
             row.transform.SetSiblingIndex(index);
+            Layout();
             index++;
             textInUse.Add(row);
         }
