@@ -45,7 +45,7 @@ namespace UnholyRites.Example
     /// into an equipment slot (default UNDEFINED1).</item>
     /// <item><c>draw SLOT</c> / <c>holster</c> — takes the slot's weapon in hand / puts it away.</item>
     /// <item><c>inscribe SLOT SPELL</c> — uses the spell's scroll on the item in the slot.</item>
-    /// <item><c>fit SLOT ITEM</c> — fits an attachment to the item in the slot. <c>throw SLOT</c> — the throw key on the slot's throwable.</item>
+    /// <item><c>fit SLOT ITEM</c> — fits an attachment or a calibre mod to the item in the slot. <c>throw SLOT</c> — the throw key on the slot's throwable.</item>
     /// <item><c>reload</c> — the reload key. <c>ammo N</c> — the player carries N rounds.</item>
     /// <item><c>spawn UNIT X Y Z</c> — a unit (grunt, or a named game unit) at a point; the player stands at 0 0 0 looking along +Z.</item>
     /// <item><c>wall X Y Z</c> — a wall of the level standing on a point: 4 m wide (X), 3 m high, 0.2 m thick (Z).</item>
@@ -374,7 +374,7 @@ namespace UnholyRites.Example
             return true;
         }
 
-        /// <summary>Fits an attachment to an item, as the inventory does: only where it fits.</summary>
+        /// <summary>Fits an attachment or a calibre mod to an item, as the inventory does: only where it fits.</summary>
         private bool Fit(InventorySlot slot, string name)
         {
             ItemDefinition part = FindItem(name);
@@ -383,7 +383,7 @@ namespace UnholyRites.Example
                 _out.WriteLine("? nothing in " + slot + " or no item named " + name);
                 return true;
             }
-            if (!item.IsAttachmentCompatible(part))
+            if (part.modifiesCaliber != CaliberTypes.None ? !item.CanRecieveCaliberMod() : !item.IsAttachmentCompatible(part))
             {
                 _out.WriteLine(name + " does not fit " + item.itemDefinition.name + ".");
                 return true;

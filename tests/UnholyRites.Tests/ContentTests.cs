@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
 using Branedor.Sulfur.ContentLib;
 using PerfectRandom.Sulfur.Core;
@@ -12,6 +13,7 @@ using PerfectRandom.Sulfur.Core.UI;
 using PerfectRandom.Sulfur.Core.UI.Inventory;
 using UnholyRites.Content;
 using UnholyRites.Example;
+using UnholyRites.Localization;
 using UnityEngine;
 using Xunit;
 using static UnholyRites.Tests.HostJobsTests;
@@ -78,37 +80,44 @@ namespace UnholyRites.Tests
         [Fact]
         public void LootAndShopsFollowTheirGatesAndANamedUnitPaysItsScroll()
         {
-            using (Host host = Start().host)
+            var (host, log) = Start();
+            using (host)
             {
                 UnityEngine.Random.InitState(7);
-                Vendor fex = TradeManager.Instance.Find(Acquisition.FexShuen), magus = TradeManager.Instance.Find(Acquisition.BlondMagus);
 
                 // No staff drawn yet: no scroll drops and only the ungated staff is sold.
-                Assert.DoesNotContain(Draws("Act_01_Sewers", 200), k => k != null && k.Contains("scroll_"));
-                Assert.DoesNotContain(Draws("Act_01_Dungeon", 2000), k => k != null && k.Contains("page_"));
-                Assert.Equal(new[] { Ns + "staff" }, Restocks(fex, 30).Distinct());
-                Assert.Empty(Restocks(magus, 30));
+                Assert.DoesNotContain("scroll_", Printed(host, log, "loot Act_01_Sewers 200"));
+                Assert.DoesNotContain("page_", Printed(host, log, "loot Act_01_Dungeon 2000"));
+                Assert.Equal(new[] { Ns + "staff" }, ModItems(Printed(host, log, "restock FexShuen 30")));
+                Assert.Empty(ModItems(Printed(host, log, "restock BlondMagus 30")));
 
-                // Lucia pays her raise scroll all the same.
-                Run(host, "spawn BlackGuildLucia 0 0 5");
-                host.Units[0].Die();
-                Assert.Equal(Ns + "scroll_raise", SpellContent.ItemKeyOf(LootManager.Instance.spawnedPickups.Last().ItemSO));
+                // Lucia pays her raise scroll all the same: shot down, she leaves it on the floor.
+                Run(host, "spawn BlackGuildLucia 0 0 5", "give Weapon_FlickerZip", "draw UNDEFINED1", "ammo 50", "reload", "look 0 1 5");
+                for (int shot = 0; shot < 10 && host.Units[0].IsAlive; shot++)
+                {
+                    Run(host, "fire 1", "frames 5");
+                }
+                Assert.Contains("pickup " + Ns + "scroll_raise at ", Printed(host, log, "status"));
 
                 Run(host, "give staff", "draw UNDEFINED1", "frames 1");
                 // Global is every table that holds the game's own scrolls: not the shanty's.
                 Assert.Equal(ScrollTiers.FirstTier.Select(SpellContent.ScrollKey).OrderBy(k => k),
-                    Draws("Act_01_Sewers", 200).Where(k => k != null && k.Contains("scroll_")).Distinct().OrderBy(k => k));
-                Assert.DoesNotContain(Draws("Act_01_Shanty", 200), k => k != null && k.Contains("scroll_"));
-                Assert.Contains(Ns + "page_raise", Draws("Act_01_Dungeon", 2000));
-                List<string> fexStock = Restocks(fex, 40), magusStock = Restocks(magus, 80);
-                Assert.Contains(Ns + "scroll_fireball", fexStock);
-                Assert.Equal(80, magusStock.Count(k => k == Ns + "twinstaff"));
+                    ModItems(Printed(host, log, "loot Act_01_Sewers 200")).Where(k => k.Contains("scroll_")).OrderBy(k => k));
+                Assert.DoesNotContain("scroll_", Printed(host, log, "loot Act_01_Shanty 200"));
+                Assert.Contains(Ns + "page_raise", Printed(host, log, "loot Act_01_Dungeon 2000"));
+                Assert.Contains(Ns + "scroll_fireball", Printed(host, log, "restock FexShuen 40"));
+                string magusStock = Printed(host, log, "restock BlondMagus 80");
+                Assert.Contains(Ns + "twinstaff x80", magusStock);
                 Assert.Contains(Ns + "martyr_beads", magusStock);
 
                 // A learned page stays out of the draws.
                 SpellContent.TryGetItem(Ns + "page_raise", out ItemDefinition page);
                 new InventoryItem(page).Consume();
-                Assert.DoesNotContain(Ns + "page_raise", Draws("Act_01_Dungeon", 2000));
+                Assert.DoesNotContain(Ns + "page_raise", Printed(host, log, "loot Act_01_Dungeon 2000"));
+
+                // Another save has drawn no staff yet.
+                Run(host, "load");
+                Assert.DoesNotContain("scroll_", Printed(host, log, "loot Act_01_Sewers 200"));
             }
         }
 
@@ -132,26 +141,23 @@ namespace UnholyRites.Tests
         }
 
         [Fact]
-        public void FirstTimeHintsShowOncePerSave()
+        public void FirstTimeHintsShowOncePerSaveInTheLanguageLoadedAtStart()
         {
-            using (Host host = Start().host)
+            // As in a new process, the plug-in's terms come with the first run of the game's language routine.
+            HarmonyLib.AccessTools.Field(typeof(Patches.LanguageSourcesLoadedPatch), "_fired").SetValue(null, false);
+            var (host, log) = Start();
+            using (host)
             {
-                InventoryUI inventory = new GameObject("Inventory").AddComponent<InventoryUI>();
-                List<string> shown = UIManager.Instance.dialogsShown;
-                inventory.SetState(UIState.Inventory);
-                Assert.Empty(shown);
+                Assert.DoesNotContain("Dialog: ", Printed(host, log, "inventory open"));
 
-                Run(host, "give staff");
-                inventory.SetState(UIState.Inventory);
-                inventory.SetState(UIState.Closed);
-                inventory.SetState(UIState.Inventory);
-                Run(host, "inscribe UNDEFINED1 fireball", "give longstaff UNDEFINED2", "inscribe UNDEFINED2 venom");
-                Assert.Equal(2, shown.Count);
+                string shown = Printed(host, log, "give staff", "inventory open", "inventory close", "inventory open",
+                    "inscribe UNDEFINED1 fireball", "give longstaff UNDEFINED2", "inscribe UNDEFINED2 venom");
+                Assert.Equal(2, Regex.Matches(shown, "Dialog: ").Count);
+                Assert.Contains("Dialog: " + SpellTerms.StaffHint.English, shown);
+                Assert.Contains("Dialog: " + SpellTerms.OrderHint.English, shown);
                 Assert.Equal(new[] { FirstTimeHints.StaffKey, FirstTimeHints.OrderKey }, SulfurSaveState.active.INFORMATION_DIALOGS_SHOWN);
 
-                Run(host, "load");
-                inventory.SetState(UIState.Inventory);
-                Assert.Equal(3, shown.Count);
+                Assert.Contains("Dialog: " + SpellTerms.StaffHint.English, Printed(host, log, "load", "inventory open"));
             }
         }
 
@@ -190,30 +196,9 @@ namespace UnholyRites.Tests
             }
         }
 
-        private static List<string> Draws(string table, int count)
-        {
-            var keys = new List<string>();
-            for (int i = 0; i < count; i++)
-            {
-                Pickup pickup = LootManager.Instance.SpawnLootFrom(LootManager.Instance.lootTables[table], Vector3.zero, false, null);
-                keys.Add(SpellContent.ItemKeyOf(pickup.ItemSO));
-                UnityEngine.Object.DestroyImmediate(pickup.gameObject);
-            }
-            LootManager.Instance.spawnedPickups.Clear();
-            return keys;
-        }
-
-        /// <summary>The library's items on the shelf over that many restocks.</summary>
-        private static List<string> Restocks(Vendor vendor, int count)
-        {
-            var keys = new List<string>();
-            for (int i = 0; i < count; i++)
-            {
-                vendor.Restock();
-                keys.AddRange(vendor.inStock.Select(SpellContent.ItemKeyOf).Where(k => k != null));
-            }
-            return keys;
-        }
+        /// <summary>The mod's items a loot or restock event printed, each once.</summary>
+        private static IEnumerable<string> ModItems(string printed)
+            => Regex.Matches(printed, Regex.Escape(Ns) + @"\w+").Select(m => m.Value).Distinct();
 
         private static string Spells(Host host, InventorySlot slot)
             => string.Join(",", host.Equipment.EquippedItems[slot].enchantments.Select(e => SpellContent.TryGetSpell(e, out var k) ? k.Value : "?"));

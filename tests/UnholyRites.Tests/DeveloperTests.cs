@@ -83,16 +83,15 @@ namespace UnholyRites.Tests
         [Fact]
         public void TheModsTextFollowsTheGamesLanguageThroughI2()
         {
+            // The plug-in registers once per process, when the game's language routine first ends, at start:
+            // as in a new process, an earlier host's run of the routine is forgotten.
+            HarmonyLib.AccessTools.Field(typeof(Patches.LanguageSourcesLoadedPatch), "_fired").SetValue(null, false);
             var (host, log) = Start();
             using (host)
             {
-                // The plug-in registers once per process, when the game's language routine first ends:
-                // as in a new process, an earlier host's run of the routine is forgotten.
-                HarmonyLib.AccessTools.Field(typeof(Patches.LanguageSourcesLoadedPatch), "_fired").SetValue(null, false);
-                Run(host, "language English");
                 Assert.Contains("Localization registered: 10 terms across 3 languages. Current: English (en), mod text in English", log.ToString());
 
-                Run(host, "language zh-TW", "give staff", "draw UNDEFINED1", "frames 1", "give staff UNDEFINED2", "draw UNDEFINED2", "frames 1", "fire 2");
+                Run(host, "language Chinese (Traditional)", "give staff", "draw UNDEFINED1", "frames 1", "give staff UNDEFINED2", "draw UNDEFINED2", "frames 1", "fire 2");
                 Assert.Contains(SpellTerms.StaffEmpty.Traditional, host.Alerts);
                 Assert.Contains("法杖上沒有法術。", log.ToString());
                 Run(host, "language English");

@@ -1,17 +1,10 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Branedor.Sulfur.ContentLib;
-using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.DevTools;
-using PerfectRandom.Sulfur.Core.Items;
-using PerfectRandom.Sulfur.Core.Movement;
-using PerfectRandom.Sulfur.Gameplay;
 using UnholyRites.Content;
 using UnholyRites.Example;
 using UnholyRites.Rendering;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 using static UnholyRites.Tests.HostJobsTests;
 
@@ -23,72 +16,42 @@ namespace UnholyRites.Tests
         [Fact]
         public void AHeldStaffShowsTheCrosshairIsPricedOnItsChambersAndTakesNoCaliberMod()
         {
-            var (host, _) = Start();
+            var (host, log) = Start();
             using (host)
             {
-                PlayerHUD hud = Object.FindAnyObjectByType<PlayerHUD>();
-                Run(host, "give Weapon_FlickerZip", "draw UNDEFINED1", "frames 1");
-                hud.ManualUpdate();
-                Assert.False(hud.crosshairVisible);
-                Run(host, "give staff UNDEFINED2", "draw UNDEFINED2", "frames 1");
-                hud.ManualUpdate();
-                Assert.True(hud.crosshairVisible);
+                Assert.Contains("crosshair off", Printed(host, log, "give Weapon_FlickerZip", "draw UNDEFINED1", "frames 1", "status"));
+                Assert.Contains("crosshair on", Printed(host, log, "give staff UNDEFINED2", "draw UNDEFINED2", "frames 1", "status"));
 
                 // 2000 for the staff, three quarters of 800 for the chamber, nothing for the insurance.
-                InventoryItem staff = host.Equipment.EquippedItems[InventorySlot.UNDEFINED2];
-                staff.SetCompatibleAttachments(new List<ItemDefinition> { AssetAccess.GetAsset(ItemIds.Attachment_Insurance) });
-                Run(host, "fit UNDEFINED2 Attachment_Insurance", "fit UNDEFINED2 chamber_cell");
-                Assert.Equal(2, staff.attachments.Count);
-                Assert.Equal(2600, staff.PriceBase);
-                Assert.Equal(100, host.Equipment.EquippedItems[InventorySlot.UNDEFINED1].PriceBase);
-
-                Assert.False(staff.CanRecieveCaliberMod());
-                Assert.True(host.Equipment.EquippedItems[InventorySlot.UNDEFINED1].CanRecieveCaliberMod());
+                string shop = Printed(host, log, "fit UNDEFINED2 Attachment_Insurance", "fit UNDEFINED2 chamber_cell",
+                    "price UNDEFINED2", "price UNDEFINED1", "fit UNDEFINED2 CaliberMod_Default", "fit UNDEFINED1 CaliberMod_Default");
+                Assert.Contains("price of " + Host.PluginGuid + ":staff: 2600", shop);
+                Assert.Contains("price of Weapon_FlickerZip: 100", shop);
+                Assert.Equal("CaliberMod_Default does not fit " + Host.PluginGuid + ":staff.", shop.Split('\n').Single(l => l.Contains("does not fit")));
             }
         }
 
         [Fact]
         public void TheRerollBenchKeepsOutSpellScrollsTheSpawnMenuListsTheModsItemsAndAnOpenPanelHoldsTheCamera()
         {
-            var (host, _) = Start(cheats: true);
+            var (host, log) = Start(cheats: true);
             using (host)
             {
-                Assert.True(ContentManifest.TryGetItem(Host.PluginGuid + ":scroll_fireball", out ItemDefinition spell));
-                var scroll = new InventoryItem(spell);
-                var oil = new InventoryItem(AssetAccess.GetAsset(ItemIds.Enchantment_Fire));
-                var bench = new GameObject("Bench").AddComponent<OilRerollStation>();
-                bench.rerollConfirmButton = bench.gameObject.AddComponent<Button>();
-                SingleItemPerSlotGrid oilSlot = bench.gameObject.AddComponent<SingleItemPerSlotGrid>();
-                oilSlot.filterType = ItemFilterType.Oil;
-                SingleItemPerSlotGrid anySlot = bench.gameObject.AddComponent<SingleItemPerSlotGrid>();
-                bench.grids.AddRange(new[] { oilSlot, anySlot });
-                Assert.False(oilSlot.PassesFilter(scroll));
-                Assert.True(oilSlot.PassesFilter(oil));
-                Assert.True(anySlot.PassesFilter(scroll));
+                // The oil slot refuses the scroll, which the other slot takes; the reroll leaves it out.
+                string scroll = Host.PluginGuid + ":scroll_fireball";
+                Run(host, "give scroll_fireball");
+                Assert.Contains("bench: " + scroll + " in the any slot, Enchantment_Fire in the oil slot; reroll Enchantment_Fire, confirm on",
+                    Printed(host, log, "bench UNDEFINED1 Enchantment_Fire"));
+                Assert.Contains("bench: " + scroll + " in the any slot, " + Host.PluginGuid + ":scroll_frostbolt refused; reroll nothing, confirm off",
+                    Printed(host, log, "bench UNDEFINED1 scroll_frostbolt"));
 
-                // A scroll that got onto the bench another way is left out of the reroll.
-                anySlot.items.Add(scroll);
-                bench.UpdateCombination();
-                Assert.Empty(bench.itemsToReroll);
-                Assert.False(bench.rerollConfirmButton.interactable);
-                oilSlot.items.Add(oil);
-                bench.UpdateCombination();
-                Assert.Equal(new[] { oil }, bench.itemsToReroll);
-                Assert.True(bench.rerollConfirmButton.interactable);
-
-                var devTools = new GameObject("DevTools").AddComponent<DevToolsManager>();
-                devTools.PopulateSpawnMenuItems();
+                Assert.Contains("Unholy Rites " + SpellContent.SpawnableItems.Count, Printed(host, log, "menu"));
                 Assert.Equal(SpellContent.SpawnableItems.Select(i => i.id).OrderBy(i => i.ToString()),
-                    devTools.itemListsByCategory["Unholy Rites"].Keys.OrderBy(i => i.ToString()));
+                    Object.FindAnyObjectByType<DevToolsManager>().itemListsByCategory["Unholy Rites"].Keys.OrderBy(i => i.ToString()));
 
                 // The spell workbench takes the mouse: the camera does not turn until it closes.
-                var view = host.PlayerUnit.gameObject.AddComponent<ExtendedCameraController>();
-                Run(host, "set Developer/DeveloperMode true", "frames 1", "hold P 1");
-                view.RotateCamera(5f, 3f);
-                Assert.Equal((0f, 0f), (view.currentYAngle, view.currentXAngle));
-                Run(host, "frames 1", "hold P 1");
-                view.RotateCamera(5f, 3f);
-                Assert.Equal((5f, 3f), (view.currentYAngle, view.currentXAngle));
+                Assert.Contains("view yaw 0 pitch 0,", Printed(host, log, "set Developer/DeveloperMode true", "frames 1", "hold P 1", "mouse 5 3", "status"));
+                Assert.Contains("view yaw 5 pitch 3,", Printed(host, log, "frames 1", "hold P 1", "mouse 5 3", "status"));
                 Run(host, "load", "frames 1");
             }
         }

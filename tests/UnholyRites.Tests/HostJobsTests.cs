@@ -33,6 +33,14 @@ namespace UnholyRites.Tests
             }
         }
 
+        /// <summary>Runs the events and returns what they printed.</summary>
+        internal static string Printed(Host host, StringWriter log, params string[] events)
+        {
+            int from = log.ToString().Length;
+            Run(host, events);
+            return log.ToString().Substring(from);
+        }
+
         /// <summary>The poison pools lying in the level.</summary>
         internal static BloodDecal[] Pools() => UnityEngine.Object.FindObjectsByType<BloodDecal>(UnityEngine.FindObjectsSortMode.None)
             .Where(d => d.data != null && d.data.bloodType == DecalType.Acid).ToArray();

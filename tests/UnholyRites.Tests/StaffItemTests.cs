@@ -1,16 +1,10 @@
+using System.IO;
 using System.Linq;
-using Branedor.Sulfur.ContentLib;
-using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Stats;
-using PerfectRandom.Sulfur.Core.UI;
-using PerfectRandom.Sulfur.Core.UI.ItemDescription;
-using PerfectRandom.Sulfur.Core.Units;
 using UnholyRites.Example;
 using UnholyRites.Localization;
 using UnholyRites.Staves;
-using UnityEngine;
-using UnityEngine.EventSystems;
 using Xunit;
 using static UnholyRites.Tests.HostJobsTests;
 
@@ -72,9 +66,10 @@ namespace UnholyRites.Tests
             using (host)
             {
                 Run(host, "give penitent_robe Chest", "give longstaff", "inscribe UNDEFINED1 meteor", "inscribe UNDEFINED1 split",
-                    "inscribe UNDEFINED1 split", "inscribe UNDEFINED1 empower", "draw UNDEFINED1", "look 0 30 100", "frames 300", "fire 2");
-                // 80 health is worth 160 mana, but at most 4 s of 30 a second is banked.
-                host.PlayerUnit.ReceiveDamage(80f, new DamageSourceData { damageType = DamageTypes.Bullet }, default, null);
+                    "inscribe UNDEFINED1 split", "inscribe UNDEFINED1 empower", "draw UNDEFINED1", "look 0 30 100", "frames 300", "fire 2",
+                    "spawn grunt 0 0 5");
+                // An enemy's blow: 80 health is worth 160 mana, but at most 4 s of 30 a second is banked.
+                Run(host, "hurt 80 1");
                 Assert.Contains("Penitent robe: a blow took 80 health and gave 120 mana (1200/1800).", log.ToString());
 
                 // A sword's blow gives nothing.
@@ -110,67 +105,47 @@ namespace UnholyRites.Tests
         [Fact]
         public void AScrollsDescriptionPreviewsWhatItWouldChangeOnTheStaff()
         {
-            var (host, _) = Start();
+            var (host, log) = Start();
             using (host)
             {
                 Run(host, "give staff", "inscribe UNDEFINED1 fireball", "draw UNDEFINED1", "frames 1");
-                ItemDescription panel = Panel();
-                Assert.Equal("<color=#A0A0A0>On Unholy Rite: mana 20 → 32</color>", Preview(panel, "frostbolt"));
-                Assert.Contains("On Unholy Rite nothing follows it yet", Preview(panel, "onhit"));
+                Assert.Equal("| <color=#A0A0A0>On Unholy Rite: mana 20 → 32</color>", Preview(host, log, "frostbolt"));
+                Assert.Contains("On Unholy Rite nothing follows it yet", Preview(host, log, "onhit"));
 
                 Run(host, "inscribe UNDEFINED1 next");
-                Assert.Contains("Inscribed there it would do nothing: ", Preview(panel, "split"));
+                Assert.Contains("Inscribed there it would do nothing: ", Preview(host, log, "split"));
 
                 Run(host, "inscribe UNDEFINED1 frostbolt", "inscribe UNDEFINED1 split", "inscribe UNDEFINED1 empower");
-                Assert.Equal("<color=#A0A0A0>Unholy Rite has no room for another spell</color>", Preview(panel, "frostbolt"));
+                Assert.Equal("| <color=#A0A0A0>Unholy Rite has no room for another spell</color>", Preview(host, log, "frostbolt"));
             }
         }
 
         [Fact]
         public void AStaffsPanelReadsItsProgramAndADraggedRowReordersIt()
         {
-            var (host, _) = Start();
+            var (host, log) = Start();
             using (host)
             {
                 Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 next", "inscribe UNDEFINED1 frostbolt",
                     "inscribe UNDEFINED1 onhit", "draw UNDEFINED1", "frames 1");
-                InventoryItem staff = host.Equipment.EquippedItems[InventorySlot.UNDEFINED1];
-                ItemDescription panel = Panel();
-                panel.Setup(staff);
-                Assert.Equal(new[] { "Fireball", "Next", "Frostbolt", "<color=#7A7A7A>On Hit</color>" }, Rows(panel));
-                string reading = panel.textInUse.Last().textComp.text;
-                Assert.StartsWith("This staff casts:<br>Segment 1 of 2", reading);
+                string panel = Printed(host, log, "describe UNDEFINED1");
+                Assert.Contains(Rows("Fireball", "Next", "Frostbolt", "<color=#7A7A7A>On Hit</color>"), panel);
+                string reading = Lines(panel).Single(l => l.StartsWith("| This staff casts:"));
+                Assert.StartsWith("| This staff casts:<br>Segment 1 of 2", reading);
                 Assert.EndsWith("<color=#A0A0A0>On Hit does nothing here: it triggers nothing</color>", reading);
 
                 // Frostbolt dragged above the first row: dimmed while held, then first in the list and in the redrawn panel.
-                StaffRowDrag row = panel.enchantmentInUse[2].GetComponent<StaffRowDrag>();
-                var pointer = new PointerEventData { button = PointerEventData.InputButton.Left, position = new Vector2(0f, 1000f) };
-                row.OnBeginDrag(pointer);
-                Assert.Equal("<alpha=#70>Frostbolt", panel.enchantmentInUse[2].textComp.text);
-                row.OnDrag(pointer);
-                row.OnEndDrag(pointer);
-                Assert.Equal("Frostbolt", staff.enchantments[0].LocalizedName);
-                Assert.Equal(new[] { "Frostbolt", "Fireball", "<color=#7A7A7A>Next</color>", "<color=#7A7A7A>On Hit</color>" }, Rows(panel));
+                string dragged = Printed(host, log, "drag UNDEFINED1 3 1");
+                Assert.StartsWith("held: <alpha=#70>Frostbolt\n", dragged);
+                Assert.Contains(Rows("Frostbolt", "Fireball", "<color=#7A7A7A>Next</color>", "<color=#7A7A7A>On Hit</color>"), dragged);
             }
         }
 
-        /// <summary>The inventory's description panel, which a dragged row redraws.</summary>
-        private static ItemDescription Panel()
-        {
-            var inventory = new GameObject("Inventory").AddComponent<InventoryUI>();
-            inventory.itemDescription = new GameObject("Description", typeof(RectTransform)).AddComponent<ItemDescription>();
-            StaticInstance<UIManager>.Instance.InventoryUI = inventory;
-            return inventory.itemDescription;
-        }
+        /// <summary>The last row of the description of a spell's scroll: the preview the plug-in adds.</summary>
+        private static string Preview(Host host, StringWriter log, string spell) => Lines(Printed(host, log, "hover scroll_" + spell)).Last();
 
-        /// <summary>The last line of the panel set up for a spell's scroll: the preview the plug-in adds.</summary>
-        private static string Preview(ItemDescription panel, string spell)
-        {
-            Assert.True(ContentManifest.TryGetItem(Host.PluginGuid + ":scroll_" + spell, out ItemDefinition scroll), spell);
-            panel.Setup(new InventoryItem(scroll));
-            return panel.textInUse.Last().textComp.text;
-        }
+        private static string[] Lines(string printed) => printed.Split('\n', System.StringSplitOptions.RemoveEmptyEntries);
 
-        private static string[] Rows(ItemDescription panel) => panel.enchantmentInUse.Select(r => r.textComp.text).ToArray();
+        private static string Rows(params string[] rows) => string.Join("\n", rows.Select(r => "| " + r)) + "\n";
     }
 }
