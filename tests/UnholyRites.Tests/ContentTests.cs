@@ -1,20 +1,15 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BepInEx.Bootstrap;
 using Branedor.Sulfur.ContentLib;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Items;
-using PerfectRandom.Sulfur.Core.UI;
-using PerfectRandom.Sulfur.Core.UI.Inventory;
 using UnholyRites.Content;
 using UnholyRites.Example;
 using UnholyRites.Localization;
-using UnityEngine;
 using Xunit;
 using static UnholyRites.Tests.HostJobsTests;
 
@@ -164,15 +159,13 @@ namespace UnholyRites.Tests
         [Fact]
         public void EveryItemAndEnchantmentShowsItsTextsInTheGamesLanguage()
         {
-            using (Start().host)
+            var (host, _) = Start();
+            using (host)
             {
                 var shown = new Dictionary<string, List<string>>();
                 foreach (string language in new[] { "zh-CN", "zh-TW", "en" })
                 {
-                    IEnumerator loading = AsyncAssetLoading.Instance.LoadLanguage(language);
-                    while (loading.MoveNext())
-                    {
-                    }
+                    Run(host, "language " + language);
                     shown[language] = SpellContent.SpawnableItems.SelectMany(i => new[] { i.LocalizedDisplayName, i.LocalizedDescription })
                         .Concat(SpellContent.SpawnableItems.Where(i => i.enchantment != null).Select(i => i.enchantment.LocalizedName)).ToList();
                 }
