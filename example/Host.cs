@@ -68,7 +68,7 @@ namespace UnholyRites.Example
     /// <item><c>mouse DX DY</c> — the mouse turns the view through the camera controller.</item>
     /// <item><c>menu</c> — the developer spawn menu is filled; its categories are printed with their item counts.</item>
     /// <item><c>set SECTION/KEY VALUE</c> — edits the configuration file, which the plug-in reloads.</item>
-    /// <item><c>language NAME</c> — the game loads a language (its name or code) as its options menu does.</item>
+    /// <item><c>language NAME</c> — the game loads a language (its name, which may hold spaces, or its code) as its options menu does.</item>
     /// <item><c>click TEXT</c> — the mouse clicks the on-screen button showing TEXT; <c>type TEXT</c> — clicks into the
     /// next text field drawn and types TEXT over what it holds. Each takes one frame.</item>
     /// <item><c>load [cheats]</c> — loads another save, with cheats on or off.</item>
