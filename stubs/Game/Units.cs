@@ -245,9 +245,13 @@ namespace PerfectRandom.Sulfur.Core.Units
         // The force that moves a unit one metre.
         private const float ForcePerMetre = 200f;
 
+        /// <summary>The last push the unit received.</summary>
+        public Vector3 lastKnockback;
+
         /// <summary>The unit is pushed along the direction, further the greater the force.</summary>
         public void ReceiveKnockback(Vector3 direction, float force, float orientationSpeed, bool interrupt, bool ragdoll)
         {
+            lastKnockback = direction.normalized * force;
             transform.position += direction.normalized * (force / ForcePerMetre);
         }
     }
