@@ -24,6 +24,8 @@ using PerfectRandom.Sulfur.Core.Weapons;
 using PerfectRandom.Sulfur.Gameplay;
 using PerfectRandom.Sulfur.Core.Movement;
 using I2.Loc;
+using SULFURTogether;
+using SULFURTogether.Api;
 using UnholyRites.Spells.Casting;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -35,7 +37,8 @@ using UnityEngine.UI;
 namespace UnholyRites.Example
 {
     /// <summary>
-    /// Plays the host's part: the mod loader loads the content library and the plug-in, the game
+    /// Plays the host's part: the mod loader loads the content library and the plug-in (after the
+    /// multiplayer mod, in a session), the game
     /// loads its language, makes a level with the player and loads a save, then events run one per line:
     /// <list type="bullet">
     /// <item><c>frames N</c> — N frames of 1/60 s: Update, LateUpdate (the HUD's refresh among them), OnGUI, then the render pass.</item>
@@ -76,6 +79,9 @@ namespace UnholyRites.Example
     /// next text field drawn and types TEXT over what it holds; <c>slide TEXT VALUE</c> — drags the slider beside the label
     /// TEXT to VALUE; <c>toggle TEXT</c> — clicks the toggle showing TEXT, or the one beside the label TEXT. Each takes one frame.</item>
     /// <item><c>load [cheats]</c> — loads another save, with cheats on or off.</item>
+    /// <item><c>wait N</c> — in a session: waits until N more spell messages have arrived (ten seconds at most; a time-out is
+    /// reported), then runs a frame, which hands them to the plug-in. <c>send HEX</c> — sends those raw bytes on the spell
+    /// channel: to the host from a client, to every other player from the host.</item>
     /// <item><c>status</c> — the player's health and rounds, the view and crosshair, the mana gauge's text, the drawn staff's
     /// mana, what lies on the floor, the pools and fires, each unit's health, statuses and knockback.</item>
     /// </list>
@@ -85,6 +91,7 @@ namespace UnholyRites.Example
     public sealed class Host : IDisposable
     {
         public const string PluginGuid = "branedor.sulfur.unholy_rites";
+        public const string SpellChannel = "branedor.sulfur.unholy_rites.cast";
         public const float FrameTime = 1f / 60f;
 
         private const int EntitiesLayer = 8;
@@ -109,8 +116,9 @@ namespace UnholyRites.Example
         private OilRerollStation _bench;
         private DevToolsManager _devTools;
         private ExtendedCameraController _view;
+        private int _awaited;
 
-        public Host(TextWriter output, string root = null, bool cheats = false)
+        public Host(TextWriter output, string root = null, bool cheats = false, bool together = false)
         {
             _out = output;
             _oldOut = Console.Out;
@@ -126,7 +134,8 @@ namespace UnholyRites.Example
             Keyboard.current = new Keyboard();
 
             MakeAssets();
-            Type[] plugins = new[] { typeof(ContentLibPlugin), typeof(global::UnholyRites.Plugin) }
+            Type[] plugins = (together ? new[] { typeof(TogetherPlugin) } : Type.EmptyTypes)
+                .Concat(new[] { typeof(ContentLibPlugin), typeof(global::UnholyRites.Plugin) })
                 .Where(t => !Chainloader.PluginInfos.ContainsKey(t.GetCustomAttribute<BepInPlugin>().GUID)).ToArray();
             Chainloader.Load(root, plugins);
             // At boot the game loads its language: on a first start, the device's.
@@ -231,6 +240,12 @@ namespace UnholyRites.Example
                 case "restock/2": case "restock/3": return Restock(a[1], a.Length > 2 ? Int(a[2]) : 1);
                 case "mouse/3": _view.RotateCamera(Float(a[1]), Float(a[2])); return true;
                 case "menu/1": Menu(); return true;
+                case "wait/2": Wait(Int(a[1])); return true;
+                case "send/2":
+                    if (!NetExternalChannel.Send(SpellChannel, Convert.FromHexString(a[1]), ExternalDelivery.ReliableOrdered,
+                        NetSessionInfo.Role == SessionRole.Host ? ExternalTarget.BroadcastToAll : ExternalTarget.ServerOnly))
+                        _out.WriteLine("send: nothing could carry it");
+                    return true;
                 case "load/1": case "load/2": LoadSave(a.Length > 1 && a[1] == "cheats"); return true;
                 case "status/1": Status(); return true;
             }
@@ -258,6 +273,23 @@ namespace UnholyRites.Example
                     pass.Execute(default, ref data);
                 }
             }
+        }
+
+        /// <summary>Waits for N more spell messages than the last wait did, then runs the frame that hands them on.</summary>
+        private void Wait(int count)
+        {
+            _awaited += count;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (NetExternalChannel.Arrived < _awaited && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                System.Threading.Thread.Sleep(5);
+            }
+            if (NetExternalChannel.Arrived < _awaited)
+            {
+                _out.WriteLine("wait: timed out with " + NetExternalChannel.Arrived + " of " + _awaited + " spell messages arrived");
+                _awaited = NetExternalChannel.Arrived;
+            }
+            Frames(1);
         }
 
         private void Press(InputAction action, int frames)
@@ -589,7 +621,7 @@ namespace UnholyRites.Example
                 _out.WriteLine("? no unit named " + kind + " (" + string.Join(", ", s_UnitKinds.Keys) + ")");
                 return true;
             }
-            definition.SpawnUnitAsync(PluginBehaviour, at, Quaternion.LookRotation(-at.normalized == Vector3.zero ? Vector3.back : -at.normalized)).Wait();
+            definition.SpawnUnitAsync(GameManager.Instance, at, Quaternion.LookRotation(-at.normalized == Vector3.zero ? Vector3.back : -at.normalized)).Wait();
             return true;
         }
 
