@@ -89,7 +89,7 @@ namespace SULFURTogether.Api
             string peerId)
         {
             return NetSessionInfo.Role != SessionRole.None && Handlers.ContainsKey(channelId)
-                && Loopback.Send(channelId, payload ?? Array.Empty<byte>(), target, peerId);
+                && Loopback.Send(channelId, payload, target, peerId);
         }
 
         internal static void Deliver(string channelId, string senderPeerId, byte[] payload)
