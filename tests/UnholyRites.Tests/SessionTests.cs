@@ -24,8 +24,8 @@ namespace UnholyRites.Tests
 
                 // The client plays the host's fireball; what it did to the grunt is the host's word.
                 string client = session.Client.Run("unit 1 grunt",
-                    "spawn grunt 0 0 8", "give staff", "fit UNDEFINED1 chamber_reap", "inscribe UNDEFINED1 meteor", "draw UNDEFINED1",
-                    "frames 1", "wait 1", "frames 60", "status");
+                    "spawn grunt 0 0 8", "give longstaff", "fit UNDEFINED1 chamber_reap", "inscribe UNDEFINED1 meteor", "inscribe UNDEFINED1 onkill",
+                    "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "frames 1", "wait 1", "frames 60", "status");
                 Assert.Contains("Sound FireShot plays", client);
                 Assert.Contains("unit 1 grunt Alive health 80/100", client);
 
@@ -34,12 +34,12 @@ namespace UnholyRites.Tests
                 Assert.Contains("unit 1 grunt Alive health 80/100", client);
                 host = session.Host.Run("unit 1 grunt", "wait 1", "frames 120", "status");
                 Assert.Contains("unit 1 grunt Dead", host);
-                string cast = Regex.Match(host, @"A spell's own blow killed: cast (\d+), mine=False").Groups[1].Value;
+                string cast = Regex.Match(host, @"cast (\d+), mine=False").Groups[1].Value;
                 Assert.NotEmpty(cast);
 
-                // The verdict: the kill is the client's, and its reaping chamber gives mana back.
+                // The verdict: the kill is the client's, its on-kill branch plays here, and its reaping chamber gives mana back.
                 client = session.Client.Run("unit 1 grunt", "wait 1", "status");
-                Assert.Contains("The host says cast " + cast + " killed: mine=True", client);
+                Assert.Contains("The host says cast " + cast + " killed: mine=True, branch 1 played here.", client);
                 Assert.Contains("Reaping chamber: a kill gave back 50 mana", client);
                 Assert.Contains("unit 1 grunt Dead", client);
             }
