@@ -216,10 +216,12 @@ namespace UnholyRites.Tests
     {
         private const string Mark = "\n=== result ===\n";
 
+        /// <summary>The dotnet host running the tests, to start other processes with.</summary>
+        internal static readonly string Dotnet = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
+
         internal static string Run(string scenario)
         {
-            string dotnet = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
-            var start = new ProcessStartInfo(dotnet) { RedirectStandardOutput = true, UseShellExecute = false };
+            var start = new ProcessStartInfo(Dotnet) { RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(typeof(Fresh).Assembly.Location);
             start.ArgumentList.Add(scenario);
             using (Process process = Process.Start(start))

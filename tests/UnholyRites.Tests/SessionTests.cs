@@ -162,8 +162,7 @@ namespace UnholyRites.Tests
 
             internal Peer(params string[] args)
             {
-                string dotnet = Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet" ? Environment.ProcessPath : "dotnet";
-                var start = new ProcessStartInfo(dotnet) { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+                var start = new ProcessStartInfo(Fresh.Dotnet) { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
                 start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "UnholyRites.Example.dll"));
                 foreach (string arg in args) start.ArgumentList.Add(arg);
                 _process = Process.Start(start);
