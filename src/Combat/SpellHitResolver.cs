@@ -923,7 +923,7 @@ namespace UnholyRites.Combat
                 StrikeUnit(target, caster, in cashout, point);
             }
             // Every hex hit renews the link, so a re-struck target becomes the newest.
-            if (e.Mark == MarkKind.Hex && !self && !calmHex && target.IsAlive)
+            if (e.Mark == MarkKind.Hex && !self && !calmHex)
             {
                 HexLinks.Linked(caster, target);
             }
@@ -1240,9 +1240,9 @@ namespace UnholyRites.Combat
         private float StrikeBeamOnce(float3 origin, float3 direction, float reach, in ActiveEmission e)
         {
             Unit caster = ResolveCaster(e.CasterSlot);
-            if (caster == null)
+            if (caster == null || e.SuppressDamage)
             {
-                // With no caster the beam still reports its span but strikes nothing.
+                // With no caster, or its damage withheld, the beam still reports its span but strikes nothing.
                 return MeasureBeam(origin, direction, reach);
             }
             Vector3 from = origin;

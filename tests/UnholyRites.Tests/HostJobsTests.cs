@@ -167,7 +167,7 @@ namespace UnholyRites.Tests
         [Fact]
         public void HexLinksHoldFourEnemiesPerCaster()
         {
-            var (host, _) = Start();
+            var (host, log) = Start();
             using (host)
             {
                 Run(host, "give staff", "inscribe UNDEFINED1 hex", "draw UNDEFINED1", "frames 1");
@@ -188,6 +188,10 @@ namespace UnholyRites.Tests
                 // Struck again, the oldest link becomes the newest: a sixth hex releases the one after it.
                 Run(host, "look -2 1 8", "fire 2", "frames 60", "spawn grunt 6 0 8", "look 6 1 8", "fire 2", "frames 60");
                 Assert.Equal(new[] { 0f, 100f, 0f, 100f, 100f, 100f }, host.Units.Select(u => u.Stats.GetStatus(EntityAttributes.HexLink)));
+
+                // A hex blow that kills leaves no link on the body.
+                string printed = Printed(host, log, "stat 6 Health 1", "fire 2", "frames 60", "status");
+                Assert.Matches(@"unit 6 grunt Dead health 0/100 at \(6, 0, 8\)(, (?!HexLink)\w+ [\d.]+)*\r?\n", printed);
             }
         }
 

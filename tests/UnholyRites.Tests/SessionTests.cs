@@ -64,6 +64,37 @@ namespace UnholyRites.Tests
         }
 
         [Fact]
+        public void ABeamStrikesOnlyOnTheHostAndNotForAPlayerWhoLeft()
+        {
+            using (var session = new Session())
+            {
+                // The client's own beam leaves its units as they were, the shared grunt and one only the client has.
+                string client = session.Client.Run("unit 2 grunt", "spawn grunt 0 0 8", "spawn grunt 0 0 12", "give staff",
+                    "inscribe UNDEFINED1 lightning", "draw UNDEFINED1", "look 0 1 8", "frames 1", "fire 30", "frames 1", "status");
+                Assert.Contains("unit 1 grunt Alive health 100/100", client);
+                Assert.Contains("unit 2 grunt Alive health 100/100", client);
+                string host = session.Host.Run("unit 1 grunt", "spawn grunt 0 0 8", "wait 2", "frames 1", "status");
+                string hurt = Regex.Match(host, @"unit 1 grunt Alive health \d+/100").Value;
+                Assert.NotEqual("", hurt);
+                Assert.DoesNotContain("health 100/100", hurt);
+
+                // The host's beam, replayed on the client, strikes nothing there: the shared grunt shows the host's health.
+                host = session.Host.Run("unit 1 grunt", "give staff", "inscribe UNDEFINED1 lightning", "draw UNDEFINED1", "look 0 1 8",
+                    "frames 1", "fire 30", "frames 1", "status");
+                string after = Regex.Match(host, @"unit 1 grunt \w+ health \d+/100").Value;
+                client = session.Client.Run("unit 2 grunt", "wait 2", "status");
+                Assert.Contains(after, client);
+                Assert.Contains("unit 2 grunt Alive health 100/100", client);
+
+                // A beam from a player who has left is drawn on the host and strikes nothing.
+                session.Client.Quit("fire 30");
+                host = session.Host.Run("unit 1 grunt", "wait 1", "frames 60", "status");
+                Assert.Contains("could not be attributed to a player (roster index -1)", host);
+                Assert.Contains(after, host);
+            }
+        }
+
+        [Fact]
         public void ARiteOnAClientRaisesTheHostsUnitWithTheGoodsTheHostGrants()
         {
             using (var session = new Session())
