@@ -61,7 +61,7 @@ namespace UnholyRites.Example
     /// <item><c>inventory open</c> / <c>inventory close</c> — the inventory screen is shown / hidden.</item>
     /// <item><c>describe SLOT</c> — the inventory's item description for the slot's item, printed row by row.
     /// <c>hover ITEM</c> — the description of a carried item, such as a scroll, printed the same way.</item>
-    /// <item><c>drag SLOT FROM TO</c> — the mouse drags the described staff's inscribed row FROM onto row TO (counted from 1),
+    /// <item><c>drag SLOT FROM TO</c> — the mouse drags the described staff's inscribed row FROM onto enchantment row TO (counted from 1; the free slots' rows follow the inscribed ones),
     /// then the redrawn description is printed.</item>
     /// <item><c>price SLOT</c> — the slot's item's price as a shop shows it.</item>
     /// <item><c>bench SLOT ITEM</c> — the slot's item and a carried item are put on the oil reroll bench, each in the first free
@@ -334,14 +334,20 @@ namespace UnholyRites.Example
             return true;
         }
 
+        /// <summary>The slot's item when it is there and <paramref name="fits"/> it; otherwise null, once the line saying what is missing is printed.</summary>
+        private InventoryItem ItemIn(InventorySlot slot, Predicate<InventoryItem> fits = null, string missing = null)
+        {
+            if (Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) && (fits == null || fits(item))) return item;
+            _out.WriteLine("? " + (missing ?? "nothing in " + slot));
+            return null;
+        }
+
         /// <summary>Takes a weapon in hand the way the game does: a copy of its prefab at the eyes, its counter on the HUD.</summary>
         private bool Draw(InventorySlot slot)
         {
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || !(item.itemDefinition is WeaponSO definition))
-            {
-                _out.WriteLine("? no weapon in " + slot);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot, i => i.itemDefinition is WeaponSO, "no weapon in " + slot);
+            if (item == null) return true;
+            var definition = (WeaponSO)item.itemDefinition;
             Holster();
             GameObject held = UnityEngine.Object.Instantiate(definition.prefab, Camera.main.transform);
             Weapon weapon = held.GetComponent<Weapon>();
@@ -403,11 +409,8 @@ namespace UnholyRites.Example
         private bool Inscribe(InventorySlot slot, string spell)
         {
             ItemDefinition scroll = FindItem("scroll_" + spell);
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || scroll == null)
-            {
-                _out.WriteLine("? nothing in " + slot + " or no scroll of " + spell);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot, _ => scroll != null, "nothing in " + slot + " or no scroll of " + spell);
+            if (item == null) return true;
             if (!item.IsEnchantmentCompatible(scroll.enchantment))
             {
                 _out.WriteLine("The scroll of " + spell + " does not fit " + item.itemDefinition.name + ".");
@@ -421,11 +424,8 @@ namespace UnholyRites.Example
         private bool Fit(InventorySlot slot, string name)
         {
             ItemDefinition part = FindItem(name);
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || part == null)
-            {
-                _out.WriteLine("? nothing in " + slot + " or no item named " + name);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot, _ => part != null, "nothing in " + slot + " or no item named " + name);
+            if (item == null) return true;
             if (part.modifiesCaliber != CaliberTypes.None ? !item.CanRecieveCaliberMod() : !item.IsAttachmentCompatible(part))
             {
                 _out.WriteLine(name + " does not fit " + item.itemDefinition.name + ".");
@@ -438,11 +438,8 @@ namespace UnholyRites.Example
         /// <summary>The throw key: the slot's throwable comes to hand and is thrown.</summary>
         private bool Throw(InventorySlot slot)
         {
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
-            {
-                _out.WriteLine("? nothing in " + slot);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot);
+            if (item == null) return true;
             var held = new GameObject(item.itemDefinition.name);
             ThrowableWeapon throwable = held.AddComponent<ThrowableWeapon>();
             throwable.inventoryItem = item;
@@ -470,11 +467,8 @@ namespace UnholyRites.Example
 
         private bool Describe(InventorySlot slot)
         {
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
-            {
-                _out.WriteLine("? nothing in " + slot);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot);
+            if (item == null) return true;
             Describe(item);
             return true;
         }
@@ -498,17 +492,14 @@ namespace UnholyRites.Example
         /// </summary>
         private bool Drag(InventorySlot slot, int from, int to)
         {
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
-            {
-                _out.WriteLine("? nothing in " + slot);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot);
+            if (item == null) return true;
             ItemDescription panel = _inventory.itemDescription;
             panel.Setup(item);
             List<ItemDescriptionText> rows = panel.enchantmentInUse;
             if (from < 1 || to < 1 || from > rows.Count || to > rows.Count)
             {
-                _out.WriteLine("? the description of " + slot + " has " + rows.Count + " inscribed rows");
+                _out.WriteLine("? the description of " + slot + " has " + rows.Count + " enchantment rows");
                 return true;
             }
             var corners = new Vector3[4];
@@ -531,11 +522,8 @@ namespace UnholyRites.Example
 
         private bool Price(InventorySlot slot)
         {
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item))
-            {
-                _out.WriteLine("? nothing in " + slot);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot);
+            if (item == null) return true;
             _out.WriteLine("price of " + item.itemDefinition.name + ": " + item.PriceBase);
             return true;
         }
@@ -544,11 +532,8 @@ namespace UnholyRites.Example
         private bool Bench(InventorySlot slot, string name)
         {
             ItemDefinition other = FindItem(name);
-            if (!Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) || other == null)
-            {
-                _out.WriteLine("? nothing in " + slot + " or no item named " + name);
-                return true;
-            }
+            InventoryItem item = ItemIn(slot, _ => other != null, "nothing in " + slot + " or no item named " + name);
+            if (item == null) return true;
             _bench.grids.ForEach(g => g.items.Clear());
             var placed = new List<string>();
             foreach (InventoryItem offered in new[] { item, new InventoryItem(other) })
@@ -833,6 +818,7 @@ namespace UnholyRites.Example
             var services = new GameObject("Game");
             GameManager game = services.AddComponent<GameManager>();
             services.AddComponent<UIManager>();
+            services.AddComponent<Sonity.SoundManager>();
             services.AddComponent<UnitManager>();
             services.AddComponent<LootManager>();
             services.AddComponent<TradeManager>();

@@ -1,5 +1,6 @@
 // Stand-in for the Sonity sound library the game ships: sound events and parameters; a play or a stop is printed, nothing is heard.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -55,6 +56,9 @@ namespace Sonity
     /// <summary>A sound asset. Each play and stop writes a line: the sound, where, and the parameters passed.</summary>
     public class SoundEvent : ScriptableObject
     {
+        /// <summary>The sounds playing, each until its length has run (a loop until it is stopped).</summary>
+        internal static readonly Dictionary<SoundEvent, float> Playing = new Dictionary<SoundEvent, float>();
+
         public float maxLength;
         public bool containsLoop;
 
@@ -62,6 +66,7 @@ namespace Sonity
 
         public void Play(Transform owner, SoundParameterInternals[] soundParameters)
         {
+            Started();
             Print("plays on " + owner.name + " at " + owner.position, soundParameters);
         }
 
@@ -69,18 +74,23 @@ namespace Sonity
 
         public void PlayAtPosition(Transform owner, Vector3 position, SoundParameterInternals[] soundParameters)
         {
+            Started();
             Print("plays at " + position, soundParameters);
         }
 
         public void Stop(Transform owner, bool allowFadeOut)
         {
+            Playing.Remove(this);
             Print("stops on " + owner.name, null);
         }
 
         public void StopEverywhere(bool allowFadeOut)
         {
+            Playing.Remove(this);
             Print("stops everywhere", null);
         }
+
+        private void Started() => Playing[this] = containsLoop ? float.PositiveInfinity : Time.time + maxLength;
 
         private void Print(string what, SoundParameterInternals[] soundParameters)
         {
@@ -102,8 +112,12 @@ namespace Sonity
             Instance = this;
         }
 
+        /// <summary>Stops every sound that is still playing.</summary>
         public void StopEverything(bool allowFadeOut)
         {
+            foreach (SoundEvent sound in SoundEvent.Playing.Where(p => p.Value > Time.time).Select(p => p.Key).ToList())
+                sound.StopEverywhere(allowFadeOut);
+            SoundEvent.Playing.Clear();
         }
     }
 

@@ -65,7 +65,7 @@ namespace PerfectRandom.Sulfur.Core.UI.Inventory
 
 namespace PerfectRandom.Sulfur.Core.UI.ItemDescription
 {
-    /// <summary>The item panel: one text row per line, enchantment rows kept apart, stacked top to bottom.</summary>
+    /// <summary>The item panel: one text row per line, enchantment rows (a free slot's among them) kept apart, stacked top to bottom.</summary>
     public class ItemDescription : MonoBehaviour
     {
         private const float RowHeight = 30f;
@@ -158,6 +158,9 @@ namespace PerfectRandom.Sulfur.Core.UI.ItemDescription
                 if (enchantment == null) continue;
                 enchantmentInUse.Add(NewRow(enchantment.LocalizedName));
             }
+            // A row for each slot still free, after the inscribed ones.
+            for (int i = inventoryItem.EmptyEnchantmentSlots(); i > 0; i--)
+                enchantmentInUse.Add(NewRow(Term("ItemDescription/EmptySlot", "Empty slot")));
 
             if (!string.IsNullOrEmpty(definition.LocalizedDescription))
             {

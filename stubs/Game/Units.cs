@@ -245,7 +245,7 @@ namespace PerfectRandom.Sulfur.Core.Units
         // The force that moves a unit one metre.
         private const float ForcePerMetre = 200f;
 
-        /// <summary>The last push the unit received.</summary>
+        /// <summary>Stand-in only: the last push received, its direction scaled by its force.</summary>
         public Vector3 lastKnockback;
 
         /// <summary>The unit is pushed along the direction, further the greater the force.</summary>

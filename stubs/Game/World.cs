@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using PerfectRandom.Sulfur.Core.Items;
 using PerfectRandom.Sulfur.Core.Stats;
+using PerfectRandom.Sulfur.Core.Units;
 using Sonity;
 using UnityEngine;
 
@@ -85,14 +86,22 @@ namespace PerfectRandom.Sulfur.Core.DevTools
 
 namespace PerfectRandom.Sulfur.Core.World
 {
-    /// <summary>A fire that spreads over the ground.</summary>
+    /// <summary>A fire that spreads over the ground, and goes out once it has burnt its time.</summary>
     public class FireSpreader : MonoBehaviour
     {
+        // How long a flame burns, from the frame it is first lit.
+        private const float BurnTime = 10f;
+
         public int size;
 
         public void Initialize(int size)
         {
             this.size = size;
+        }
+
+        private void Start()
+        {
+            Destroy(gameObject, BurnTime);
         }
     }
 }
@@ -126,7 +135,10 @@ namespace PerfectRandom.Sulfur.Core.Effects
         public float duration;
     }
 
-    /// <summary>A puddle on the ground that applies its status to what stands in it.</summary>
+    /// <summary>
+    /// A puddle on the ground that applies its status to what stands in it: after its initial delay, every period, each
+    /// unit within its radius gets the value, until its duration (where it has one) ends and the puddle is gone.
+    /// </summary>
     public class BloodDecal : MonoBehaviour
     {
         public SphereCollider trigger;
@@ -134,11 +146,36 @@ namespace PerfectRandom.Sulfur.Core.Effects
         public AutoPooledObject poolReference;
         public float scale;
 
+        private float _laid;
+        private float _next;
+
         public void Setup(BloodEffectData data, float scale)
         {
             this.data = data;
             this.scale = scale;
             if (trigger != null && data != null) trigger.radius = data.radius;
+            _laid = Time.time;
+            _next = _laid + (data != null ? data.initialDelay : 0f);
+        }
+
+        private void Update()
+        {
+            if (data == null) return;
+            if (data.duration > 0f && Time.time >= _laid + data.initialDelay + data.duration)
+            {
+                AutoPool pool = StaticInstance<AutoPool>.Instance;
+                if (poolReference != null && pool != null) pool.ReleaseInstance(poolReference);
+                else gameObject.SetActive(false);
+                return;
+            }
+            if (data.statusToApply == null || Time.time < _next) return;
+            _next = Time.time + data.period;
+            var soaked = new HashSet<Unit>();
+            foreach (Collider standing in Physics.OverlapSphere(transform.position, data.radius, -1, QueryTriggerInteraction.Ignore))
+            {
+                Unit unit = standing.GetComponentInParent<Unit>();
+                if (unit != null && soaked.Add(unit)) unit.Stats.ModifyStatus(data.statusToApply.id, data.value, false);
+            }
         }
     }
 

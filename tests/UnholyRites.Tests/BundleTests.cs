@@ -24,8 +24,8 @@ namespace UnholyRites.Tests
                 Assert.Null(held.GetComponentsInChildren<SkinnedMeshRenderer>(true).Single(r => r.name == "Weapon_FlickerZip_Mesh").sharedMesh);
                 Assert.Contains("Staff pose: 5 arm bones matched, 0 of the Bo's without a match.", log.ToString());
                 MeshFilter model = held.GetComponentsInChildren<MeshFilter>(true).Single();
-                Assert.Equal(("UnholyRites_Staff_Mesh", "UnholyRites_StaffMount", "UnholyRites_Staff_Palette"),
-                    (model.sharedMesh.name, model.transform.parent.name, model.GetComponent<MeshRenderer>().sharedMaterial.GetTexture("_BaseMap").name));
+                Assert.Equal(("UnholyRites_Staff_Mesh", "UnholyRites_StaffMount", "UnholyRites_Staff"),
+                    (model.sharedMesh.name, model.transform.parent.name, model.GetComponent<MeshRenderer>().sharedMaterial.name));
 
                 Vector3 before = model.transform.position;
                 Run(host, "set Staff/ModelPosition 0, 0.1, 0", "frames 1");

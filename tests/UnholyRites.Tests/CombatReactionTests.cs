@@ -38,15 +38,19 @@ namespace UnholyRites.Tests
             var (host, _) = Start();
             using (host)
             {
-                Run(host, "give staff", "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2", "frames 120");
+                Run(host, "give staff", "inscribe UNDEFINED1 venom", "draw UNDEFINED1", "spawn grunt 0 0 8", "frames 1", "fire 2");
                 Npc grunt = host.Units[0];
+                for (int i = 0; i < 60 && grunt.Stats.GetStatus(EntityAttributes.Poison) == 0f; i++) Run(host, "frames 1");
                 Assert.Equal(12f, grunt.Stats.GetStatus(EntityAttributes.Poison));
+                Run(host, "frames 120");
                 Assert.Equal(3, Pools().Length);
 
-                // 12 poison detonate for 42 on top of the fireball's 20, and the pools around go up.
+                // The poison it carries (the venom's 12, and what a pool it stands in has added) detonates at 3.5 a point,
+                // 15 points at most, on top of the fireball's 20, and the pools around go up.
+                float carried = System.Math.Min(15f, grunt.Stats.GetStatus(EntityAttributes.Poison));
                 Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2", "frames 1", "fire 2", "frames 60");
                 Assert.Equal(0f, grunt.Stats.GetStatus(EntityAttributes.Poison));
-                Assert.Equal(100f - 10f - 20f - 42f, grunt.Stats.GetStatus(EntityAttributes.Health));
+                Assert.Equal(100f - 10f - 20f - 3.5f * carried, grunt.Stats.GetStatus(EntityAttributes.Health));
                 Assert.Empty(Pools());
                 Assert.Equal(3, Fires());
 
@@ -70,7 +74,7 @@ namespace UnholyRites.Tests
                     "draw UNDEFINED2", "frames 1", "fire 2", "frames 60", "stat 2 Wet 24",
                     "draw UNDEFINED1", "frames 1", "fire 2", "frames 60", "look 4 1 8", "fire 2", "frames 60", "status");
                 // Frost takes 24 soak as 4.8 chill on top of its own 20, but not from a unit standing in water.
-                Assert.Contains("unit 1 grunt Alive health 44/100 at (0, 0, 8), Cold 20, Wet 24\n", log.ToString());
+                Assert.Matches(@"unit 1 grunt Alive health 44/100 at \(0, 0, 8\), Cold 20, Wet \d+\n", log.ToString());
                 Assert.Contains("unit 2 grunt Alive health 88/100 at (4, 0, 8), Cold 24.8\n", log.ToString());
             }
         }

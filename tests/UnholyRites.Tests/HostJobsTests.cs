@@ -352,10 +352,12 @@ namespace UnholyRites.Tests
                 }
                 Npc grunt = host.Units[0];
                 Assert.Equal(40f, grunt.Stats.GetStatus(EntityAttributes.Cold));
-                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2", "frames 1", "fire 2", "frames 60");
+                Run(host, "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2", "frames 1", "fire 2");
+                for (int i = 0; i < 60 && grunt.Stats.GetStatus(EntityAttributes.Cold) > 0f; i++) Run(host, "frames 1");
+                // 40 chill at 0.6 a point, in the frame the fireball lands: the puddles at its feet soak it from the next.
                 Assert.Equal(0f, grunt.Stats.GetStatus(EntityAttributes.Cold));
-                // 40 chill at 0.6 a point.
                 Assert.Equal(24f, grunt.Stats.GetStatus(EntityAttributes.Wet));
+                Run(host, "frames 60");
                 Assert.Equal(3, UnityEngine.Object.FindObjectsByType<BloodDecal>(UnityEngine.FindObjectsSortMode.None).Length);
             }
         }

@@ -282,8 +282,6 @@ namespace UnityEngine
             return m_Values.ContainsKey(nameID) || ((object)shader != null && n != null && shader.FindPropertyIndex(n) >= 0);
         }
         public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
-        public float GetFloat(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out object v) && v is float f ? f : 0f;
-        public Texture GetTexture(string name) => m_Values.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
         public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetTexture(string name, Texture value) => m_Values[Shader.PropertyToID(name)] = value;
         public void SetBuffer(string name, ComputeBuffer value) => m_Values[Shader.PropertyToID(name)] = value;

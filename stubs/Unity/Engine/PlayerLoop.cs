@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     /// <summary>
     /// Stand-in only (no such type in Unity): the host program calls <see cref="Frame"/> to run one engine frame.
-    /// It advances <see cref="Time"/>, forgets the last frame's draws, updates input edges, then sends Start (once),
+    /// It advances <see cref="Time"/>, updates input edges, then sends Start (once),
     /// Update, LateUpdate and OnGUI to every enabled MonoBehaviour on an active GameObject, and finishes delayed destroys.
     /// </summary>
     public static class PlayerLoop
@@ -22,7 +22,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
-            Rendering.ScriptableRenderContext.Executed.Clear();
             InputSystem.ButtonControl.BeginFrame();
 
             List<MonoBehaviour> live = LiveBehaviours();

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.Rendering and the Universal Render Pipeline: command buffers and passes are accepted and draw
-// nothing; the draws a frame executes are kept.
+// nothing.
 using System;
 using System.Collections.Generic;
 
@@ -40,12 +40,10 @@ namespace UnityEngine.Rendering
 
     public class CommandBuffer : IDisposable
     {
-        internal readonly List<(Mesh mesh, Material material, int count)> m_Draws = new List<(Mesh, Material, int)>();
-
         public string name { get; set; } = "";
 
-        public void Clear() => m_Draws.Clear();
-        public void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, int shaderPass, int count) => m_Draws.Add((mesh, material, count));
+        public void Clear() { }
+        public void DrawMeshInstancedProcedural(Mesh mesh, int submeshIndex, Material material, int shaderPass, int count) { }
         public void Dispose() { }
     }
 
@@ -69,10 +67,7 @@ namespace UnityEngine.Rendering
 
     public struct ScriptableRenderContext
     {
-        /// <summary>Stand-in only: the instanced draws executed in this frame, in order.</summary>
-        public static readonly List<(Mesh mesh, Material material, int count)> Executed = new List<(Mesh, Material, int)>();
-
-        public void ExecuteCommandBuffer(CommandBuffer commandBuffer) => Executed.AddRange(commandBuffer.m_Draws);
+        public void ExecuteCommandBuffer(CommandBuffer commandBuffer) { }
     }
 
     public static class RenderPipelineManager
