@@ -61,8 +61,8 @@ namespace UnholyRites.Example
     /// <item><c>inventory open</c> / <c>inventory close</c> — the inventory screen is shown / hidden.</item>
     /// <item><c>describe SLOT</c> — the inventory's item description for the slot's item, printed row by row.
     /// <c>hover ITEM</c> — the description of a carried item, such as a scroll, printed the same way.</item>
-    /// <item><c>drag SLOT FROM TO</c> — the mouse drags the described staff's inscribed row FROM onto enchantment row TO (counted from 1; the free slots' rows follow the inscribed ones),
-    /// then the redrawn description is printed.</item>
+    /// <item><c>drag SLOT FROM TO</c> — the mouse drags the described staff's inscribed row FROM onto enchantment row TO (counted
+    /// from 1; the free slots' rows follow the inscribed ones), then the redrawn description is printed.</item>
     /// <item><c>price SLOT</c> — the slot's item's price as a shop shows it.</item>
     /// <item><c>bench SLOT ITEM</c> — the slot's item and a carried item are put on the oil reroll bench, each in the first free
     /// slot that takes it; what the bench took and would reroll is printed.</item>
@@ -334,7 +334,10 @@ namespace UnholyRites.Example
             return true;
         }
 
-        /// <summary>The slot's item when it is there and <paramref name="fits"/> it; otherwise null, once the line saying what is missing is printed.</summary>
+        /// <summary>
+        /// The slot's item when it is there and <paramref name="fits"/> it; otherwise null, once a line says what is missing:
+        /// <paramref name="missing"/>, or that the slot is empty.
+        /// </summary>
         private InventoryItem ItemIn(InventorySlot slot, Predicate<InventoryItem> fits = null, string missing = null)
         {
             if (Equipment.EquippedItems.TryGetValue(slot, out InventoryItem item) && (fits == null || fits(item))) return item;

@@ -170,11 +170,11 @@ namespace PerfectRandom.Sulfur.Core.Effects
             }
             if (data.statusToApply == null || Time.time < _next) return;
             _next = Time.time + data.period;
-            var soaked = new HashSet<Unit>();
+            var reached = new HashSet<Unit>();
             foreach (Collider standing in Physics.OverlapSphere(transform.position, data.radius, -1, QueryTriggerInteraction.Ignore))
             {
                 Unit unit = standing.GetComponentInParent<Unit>();
-                if (unit != null && soaked.Add(unit)) unit.Stats.ModifyStatus(data.statusToApply.id, data.value, false);
+                if (unit != null && reached.Add(unit)) unit.Stats.ModifyStatus(data.statusToApply.id, data.value, false);
             }
         }
     }

@@ -63,6 +63,45 @@ namespace UnholyRites.Tests
         }
 
         [Fact]
+        public void SpellFireLightsAgainOnceTheFirstFlamesHaveBurntOut()
+        {
+            var (host, _) = Start();
+            using (host)
+            {
+                // Ten venoms on the floor lie in 30 pools; a fireball sets them alight, 24 flames at most.
+                Run(host, "give staff", "inscribe UNDEFINED1 venom", "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball",
+                    "draw UNDEFINED1", "look -3 0 4", "frames 1");
+                for (int i = 0; i < 10; i++) Run(host, "fire 2", "frames 20");
+                Run(host, "frames 60", "draw UNDEFINED2", "frames 1", "fire 2", "frames 120");
+                Assert.Equal(24, Fires());
+
+                // Once they have burnt out, fire on fresh poison lights again.
+                Run(host, "frames 600");
+                Assert.Equal(0, Fires());
+                Run(host, "draw UNDEFINED1", "frames 1", "fire 2", "frames 60", "draw UNDEFINED2", "frames 1", "fire 2", "frames 60");
+                Assert.True(Fires() > 0);
+            }
+        }
+
+        [Fact]
+        public void AGruntStandingInWaterIsSoakedAndLightningChainsToIt()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                // Fire on a chilled grunt lays water at its feet; a second grunt stands in it.
+                Run(host, "spawn grunt 0 0 8", "give staff", "inscribe UNDEFINED1 frostbolt", "draw UNDEFINED1", "frames 1", "fire 2", "frames 60",
+                    "fire 2", "frames 60", "give staff UNDEFINED2", "inscribe UNDEFINED2 fireball", "draw UNDEFINED2", "frames 1", "fire 2",
+                    "frames 60", "spawn grunt 1 0 7.5", "frames 60");
+                Assert.Matches(@"unit 2 grunt Alive health 100/100 at \(1, 0, 7\.5\), Wet \d+\n", Printed(host, log, "status"));
+
+                // Lightning on the first chains on to it: 12 at 0.6.
+                Assert.Contains("unit 2 grunt Alive health 92.8/100", Printed(host, log, "give staff", "inscribe UNDEFINED1 lightning",
+                    "draw UNDEFINED1", "look 0 1 8", "frames 1", "fire 30", "frames 10", "status"));
+            }
+        }
+
+        [Fact]
         public void FrostTurnsSoakBackToChillExceptOnAUnitStandingInWater()
         {
             var (host, log) = Start();

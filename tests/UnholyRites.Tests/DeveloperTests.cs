@@ -58,6 +58,19 @@ namespace UnholyRites.Tests
         }
 
         [Fact]
+        public void TheSoundWorkbenchsSilenceStopsTheSoundsStillPlaying()
+        {
+            var (host, log) = Start(cheats: true);
+            using (host)
+            {
+                Run(host, "set Developer/DeveloperMode true", "frames 1", "hold L 1", "click ▶ 播放");
+                string sound = Regex.Match(log.ToString(), @"Sound (\w+) plays at").Groups[1].Value;
+                Assert.Contains("Sound " + sound + " stops everywhere", Printed(host, log, "click 静音全场"));
+                Run(host, "load", "frames 1");
+            }
+        }
+
+        [Fact]
         public void TheSpellWorkbenchCompilesWhatIsTypedAndSelectsPresetsButNotOverAStaffInHand()
         {
             var (host, log) = Start(cheats: true);

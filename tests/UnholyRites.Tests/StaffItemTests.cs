@@ -141,6 +141,23 @@ namespace UnholyRites.Tests
             }
         }
 
+        [Fact]
+        public void AStaffsFreeSlotsShowAsRowsThatDoNotMoveAndTakeNoDraggedRowPastTheInscribedOnes()
+        {
+            var (host, log) = Start();
+            using (host)
+            {
+                Run(host, "give staff", "inscribe UNDEFINED1 fireball", "inscribe UNDEFINED1 frostbolt");
+                Assert.Contains(Rows("Fireball", "Frostbolt", "Empty slot", "Empty slot", "Empty slot"), Printed(host, log, "describe UNDEFINED1"));
+
+                // Dropped on the last free row, Fireball goes only to the last inscribed place; a free row is not taken up.
+                Assert.Contains(Rows("Frostbolt", "Fireball", "Empty slot", "Empty slot", "Empty slot"), Printed(host, log, "drag UNDEFINED1 1 5"));
+                string held = Printed(host, log, "drag UNDEFINED1 4 1");
+                Assert.StartsWith("held: Empty slot\n", held);
+                Assert.Contains(Rows("Frostbolt", "Fireball", "Empty slot"), held);
+            }
+        }
+
         /// <summary>The last row of the description of a spell's scroll: the preview the plug-in adds.</summary>
         private static string Preview(Host host, StringWriter log, string spell) => Lines(Printed(host, log, "hover scroll_" + spell)).Last();
 
