@@ -151,9 +151,9 @@ namespace UnholyRites.Combat
                 Ticks++;
             }
 
-            // Every emission is re-framed from the current aim on every frame, so the strands
-            // follow the aim between ticks.
-            for (int i = 0; i < _plan.Emissions.Count; i++)
+            // Every strand the runtime accepted is re-framed from the current aim on every frame, so
+            // the strands follow the aim between ticks. Emissions past Figures were never created.
+            for (int i = 0; i < Figures; i++)
             {
                 Emission emission = _plan.Emissions[i];
                 Frame(in emission, _aim, _seed, out float3 origin, out float3 direction, out float reach);

@@ -37,6 +37,11 @@ namespace UnholyRites.Dev
             {
                 try
                 {
+                    // A name the OS lacks still gives a font, with a fallback face, so it is skipped.
+                    if (System.Array.IndexOf(Font.GetOSInstalledFontNames(), names[i]) < 0)
+                    {
+                        continue;
+                    }
                     var font = Font.CreateDynamicFontFromOSFont(names[i], 14);
                     // A null result moves on to the next name.
                     if (font != null)

@@ -76,18 +76,23 @@ namespace UnholyRites.Dev {
       // Runs ahead of the window so retriggering happens even while the window is collapsed behind
       // other GUI. The time check keeps repeated OnGUI calls in one frame from replaying.
       Sustain();
-      Font before = GUI.skin.font;
-      Font typeface = DevFont.Typeface();
-      if (typeface != null) GUI.skin.font = typeface;
-      _window = GUILayout.Window(WindowId, _window, DrawWindow, "Unholy Rites — 音效工作台");
-      // Restores the skin font so GUI drawn after this panel keeps its own typeface.
-      GUI.skin.font = before;
+      // The window function runs later in the GUI pass, so the typeface is swapped in around it there.
+      _window = GUILayout.Window(WindowId, _window, id => {
+        Font before = GUI.skin.font;
+        Font typeface = DevFont.Typeface();
+        if (typeface != null) GUI.skin.font = typeface;
+        DrawWindow(id);
+        // Restores the skin font so GUI drawn after this panel keeps its own typeface.
+        GUI.skin.font = before;
+      }, "Unholy Rites — 音效工作台");
     }
 
     private void Sustain() {
       if (!_sustain) return;
       if (Time.unscaledTime < _nextRetrigger) return;
       int index = SoundCatalog.Cursor;
+      // A sound the window has not yet taken up is left to it, which clears the tweaks and plays it afresh.
+      if (index != _tweakedIndex) return;
       float length; bool loops; string path, asset;
       SoundCatalog.TryDescribe(index, out path, out asset, out length, out loops);
       SoundCatalog.PlayAt(index, _tweaks.Build());

@@ -95,18 +95,19 @@ namespace UnholyRites.Dev
             }
 
             // GUI.skin is shared with every other IMGUI drawer; the font is swapped only around
-            // this window and restored after.
-            Font before = GUI.skin.font;
-            Font ours = DevFont.Typeface();
-            if (ours != null)
+            // this window's function, which runs later in the GUI pass, and restored after.
+            _window = GUILayout.Window(WindowId, _window, id =>
             {
-                GUI.skin.font = ours;
-            }
+                Font before = GUI.skin.font;
+                Font ours = DevFont.Typeface();
+                if (ours != null)
+                {
+                    GUI.skin.font = ours;
+                }
 
-            _window = GUILayout.Window(WindowId, _window, DrawWindow,
-                "Unholy Rites — 法术工作台");
-
-            GUI.skin.font = before;
+                DrawWindow(id);
+                GUI.skin.font = before;
+            }, "Unholy Rites — 法术工作台");
         }
 
         private void DrawWindow(int id)

@@ -93,8 +93,9 @@ namespace UnholyRites.Hud
 
                     var soft = 0.02f;
                     // 1 where the rim is at least 0.02 above the pixel's order, 0 where the order
-                    // reaches the rim; for example, fill 0.5 and order 0.49 give 0.5.
-                    var gone = Mathf.Clamp01((rim - order) / soft);
+                    // reaches the rim; for example, fill 0.5 and order 0.49 give 0.5. A full vessel
+                    // is liquid to the top.
+                    var gone = fill >= 1f ? 1f : Mathf.Clamp01((rim - order) / soft);
 
                     var colour = Color.Lerp(Vessel, surface, gone);
                     // A bright rim right where the liquid meets the empty glass.

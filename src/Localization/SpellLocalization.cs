@@ -70,7 +70,9 @@ namespace UnholyRites.Localization
             }
             catch (Exception error)
             {
-                // Clearing the field lets a later Register call try again from scratch.
+                // Taking the source back out of I2 and clearing the field lets a later Register
+                // call try again from scratch.
+                if (_source != null) LocalizationManager.RemoveSource(_source);
                 _source = null;
                 Plugin.Log.LogError(
                     $"Could not register localization; names will fall back to English: {error}");

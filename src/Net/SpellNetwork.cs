@@ -588,6 +588,7 @@ namespace UnholyRites.Net
 
             Offerings.Claimed -= OnClaimed;
             Offerings.Endowed -= OnEndowed;
+            SpellHitResolver.KillSettled -= OnKillSettled;
             // Leaves a session object in place rather than null after disposal.
             Session.Current = NoSession.Instance;
             _spawnOwner?.Dispose();

@@ -186,6 +186,8 @@ namespace UnholyRites.Rendering
             }
             if (_voxels.IsCreated) _voxels.Dispose();
             _allocated = false;
+            // Forgotten with the backend, so a later Build creates the requested one again.
+            _requested = null;
         }
     }
 }

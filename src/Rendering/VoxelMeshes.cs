@@ -98,9 +98,10 @@ internal static class VoxelMeshes
             // so they take right as the reference instead.
             var reference = Mathf.Abs(normal.y) > 0.5f ? Vector3.right : Vector3.up;
             var across = Vector3.Cross(normal, reference);
-            // The second cross makes reference perpendicular to the normal as well as to across.
-            // For the up face: across = (0,0,-1), reference = (1,0,0).
-            reference = Vector3.Cross(across, normal);
+            // The second cross makes reference perpendicular to the normal as well as to across,
+            // and turns it so that reference, across and the normal sit as the quad's right, up
+            // and back do. For the up face: across = (0,0,-1), reference = (-1,0,0).
+            reference = Vector3.Cross(normal, across);
 
             // Each face sits Extent out along its normal, so opposite faces are 1 apart and the
             // cube spans -0.5 to 0.5 on every axis.

@@ -41,7 +41,8 @@ namespace UnholyRites.Rendering
 
             string path = ResolvePath();
             if (path == null) {
-                FailureReason = "'" + FileName + "' was not found next to the plugin. "
+                // ResolvePath may already have said why.
+                FailureReason ??= "'" + FileName + "' was not found next to the plugin. "
                     + "Build it from UnityProject and copy it into the plugin folder.";
                 return null;
             }

@@ -169,7 +169,7 @@ namespace UnholyRites.Spells
 
             // payload descriptions (single-charge)
             { "payload.onward", "自触发点继续" }, { "payload.at_point", "出现在触发点" }, { "payload.onto_point", "落向触发点" },
-            { "delivery.anchored", "出现在指定点" }, { "delivery.descend", "从天而降" },
+            { "delivery.anchored", "出现在指定点" }, { "delivery.descend", "从天而降" }, { "delivery.projectile", "向前飞行" },
 
             // formation
             { "formation.spread", "散射" }, { "formation.ring", "环形" }, { "formation.spiral", "螺旋" },
@@ -260,7 +260,7 @@ namespace UnholyRites.Spells
             { "ui.bounces", "碰到牆壁和地面會彈開，最多 {0} 次" },
 
             { "payload.onward", "從觸發點繼續" }, { "payload.at_point", "出現在觸發點" }, { "payload.onto_point", "落向觸發點" },
-            { "delivery.anchored", "出現在指定點" }, { "delivery.descend", "從天而降" },
+            { "delivery.anchored", "出現在指定點" }, { "delivery.descend", "從天而降" }, { "delivery.projectile", "向前飛行" },
 
             { "formation.spread", "散射" }, { "formation.ring", "環形" }, { "formation.spiral", "螺旋" },
             { "motion.spiral", "螺旋飛行" }, { "motion.orbit", "環繞" }, { "motion.homing", "追蹤" }, { "motion.arc", "拋物線" },

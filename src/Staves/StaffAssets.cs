@@ -90,7 +90,8 @@ namespace UnholyRites.Staves
             string path = ResolvePath();
             if (path == null)
             {
-                FailureReason = "'" + FileName + "' was not found next to the plugin. " +
+                // ResolvePath may already have said why.
+                FailureReason ??= "'" + FileName + "' was not found next to the plugin. " +
                                 "Build it from UnityProject (Unholy Rites ▸ Build staff " +
                                 "AssetBundle) and copy it into the plugin folder.";
                 return false;

@@ -47,6 +47,17 @@ internal sealed class StaffModelTransform : MonoBehaviour
 
     private Vector3 _appliedParentScale = Vector3.zero;
 
+    private Quaternion _appliedCorrection;
+
+    /// <summary>
+    /// The local pose Apply set last, so a re-pose by other code is seen and undone.
+    /// </summary>
+    private Vector3 _posedPosition;
+
+    private Quaternion _posedRotation;
+
+    private Vector3 _posedScale;
+
     private bool _reported;
 
     private void OnEnable() => Apply();
@@ -66,10 +77,18 @@ internal sealed class StaffModelTransform : MonoBehaviour
         // scaled mount picks it up, and inverting only the offsets would leave
         // the mesh a factor too big.
         Vector3 parentScale = transform.parent != null ? transform.parent.lossyScale : Vector3.one;
-        // Only the three config values and the parent's scale are compared. Offset, Tilt,
-        // FollowMount and the root's rotation are not, so changing one of those alone re-poses
-        // nothing until a compared value also changes.
-        if (position == _appliedPosition && rotation == _appliedRotation && scale.Equals(_appliedScale) && parentScale == _appliedParentScale)
+        // The inverse turn is applied before the authored offsets, and the
+        // offsets pass through it as well. It is read every frame, since the
+        // mount turns between frames.
+        Quaternion correction = Root != null && !FollowMount
+            ? Quaternion.Inverse(transform.parent.rotation) * Root.rotation
+            : Quaternion.identity;
+        // The three config values, the parent's scale, the correction and the pose last set, which
+        // other code may have changed, are compared. Offset, Tilt and FollowMount are not, so
+        // changing one of those alone re-poses nothing until a compared value also changes.
+        if (position == _appliedPosition && rotation == _appliedRotation && scale.Equals(_appliedScale) && parentScale == _appliedParentScale
+            && correction.Equals(_appliedCorrection) && transform.localPosition == _posedPosition
+            && transform.localRotation.Equals(_posedRotation) && transform.localScale == _posedScale)
             return;
 
         // Recorded before anything can throw, so a failing pose is not rebuilt
@@ -78,15 +97,11 @@ internal sealed class StaffModelTransform : MonoBehaviour
         _appliedRotation = rotation;
         _appliedScale = scale;
         _appliedParentScale = parentScale;
+        _appliedCorrection = correction;
 
         // The scale that undoes the uniform scale riding on the parent.
         Vector3 inverse = InverseScale(parentScale);
 
-        // The inverse turn is applied before the authored offsets, and the
-        // offsets pass through it as well.
-        Quaternion correction = Root != null && !FollowMount
-            ? Quaternion.Inverse(transform.parent.rotation) * Root.rotation
-            : Quaternion.identity;
         // A turn about the root's own forward, through the same correction as
         // the pose, composed outermost. A tilt of zero leaves the rotation
         // untouched.
@@ -97,6 +112,9 @@ internal sealed class StaffModelTransform : MonoBehaviour
         // scale of 1.5, the inverse is 0.5 and the local scale comes out at 0.75 per axis.
         transform.localScale = inverse * (scale > 0f ? scale : 1f);
         transform.localRotation = tilt * correction * Quaternion.Euler(ParseVector(rotation));
+        _posedPosition = transform.localPosition;
+        _posedRotation = transform.localRotation;
+        _posedScale = transform.localScale;
         Report(parentScale, inverse);
     }
 

@@ -414,6 +414,8 @@ namespace UnityEngine
         public int fontSize { get; private set; }
 
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
+        /// <summary>The stand-in's machine has no fonts of its own.</summary>
+        public static string[] GetOSInstalledFontNames() => Array.Empty<string>();
     }
 
     public class Motion : Object
