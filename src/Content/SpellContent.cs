@@ -720,7 +720,7 @@ namespace UnholyRites.Content
             s.includedInEarlyAccess = true;
             // Tier 1 costs 1000 and is Epic. Every other tier value, including ones not yet
             // defined, costs 2500 and is Legendary.
-            s.basePrice = tier == 1 ? 1000 : 2500;
+            s.basePrice = tier == 1 ? ScrollTiers.FirstTierPrice : ScrollTiers.SecondTierPrice;
             s.itemQuality = tier == 1 ? ItemQuality.Epic : ItemQuality.Legendary;
             return s;
         }
