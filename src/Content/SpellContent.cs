@@ -405,7 +405,7 @@ namespace UnholyRites.Content
             StripInheritedEffects(c);
             ClearInheritedLifecycleFlags(c);
 
-            SpellTerms.ChamberText text = SpellTerms.ChamberTextFor(key);
+            SpellTerms.ItemText text = SpellTerms.ChamberTextFor(key);
             c.displayName = text.Name.English;
             c.description = text.Description.English;
             c.flavor = string.Empty;
@@ -443,7 +443,7 @@ namespace UnholyRites.Content
             StripInheritedEffects(c);
             ClearInheritedLifecycleFlags(c);
 
-            SpellTerms.ChamberText text = SpellTerms.OathTextFor(key);
+            SpellTerms.ItemText text = SpellTerms.OathTextFor(key);
             c.displayName = text.Name.English;
             c.description = text.Description.English;
             c.flavor = string.Empty;
@@ -476,7 +476,7 @@ namespace UnholyRites.Content
             // replace it.
             if (donorIcon != null && donorIcon.artwork != null) stake.artwork = donorIcon.artwork;
 
-            SpellTerms.ChamberText text = SpellTerms.StakeText();
+            SpellTerms.ItemText text = SpellTerms.StakeText();
             stake.displayName = text.Name.English;
             stake.description = text.Description.English;
             stake.flavor = string.Empty;
@@ -500,7 +500,7 @@ namespace UnholyRites.Content
             // Only the lifecycle flags change.
             ClearInheritedLifecycleFlags(v);
 
-            SpellTerms.ChamberText text = SpellTerms.VialText(vial.Spell);
+            SpellTerms.ItemText text = SpellTerms.VialText(vial.Spell);
             v.displayName = text.Name.English;
             v.description = text.Description.English;
             v.flavor = string.Empty;
@@ -530,7 +530,7 @@ namespace UnholyRites.Content
             // This sets the robe's own durability rather than keeping the vest's.
             j.maxDurability = 500f;
 
-            SpellTerms.ChamberText text = SpellTerms.RobeText();
+            SpellTerms.ItemText text = SpellTerms.RobeText();
             j.displayName = text.Name.English;
             j.description = text.Description.English;
             j.flavor = string.Empty;
@@ -553,7 +553,7 @@ namespace UnholyRites.Content
             StripInheritedEffects(b);
             ClearInheritedLifecycleFlags(b);
 
-            SpellTerms.ChamberText text = SpellTerms.BeadsText();
+            SpellTerms.ItemText text = SpellTerms.BeadsText();
             b.displayName = text.Name.English;
             b.description = text.Description.English;
             b.flavor = string.Empty;

@@ -262,7 +262,7 @@ namespace UnholyRites.Dev
             return sb.ToString();
         }
 
-        private static void Table(StringBuilder sb, Lang l, string[] keys, Func<string, SpellTerms.ChamberText> text, string where)
+        private static void Table(StringBuilder sb, Lang l, string[] keys, Func<string, SpellTerms.ItemText> text, string where)
         {
             sb.Append(l.T("| Item | What it does | Where |", "| 物品 | 作用 | 来源 |")).Append('\n');
             sb.Append("|---|---|---|\n");
@@ -272,7 +272,7 @@ namespace UnholyRites.Dev
             }
         }
 
-        private static void Row(StringBuilder sb, Lang l, SpellTerms.ChamberText text, string where)
+        private static void Row(StringBuilder sb, Lang l, SpellTerms.ItemText text, string where)
         {
             sb.Append("| ").Append(Cell(l.T(text.Name))).Append(" | ").Append(Cell(l.T(text.Description)))
               .Append(" | ").Append(Cell(where)).Append(" |\n");

@@ -181,7 +181,7 @@ namespace UnholyRites.Localization
         /// <summary>
         /// Sets only a name and a description, with no flavor line.
         /// </summary>
-        private static void GiveItem(string key, SpellTerms.ChamberText text)
+        private static void GiveItem(string key, SpellTerms.ItemText text)
         {
             Give(ContentTexts.SetItemName, key, text.Name);
             Give(ContentTexts.SetItemDescription, key, text.Description);

@@ -31,11 +31,11 @@ namespace UnholyRites.Localization
         /// stake, vial, beads and robe. Being a readonly struct, it holds its two Entry values as
         /// copies fixed at construction.
         /// </summary>
-        internal readonly struct ChamberText
+        internal readonly struct ItemText
         {
             internal readonly Entry Name;
             internal readonly Entry Description;
-            internal ChamberText(Entry name, Entry description) { Name = name; Description = description; }
+            internal ItemText(Entry name, Entry description) { Name = name; Description = description; }
         }
 
         /// <summary>
@@ -43,9 +43,9 @@ namespace UnholyRites.Localization
         /// them. If the rule changes, all three strings need editing, as with every figure in this
         /// file.
         /// </summary>
-        internal static ChamberText StakeText()
+        internal static ItemText StakeText()
         {
-            return new ChamberText(
+            return new ItemText(
                 new Entry("Sigil Stake", "法阵钉", "法陣釘"),
                 new Entry(
                     "Throw it to plant it where you aim, up to 25 m away; your next spell aimed at the ground towards it lands on the stake, even out of sight. It falls after 20 seconds or if you go too far away.",
@@ -59,7 +59,7 @@ namespace UnholyRites.Localization
         /// lowercase keys, falls back to the id itself in all three languages, e.g. "Sealed Vial:
         /// xyz".
         /// </summary>
-        internal static ChamberText VialText(string spell)
+        internal static ItemText VialText(string spell)
         {
             // TryGetValue throws ArgumentNullException on a null key, so the id must not be null.
             // The default comparer is case-sensitive.
@@ -68,7 +68,7 @@ namespace UnholyRites.Localization
             var chinese = name.Chinese;
             var traditional = name.Traditional;
             // The Chinese forms join with a full-width colon and no space; English uses ": ".
-            return new ChamberText(
+            return new ItemText(
                 new Entry("Sealed Vial: " + english, "封瓶：" + chinese, "封瓶：" + traditional),
                 new Entry(
                     "Throw it to cast " + english + " where it lands, with no modifiers and no mana. " +
@@ -77,12 +77,12 @@ namespace UnholyRites.Localization
                     "扔出後在落點施放一次" + traditional + "，不帶修飾，不耗法力。帶著多種封瓶時，只能扔出排在最前面的那種。"));
         }
 
-        internal static ChamberText BeadsText()
+        internal static ItemText BeadsText()
         {
             // The beads text also tells the player about priority against the defibrillator item.
             // That order is decided outside this text, so keep the wording in step with it in all
             // three languages.
-            return new ChamberText(
+            return new ItemText(
                 new Entry("Martyr's Beads", "殉道念珠", "殉道念珠"),
                 new Entry(
                     "A killing blow leaves you at 1 health instead, clear of burning, poison and bleeding, with " +
@@ -93,11 +93,11 @@ namespace UnholyRites.Localization
                     "受到致命一擊時改為保留 1 點 HP，清除燃燒、中毒和流血，4 秒內不受傷害，手中法杖免費在你身邊施放一次（不傷自己，光束不會施放）。念珠隨即消耗；同時帶著瞬間心臟除顫器時，除顫器先生效。"));
         }
 
-        internal static ChamberText RobeText()
+        internal static ItemText RobeText()
         {
             // Worked by the stated rule: losing 10 health gives 20 mana. Losing 15 health within
             // one second already reaches the 30-mana cap.
-            return new ChamberText(
+            return new ItemText(
                 new Entry("Penitent Robe", "苦修衣", "苦修衣"),
                 new Entry(
                     "It protects nothing. Each point of health an enemy takes from you gives the staff in your hand 2 mana, " +
@@ -111,11 +111,11 @@ namespace UnholyRites.Localization
         /// the three branches gets Still Chamber text, including null or a misspelt key. A new
         /// chamber therefore needs its own branch before the final return.
         /// </summary>
-        internal static ChamberText ChamberTextFor(string key)
+        internal static ItemText ChamberTextFor(string key)
         {
             if (key == "branedor.sulfur.unholy_rites:chamber_cell")
             {
-                return new ChamberText(
+                return new ItemText(
                     new Entry("Cell Chamber", "电池仓", "電池艙"),
                     new Entry(
                         "A staff attachment. The staff no longer regains mana over time, and when a cast is short of mana, energy " +
@@ -125,7 +125,7 @@ namespace UnholyRites.Localization
             }
             if (key == "branedor.sulfur.unholy_rites:chamber_reap")
             {
-                return new ChamberText(
+                return new ItemText(
                     new Entry("Reaping Chamber", "收割仓", "收割艙"),
                     new Entry(
                         "A staff attachment. The staff no longer regains mana over time; an enemy killed directly by your spell gives " +
@@ -135,7 +135,7 @@ namespace UnholyRites.Localization
             }
             if (key == "branedor.sulfur.unholy_rites:chamber_breech")
             {
-                return new ChamberText(
+                return new ItemText(
                     new Entry("Breech Chamber", "装填仓", "裝填艙"),
                     new Entry(
                         "A staff attachment. The staff no longer regains mana over time; ammo your guns take from your pack when they reload is turned into mana by its price. Once fitted, it can't be taken off.",
@@ -143,7 +143,7 @@ namespace UnholyRites.Localization
                         "法杖配件。法杖不再隨時間回復法力；你的槍裝填時從背包取用的彈藥，按價格轉化為法力。裝上就拆不下來。"));
             }
             // This serves every unmatched key, not only the still chamber's own.
-            return new ChamberText(
+            return new ItemText(
                 new Entry("Still Chamber", "静息仓", "靜息艙"),
                 new Entry(
                     "A staff attachment. The staff regains nothing while you cast, chant or hold a beam, but leave it alone for a moment and it refills quickly. Once fitted, it can't be taken off.",
@@ -187,10 +187,10 @@ namespace UnholyRites.Localization
         /// oath description ends with the same first-oath-only sentence in all three languages;
         /// keep it there when adding an oath.
         /// </summary>
-        internal static ChamberText OathTextFor(string key)
+        internal static ItemText OathTextFor(string key)
         {
             if (key == "branedor.sulfur.unholy_rites:oath_nail")
-                return new ChamberText(
+                return new ItemText(
                     new Entry("Oath of the Nail", "圣钉誓", "聖釘誓"),
                     new Entry(
                         "An oath. Weapon damage dealt to a branded enemy is stored, and your next direct spell hit on it (not a beam, and not the cast that branded it) releases half of it as holy damage, up to 105, and removes the brand. Only your first oath counts.",
@@ -199,7 +199,7 @@ namespace UnholyRites.Localization
             // Repeats the Blood Price ratio and quarter-health floor from the "blood" description,
             // so change both together. Example: a 20-mana shortfall reads as 5 health.
             if (key == "branedor.sulfur.unholy_rites:oath_blood")
-                return new ChamberText(
+                return new ItemText(
                     new Entry("Blood Oath", "血祭誓", "血祭誓"),
                     new Entry(
                         "An oath. When a cast with Ritual in it is short of mana, the rest is taken from your health once you " +
@@ -208,7 +208,7 @@ namespace UnholyRites.Localization
                         "誓约。带仪式的施法法力不够时，站着念完后差额改扣生命值：每 4 点法力折 1 点生命值，不会扣到生命值的四分之一以下，并与血价共用每层上限。只有排在最前的誓约生效。",
                         "誓約。帶儀式的施法法力不夠時，站著念完後差額改扣 HP：每 4 點法力折 1 點 HP，不會扣到 HP 的四分之一以下，並與血價共用每層上限。只有排在最前面的誓約生效。"));
             if (key == "branedor.sulfur.unholy_rites:oath_suture")
-                return new ChamberText(
+                return new ItemText(
                     new Entry("Suture Thread", "缝尸线", "縫屍線"),
                     new Entry(
                         "An oath. Your Raise sews every body it takes into one undead: the largest of them, with their health " +
@@ -216,14 +216,14 @@ namespace UnholyRites.Localization
                         "誓约。你的招魂把圈到的尸体缝成一个亡灵：取其中最大的那具，生命值相加，最多到它自己的三倍，陪葬品全给它。只有排在最前的誓约生效。",
                         "誓約。你的招魂把圈到的屍體縫成一個亡靈：取其中最大的那具，HP 相加，最多到它自己的三倍，陪葬品全給它。只有排在最前面的誓約生效。"));
             if (key == "branedor.sulfur.unholy_rites:oath_vigil")
-                return new ChamberText(
+                return new ItemText(
                     new Entry("Oath of Vigil", "守望誓", "守望誓"),
                     new Entry(
                         "An oath. When an enemy you feared or blinded dies, its remaining fear or blindness passes to the nearest " +
                             "enemy it could see within 6 m, and goes no further. Only your first oath counts.",
                         "誓约。被你恐惧或致盲的敌人死亡时，剩余的恐惧或失明会转到它看得见的 6 米内最近的敌人身上，只转一次。只有排在最前的誓约生效。",
                         "誓約。被你恐懼或致盲的敵人死亡時，剩餘的恐懼或致盲會轉到它看得見的 6 公尺內最近的敵人身上，只轉一次。只有排在最前面的誓約生效。"));
-            return new ChamberText(
+            return new ItemText(
                 new Entry("Catalyst Stone", "催化石", "催化石"),
                 new Entry(
                     "An oath. When a reaction you set off bursts, every enemy it reaches that carries the same status sets off its own too, at half strength and hurting only itself. Only your first oath counts.",
