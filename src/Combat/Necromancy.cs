@@ -152,7 +152,7 @@ namespace UnholyRites.Combat
         {
             raised.RegisterAppliedStatus(EntityAttributes.InstantDeathOnTouch, master);
             // This is the same status and value that RaisedUndead renews every half second.
-            raised.Stats.SetStatus(EntityAttributes.InstantDeathOnTouch, 20f, overwrite: false);
+            raised.Stats.SetStatus(EntityAttributes.InstantDeathOnTouch, RaisedUndead.CharmValue, overwrite: false);
             Endowment.ApplyRaised(raised, Endowment.HealthEquivalent(0f, stitch));
             if (raised is Npc body) body.RequestUnitOpacity(0f);
             // The mark keeps Collect from raising this unit again after it dies.

@@ -12,7 +12,7 @@ namespace UnholyRites.Combat
     internal sealed class RaisedUndead : MonoBehaviour
     {
         private const float RenewInterval = 0.5f;
-        private const float CharmValue = 20f;
+        internal const float CharmValue = 20f;
 
         private Unit _unit;
         private Unit _master;

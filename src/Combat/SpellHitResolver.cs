@@ -865,7 +865,7 @@ namespace UnholyRites.Combat
             // A hex is not laid on a body that never turns aggressive.
             bool calmHex = e.Mark == MarkKind.Hex && target.Stats != null
                 && target.Stats.GetStatus(EntityAttributes.NoEnemyAggression) > 0f;
-            bool generatedStatus = statusToApply != 0 && markAmount > 0f && !markPresent && !self && !calmHex;
+            bool generatedStatus = statusToApply != EntityAttributes.UNSET && markAmount > 0f && !markPresent && !self && !calmHex;
             if (generatedStatus)
             {
                 ModifierData modifier = new ModifierData
