@@ -109,7 +109,7 @@ namespace UnholyRites.Combat
             Npc[] pool = units.GetAllNpcs(true);
             if (pool == null) return;
             float sq = radius * radius;
-            Vector3 c = (Vector3)centre;
+            Vector3 c = centre;
             for (int i = 0; i < pool.Length; i++)
             {
                 Npc npc = pool[i];

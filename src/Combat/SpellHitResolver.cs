@@ -268,7 +268,7 @@ namespace UnholyRites.Combat
                 }
             }
 
-            float3 feet = (float3)target.transform.position;
+            float3 feet = target.transform.position;
             float3 point;
             float3 direction;
             if (e.Delivery == DeliveryKind.Forward)
@@ -439,8 +439,8 @@ namespace UnholyRites.Combat
                         Strike(target, caster, in emission, hit.point, hit.normal);
                     }
                     int pierced = target.GetInstanceID();
-                    SpellAudio.Hit(emission.Element, emission.Voice, (float3)hit.point, emission.Power);
-                    FirePayload(runtime, in emission, PayloadTrigger.OnHit, (float3)hit.point, (float3)hit.normal,
+                    SpellAudio.Hit(emission.Element, emission.Voice, hit.point, emission.Power);
+                    FirePayload(runtime, in emission, PayloadTrigger.OnHit, hit.point, hit.normal,
                         now, false, pierced);
                     emission.PierceLeft--;
                     // Each pierce keeps 70% of the damage, so 100 becomes 70, then 49.
@@ -498,7 +498,7 @@ namespace UnholyRites.Combat
                 // + 0.005. Length already used by pierces counts in through distance - length.
                 float bounceAge = previousAge + deltaTime * math.saturate(portion / distance);
                 Rebound(runtime, index, ref emission, hit, radius, bounceAge, caster);
-                SpellAudio.Impact(emission.Element, emission.Voice, (float3)hit.point, emission.Power, hit.collider);
+                SpellAudio.Impact(emission.Element, emission.Voice, hit.point, emission.Power, hit.collider);
                 return;
             }
 
@@ -513,15 +513,15 @@ namespace UnholyRites.Combat
 
             if (struckUnit)
             {
-                SpellAudio.Hit(emission.Element, emission.Voice, (float3)hit.point, emission.Power);
+                SpellAudio.Hit(emission.Element, emission.Voice, hit.point, emission.Power);
             }
             else
             {
-                SpellAudio.Impact(emission.Element, emission.Voice, (float3)hit.point,
+                SpellAudio.Impact(emission.Element, emission.Voice, hit.point,
                     emission.Power, hit.collider);
             }
             FirePayload(runtime, in emission, struckUnit ? PayloadTrigger.OnHit : PayloadTrigger.OnMiss,
-                (float3)hit.point, (float3)hit.normal, now, false,
+                hit.point, hit.normal, now, false,
                 struckUnit && emission.Pierced ? target.GetInstanceID() : 0);
             SpawnImpact(runtime, in emission, hit.point,
                 emission.ImpactRadius > 0f ? emission.ImpactRadius : radius * 4f);
@@ -534,7 +534,7 @@ namespace UnholyRites.Combat
         private static void Rebound(SpellRuntime runtime, int index, ref ActiveEmission emission,
             RaycastHit hit, float radius, float age, Unit caster)
         {
-            float3 normal = math.normalizesafe((float3)hit.normal, UpAxis);
+            float3 normal = math.normalizesafe(hit.normal, UpAxis);
             float3 velocity = emission.Direction * emission.Speed;
             float3 reflected;
             if (emission.Motion == MotionKind.Arc)
@@ -667,7 +667,7 @@ namespace UnholyRites.Combat
             // A zone that has spent its strikes fires no further OnHit payloads.
             if (emission.HitSlot > 0 && emission.HitsLeft > 0
                 && FindHostileInside(emission.Origin, radius, out Vector3 struckFeet)
-                && FirePayload(runtime, in emission, PayloadTrigger.OnHit, (float3)(struckFeet + Vector3.up * GroundHitDrop), UpAxis, now, true))
+                && FirePayload(runtime, in emission, PayloadTrigger.OnHit, struckFeet + Vector3.up * GroundHitDrop, UpAxis, now, true))
             {
                 // HitsLeft drops only when the payload actually fired. That payload starts 2.4
                 // above the found unit's feet and is aimed downward.
@@ -842,7 +842,7 @@ namespace UnholyRites.Combat
                 caliber = CaliberTypes.Default,
                 isPlayer = caster.isPlayer,
                 sourceUnit = caster,
-                ownerPosition = (float3)caster.transform.position,
+                ownerPosition = caster.transform.position,
                 // The game's projectile flow asserts a non-negative explicit amount; when there is
                 // none it falls back to the ray damages above.
                 explicitDamage = 0f
@@ -938,7 +938,7 @@ namespace UnholyRites.Combat
             // A primed reaction fires after the pass once its charge is spent.
             if (primed && _runtime != null && SpellReactor.Spend(target, rule, e.Seed))
             {
-                QueueReaction(rule, (float)reactionAmount, point, caster, in e, target);
+                QueueReaction(rule, reactionAmount, point, caster, in e, target);
             }
         }
 
@@ -1032,7 +1032,7 @@ namespace UnholyRites.Combat
             // runs out, the sweep reports no hit.
             for (int skip = 0; skip < 4; skip++)
             {
-                if (!Physics.SphereCast(origin, radius, (Vector3)direction, out hit, remaining,
+                if (!Physics.SphereCast(origin, radius, direction, out hit, remaining,
                     ProjectileMask(), QueryTriggerInteraction.Ignore))
                 {
                     return false;
@@ -1524,7 +1524,7 @@ namespace UnholyRites.Combat
                 Delivery = DeliveryKind.Anchored,
                 Pattern = VoxelPattern.Burst,
                 Intensity = IntensityCurve.FadeOut,
-                Origin = (float3)point,
+                Origin = point,
                 BirthTime = Time.time,
                 Lifetime = 0.4f,
                 Scale = math.max(radius, 0.5f),

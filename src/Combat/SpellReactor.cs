@@ -5,7 +5,6 @@ using PerfectRandom.Sulfur.Core.Stats;
 using PerfectRandom.Sulfur.Core.Units;
 using UnholyRites.Spells;
 using UnholyRites.Spells.Runtime;
-using Unity.Mathematics;
 using UnityEngine;
 
 namespace UnholyRites.Combat
@@ -194,7 +193,7 @@ namespace UnholyRites.Combat
             {
                 if (radius > 0f)
                 {
-                    hits.StrikeReaction((float3)point, radius, in burst, caster);
+                    hits.StrikeReaction(point, radius, in burst, caster);
                 }
                 else if (target != null)
                 {
@@ -246,7 +245,7 @@ namespace UnholyRites.Combat
             ActiveEmission blow = source;
             blow.Element = element;
             blow.Damage = damage;
-            blow.Origin = (float3)from;
+            blow.Origin = from;
             blow.Mark = MarkKind.None;
             blow.MarkAmount = 0f;
             blow.Push = 0f;
