@@ -265,9 +265,9 @@ namespace UnholyRites.Combat
             {
                 System.Text.StringBuilder every = new System.Text.StringBuilder();
                 System.Text.StringBuilder colours = new System.Text.StringBuilder();
-                // i holds the property count and p walks it. Every colour property gets the tint,
+                // count holds the property count and p walks it. Every colour property gets the tint,
                 // not just the first.
-                for (int i = shader.GetPropertyCount(), p = 0; p < i; p++)
+                for (int count = shader.GetPropertyCount(), p = 0; p < count; p++)
                 {
                     string property = shader.GetPropertyName(p);
                     ShaderPropertyType kind = shader.GetPropertyType(p);
@@ -380,8 +380,8 @@ namespace UnholyRites.Combat
             // found is emptied even when the call returns early, so it never carries an earlier
             // sweep's pools.
             found.Clear();
-            EntityAttributes element = SpellMarks.ToStatus(mark);
-            if (element == EntityAttributes.UNSET || radius <= 0f) return 0;
+            EntityAttributes status = SpellMarks.ToStatus(mark);
+            if (status == EntityAttributes.UNSET || radius <= 0f) return 0;
             try
             {
                 int count = Physics.OverlapSphereNonAlloc(point, radius, Overlap, PoolMask(),
@@ -402,7 +402,7 @@ namespace UnholyRites.Combat
                     // The collider may sit on a child object of the decal.
                     BloodDecal decal = hit.GetComponentInParent<BloodDecal>();
                     if (decal == null || decal.data == null || decal.data.statusToApply == null) continue;
-                    if (decal.data.statusToApply.id != element) continue;
+                    if (decal.data.statusToApply.id != status) continue;
                     // A pool that applies nothing is not one of these, even where it
                     // shares the status.
                     if (decal.data.value == 0f) continue;
