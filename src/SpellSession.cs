@@ -855,8 +855,7 @@ namespace UnholyRites
                 return false;
             }
             Transform t = camera.transform;
-            Vector3 forward = t.forward;
-            float3 dir = forward;
+            float3 dir = t.forward;
             target.Direction = dir;
             // The origin sits 1.2 units ahead of the camera, along the way it looks.
             target.Origin = (float3)t.position + dir * 1.2f;
@@ -893,7 +892,7 @@ namespace UnholyRites
             {
                 Origin = eye,
                 Direction = math.normalizesafe((float3)point - eye, new float3(0f, 0f, 1f)),
-                Point = (float3)point,
+                Point = point,
                 HasPoint = true
             };
             CastPlan plan = SpellCompiler.Compile(new[] { stake }, _catalog);
@@ -927,7 +926,7 @@ namespace UnholyRites
 
             float now = Time.time;
             Transform t = cam.transform;
-            float3 dir = math.normalizesafe((float3)t.forward, new float3(0f, 0f, 1f));
+            float3 dir = math.normalizesafe(t.forward, new float3(0f, 0f, 1f));
             var target = new CastTarget
             {
                 Origin = (float3)t.position + dir * 1.2f,

@@ -28,8 +28,8 @@ namespace UnholyRites.Patches
             {
                 if (amount == 0 || worldResource == null) return;
                 var weapon = source as Weapon;
-                if (weapon == null || ((Holdable)weapon).inventoryItem == null) return;
-                if (SpellContent.IsStaff(((Holdable)weapon).inventoryItem.itemDefinition)) return;
+                if (weapon == null || weapon.inventoryItem == null) return;
+                if (SpellContent.IsStaff(weapon.inventoryItem.itemDefinition)) return;
                 if (!IsLocalPlayer(__instance)) return;
 
                 // The count before the change. Postfix reports the measured difference, not the

@@ -22,8 +22,8 @@ namespace UnholyRites.Patches
             {
                 // Any other throwable, or a throw the game has marked to ignore, goes to vanilla
                 // unchanged.
-                if (__instance == null || ((Holdable)__instance).inventoryItem == null
-                    || SpellContent.ItemKeyOf(((Holdable)__instance).inventoryItem.itemDefinition)
+                if (__instance == null || __instance.inventoryItem == null
+                    || SpellContent.ItemKeyOf(__instance.inventoryItem.itemDefinition)
                        != "branedor.sulfur.unholy_rites:sigil_stake"
                     || IgnoreThrowing(__instance))
                     return true;
@@ -39,7 +39,7 @@ namespace UnholyRites.Patches
                 CastTrace.Forward(t.position, t.forward, 25f, SpellSession.LocalPlayer, out Vector3 limit);
                 // From that point, traced up to 40 units downward to find where the stake is
                 // planted.
-                Vector3 where = (Vector3)CastTrace.Below(limit, 40f, limit);
+                Vector3 where = CastTrace.Below(limit, 40f, limit);
                 session.PlantStake(where);
                 // The item is used up without a throw. Returning false skips the vanilla throw.
                 __instance.ConsumeWithoutThrowing();

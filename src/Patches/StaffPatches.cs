@@ -344,8 +344,8 @@ internal static class VialThrowPatch
         try
         {
             SealedVials.Kind kind =
-                __instance != null && ((Holdable)__instance).inventoryItem != null
-                    ? SealedVials.Find(SpellContent.ItemKeyOf(((Holdable)__instance).inventoryItem.itemDefinition))
+                __instance != null && __instance.inventoryItem != null
+                    ? SealedVials.Find(SpellContent.ItemKeyOf(__instance.inventoryItem.itemDefinition))
                     : null;
             // Non-vials and ignored throws run the engine's Throw unchanged.
             if (kind == null || IgnoreThrowing(__instance))
