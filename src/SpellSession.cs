@@ -23,7 +23,7 @@ namespace UnholyRites
     {
         private readonly SpellCatalog _catalog = SpellCatalog.CreateSample();
         private readonly SpellRuntime _runtime = new SpellRuntime();
-        private readonly SpellVoxelRenderer _renderer = new SpellVoxelRenderer(65536);
+        private readonly SpellVoxelRenderer _renderer = new SpellVoxelRenderer(SpellRuntime.MaxVoxels);
         private readonly SpellNetwork _network;
         private readonly SpellHitResolver _hits = new SpellHitResolver();
         private readonly PayloadTable _payloads = new PayloadTable();
@@ -543,7 +543,7 @@ namespace UnholyRites
             _beamSpent = 0f;
             _beamStart = now;
             // The beam's aim is announced at most every 0.1 seconds.
-            _nextBeamAim = now + 0.1f;
+            _nextBeamAim = now + SpellNetwork.BeamAimInterval;
             _beam = new BeamChannel(_plan, _runtime, _hits, in _channelTarget,
                 _channelSeed, _network.OwnAuthority, now, Plugin.VoxelDensity.Value);
             bool announced = _network.Announce(SpellMessageKind.BeamBegin, in _channelTarget,
@@ -595,7 +595,7 @@ namespace UnholyRites
 
             if (now >= _nextBeamAim)
             {
-                _nextBeamAim = now + 0.1f;
+                _nextBeamAim = now + SpellNetwork.BeamAimInterval;
                 _network.AnnounceBeamAim(in target, _channelSeed);
             }
         }

@@ -24,7 +24,7 @@ namespace UnholyRites.Patches
                 // unchanged.
                 if (__instance == null || __instance.inventoryItem == null
                     || SpellContent.ItemKeyOf(__instance.inventoryItem.itemDefinition)
-                       != "branedor.sulfur.unholy_rites:sigil_stake"
+                       != SpellContent.StakeKey
                     || IgnoreThrowing(__instance))
                     return true;
 
@@ -36,7 +36,7 @@ namespace UnholyRites.Patches
                 Transform t = cam.transform;
                 // Traced up to 25 units along the view, excluding the local player. limit is where
                 // that trace ends.
-                CastTrace.Forward(t.position, t.forward, 25f, SpellSession.LocalPlayer, out Vector3 limit);
+                CastTrace.Forward(t.position, t.forward, SigilStake.Reach, SpellSession.LocalPlayer, out Vector3 limit);
                 // From that point, traced up to 40 units downward to find where the stake is
                 // planted.
                 Vector3 where = CastTrace.Below(limit, 40f, limit);
