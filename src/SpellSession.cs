@@ -482,7 +482,7 @@ namespace UnholyRites
                 return;
             }
 
-            if (!RefuseBlood(now, owed))
+            if (!CheckBloodPrice(now, owed))
             {
                 return;
             }
@@ -758,7 +758,7 @@ namespace UnholyRites
                 {
                     CancelChannel();
                 }
-                RefuseBlood(now, owed);
+                CheckBloodPrice(now, owed);
                 return;
             }
 
@@ -1044,7 +1044,7 @@ namespace UnholyRites
             return owed > 0f ? owed : 0f;
         }
 
-        private bool RefuseBlood(float now, float owed)
+        private bool CheckBloodPrice(float now, float owed)
         {
             if (BloodPrice.CanPay(_plan, owed, LocalUnit(), out string reason))
             {
