@@ -328,14 +328,14 @@ namespace UnholyRites.Spells.Runtime
                 case MotionKind.Spiral:
                 {
                     // 2.2 turns per second on a 0.55 m circle around the path.
-                    sincos(age * 2.2f * 2f * PI, out float cs, out float sn);
-                    return e.Origin + travel + (e.Right * sn + e.Up * cs) * 0.55f;
+                    sincos(age * 2.2f * 2f * PI, out float sn, out float cs);
+                    return e.Origin + travel + (e.Right * cs + e.Up * sn) * 0.55f;
                 }
                 case MotionKind.Orbit:
                 {
                     // 0.9 turns per second on a 2.2 m circle, advancing at a fifth of the speed.
-                    sincos(age * 0.9f * 2f * PI, out float cs, out float sn);
-                    return e.Origin + travel * 0.2f + (e.Right * sn + e.Up * cs) * 2.2f;
+                    sincos(age * 0.9f * 2f * PI, out float sn, out float cs);
+                    return e.Origin + travel * 0.2f + (e.Right * cs + e.Up * sn) * 2.2f;
                 }
                 case MotionKind.Homing:
                     // expander has no live target; the collision query is what tracks it
