@@ -231,7 +231,7 @@ namespace UnholyRites.Spells.Casting
                     // 1 and RaiseDelay 0.5, the raise is at 1.5 and lifetime is at least 2.6.
                     built.RaiseAge = held + emission.RaiseDelay;
                     built.GrowDuration = built.RaiseAge;
-                    built.Lifetime = math.max(built.Lifetime, built.RaiseAge + 1.1f);
+                    built.Lifetime = math.max(built.Lifetime, built.RaiseAge + SpellCompiler.RaiseAfterglow);
                 }
             }
             return built;
