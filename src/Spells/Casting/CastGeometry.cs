@@ -127,7 +127,7 @@ namespace UnholyRites.Spells.Casting
         public static uint Hash(uint seed, int a, int b)
         {
             // Integer-only mixing, so every client gets the same result.
-            int x = (int)seed ^ (a * 747796405) ^ (int)(uint)(b * 2891336453L);
+            int x = (int)seed ^ (a * 747796405) ^ (int)(b * 2891336453L);
             int y = (x ^ (int)((uint)x >> 15)) * -2048144777;
             int z = (y ^ (int)((uint)y >> 13)) * -1028477379;
             return (uint)(z ^ (int)((uint)z >> 16));
