@@ -1292,10 +1292,10 @@ namespace UnholyRites.Spells
             /// </summary>
             public void CollectSurvivors()
             {
-                HashSet<int> shaping = new HashSet<int>();
+                HashSet<int> countedSlots = new HashSet<int>();
                 for (int i = 0; i < Working.Count; i++)
                 {
-                    if (!shaping.Add(Working[i].Slot))
+                    if (!countedSlots.Add(Working[i].Slot))
                     {
                         continue;
                     }
