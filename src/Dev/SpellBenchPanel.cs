@@ -16,7 +16,7 @@ namespace UnholyRites.Dev
         /// Fixed id so IMGUI treats this as the same window on every frame; it must not clash with
         /// another window drawn in the same OnGUI pass.
         /// </summary>
-        private const int WindowId = unchecked((int)0x554E4832);
+        private const int WindowId = 0x554E4832;
         private Rect _window = new Rect(560f, 24f, 520f, 600f);
 
         private Vector2 _listScroll;
