@@ -15,8 +15,7 @@ namespace UnholyRites.Dev {
   internal sealed class SoundTweaks {
 
     /// <summary>
-    /// Indices into Knobs. Build uses the same numbers as literals, so both must follow the array
-    /// order below.
+    /// Indices into Knobs, used by Build, so they must follow the array order below.
     /// </summary>
     private const int Pitch = 0;
     private const int Reverse = 1;
@@ -116,31 +115,31 @@ namespace UnholyRites.Dev {
       // Returning null rather than an empty array lets the sound keep its own settings untouched.
       if (!AnyChanged()) return null;
       var list = new List<Sonity.Internal.SoundParameterInternals>();
-      if (IsChanged(0)) list.Add(new Sonity.SoundParameterPitchSemitone(_values[0], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Pitch)) list.Add(new Sonity.SoundParameterPitchSemitone(_values[Pitch], Sonity.UpdateMode.UpdatePlaying));
       // A reversed sound without a start position of its own starts from the end of the clip.
-      bool reversed = IsChanged(1) && _values[1] > 0.5f;
-      if (IsChanged(1)) list.Add(new Sonity.SoundParameterReverse(_values[1] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(2)) list.Add(new Sonity.SoundParameterDistortionIncrease(_values[2], Sonity.UpdateMode.UpdatePlaying));
+      bool reversed = IsChanged(Reverse) && _values[Reverse] > 0.5f;
+      if (IsChanged(Reverse)) list.Add(new Sonity.SoundParameterReverse(_values[Reverse] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Distortion)) list.Add(new Sonity.SoundParameterDistortionIncrease(_values[Distortion], Sonity.UpdateMode.UpdatePlaying));
       // An explicit start position wins over the reverse default of 1.
-      if (IsChanged(3)) list.Add(new Sonity.SoundParameterStartPosition(_values[3]));
+      if (IsChanged(StartPosition)) list.Add(new Sonity.SoundParameterStartPosition(_values[StartPosition]));
       else if (reversed) list.Add(new Sonity.SoundParameterStartPosition(1f));
-      if (IsChanged(4)) list.Add(new Sonity.SoundParameterVolumeDecibel(_values[4], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(5)) list.Add(new Sonity.SoundParameterDistanceScale(_values[5]));
-      if (IsChanged(6)) list.Add(new Sonity.SoundParameterIncrease2D(_values[6], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(7)) list.Add(new Sonity.SoundParameterForce2D(_values[7] > 0.5f));
-      if (IsChanged(8)) list.Add(new Sonity.SoundParameterStereoPan(_values[8], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(9)) list.Add(new Sonity.SoundParameterReverbZoneMixDecibel(_values[9], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(10)) list.Add(new Sonity.SoundParameterDelay(_values[10]));
-      if (IsChanged(11)) list.Add(new Sonity.SoundParameterFadeInLength(_values[11], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(12)) list.Add(new Sonity.SoundParameterFadeInShape(_values[12], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(13)) list.Add(new Sonity.SoundParameterFadeOutLength(_values[13], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(14)) list.Add(new Sonity.SoundParameterFadeOutShape(_values[14], Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(15)) list.Add(new Sonity.SoundParameterIntensity(_values[15], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Volume)) list.Add(new Sonity.SoundParameterVolumeDecibel(_values[Volume], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Distance)) list.Add(new Sonity.SoundParameterDistanceScale(_values[Distance]));
+      if (IsChanged(Increase2D)) list.Add(new Sonity.SoundParameterIncrease2D(_values[Increase2D], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Force2D)) list.Add(new Sonity.SoundParameterForce2D(_values[Force2D] > 0.5f));
+      if (IsChanged(Pan)) list.Add(new Sonity.SoundParameterStereoPan(_values[Pan], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(ReverbMix)) list.Add(new Sonity.SoundParameterReverbZoneMixDecibel(_values[ReverbMix], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Delay)) list.Add(new Sonity.SoundParameterDelay(_values[Delay]));
+      if (IsChanged(FadeIn)) list.Add(new Sonity.SoundParameterFadeInLength(_values[FadeIn], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(FadeInShape)) list.Add(new Sonity.SoundParameterFadeInShape(_values[FadeInShape], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(FadeOut)) list.Add(new Sonity.SoundParameterFadeOutLength(_values[FadeOut], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(FadeOutShape)) list.Add(new Sonity.SoundParameterFadeOutShape(_values[FadeOutShape], Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Intensity)) list.Add(new Sonity.SoundParameterIntensity(_values[Intensity], Sonity.UpdateMode.UpdatePlaying));
       // 0 means the sound's own polyphony setting, so it is only sent for limits from 1 to 32.
-      if (IsChanged(16) && _values[16] >= 1f) list.Add(new Sonity.SoundParameterPolyphony((int)_values[16]));
-      if (IsChanged(17)) list.Add(new Sonity.SoundParameterBypassReverbZones(_values[17] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(18)) list.Add(new Sonity.SoundParameterBypassListenerEffects(_values[18] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
-      if (IsChanged(19)) list.Add(new Sonity.SoundParameterBypassVoiceEffects(_values[19] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(Polyphony) && _values[Polyphony] >= 1f) list.Add(new Sonity.SoundParameterPolyphony((int)_values[Polyphony]));
+      if (IsChanged(BypassReverb)) list.Add(new Sonity.SoundParameterBypassReverbZones(_values[BypassReverb] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(BypassListener)) list.Add(new Sonity.SoundParameterBypassListenerEffects(_values[BypassListener] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
+      if (IsChanged(BypassVoice)) list.Add(new Sonity.SoundParameterBypassVoiceEffects(_values[BypassVoice] > 0.5f, Sonity.UpdateMode.UpdatePlaying));
       return list.ToArray();
     }
 
