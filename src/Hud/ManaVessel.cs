@@ -70,7 +70,6 @@ namespace UnholyRites.Hud
             _drawnFill = fill;
             _drawnPhase = phase;
 
-            var surface = Liquid;
             int width = _shape.Width;
             int height = _shape.Height;
             for (var y = 0; y < height; y++)
@@ -95,11 +94,11 @@ namespace UnholyRites.Hud
                     // 1 where the rim is at least 0.02 above the pixel's order, 0 where the order
                     // reaches the rim; for example, fill 0.5 and order 0.49 give 0.5. A full vessel
                     // is liquid to the top.
-                    var gone = fill >= 1f ? 1f : Mathf.Clamp01((rim - order) / soft);
+                    var wet = fill >= 1f ? 1f : Mathf.Clamp01((rim - order) / soft);
 
-                    var colour = Color.Lerp(Vessel, surface, gone);
+                    var colour = Color.Lerp(Vessel, Liquid, wet);
                     // A bright rim right where the liquid meets the empty glass.
-                    var edge = gone * (1f - gone) * 4f;
+                    var edge = wet * (1f - wet) * 4f;
                     colour = Color.Lerp(colour, Surface, edge * 0.8f);
                     // Coverage fades the alpha, so the vessel's outline keeps its anti-aliased
                     // edge.
