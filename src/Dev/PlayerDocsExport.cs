@@ -228,7 +228,7 @@ namespace UnholyRites.Dev
             foreach (StaffDefinition staff in StaffDefinitions.All)
             {
                 SpellTerms.StaffText text = SpellTerms.StaffTextFor(staff.ItemKey);
-                string sold = staff.ItemKey == "branedor.sulfur.unholy_rites:staff"
+                string sold = staff.ItemKey == SpellContent.StaffKey
                     ? l.T(Game("UnitNames/FexShuen", "Fex Shuen")) + l.T(", always", "，常备")
                     : l.T(Game("UnitNames/BlondMagus", "Blond Magus")) + l.T(", always, once you have drawn a staff", "，拿过法杖后常备");
                 sb.Append("| ").Append(Cell(l.T(text.Name))).Append(" | ").Append(staff.Slots).Append(" | ")
