@@ -53,7 +53,7 @@ internal struct SpellCastMessage
     internal float Offering;
 
     /// <summary>
-    ///     A small counter on a message: the spell definition of an endowment, and the branch number of a kill.
+    ///     A small counter on a message: the unit definition of an endowment, and the branch number of a kill.
     /// </summary>
     internal ushort Subject;
 
@@ -124,7 +124,7 @@ internal struct SpellCastMessage
         };
 
     /// <summary>
-    ///     An endowment for the unit known by <paramref name="name" />, naming the spell definition it feeds and the
+    ///     An endowment for the unit known by <paramref name="name" />, naming its unit definition and the
     ///     offering per body.
     /// </summary>
     internal static SpellCastMessage Endow(int name, ushort definition, float perBody) =>

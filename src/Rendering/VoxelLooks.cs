@@ -10,7 +10,7 @@ namespace UnholyRites.Rendering;
 /// Everything that decides how a voxel is drawn, grouped so a look can be one value.
 /// </summary>
 /// <remarks>
-/// Each pattern asks for a look through <see cref="VoxelLooks.For"/>; F7 replaces that with a
+/// Each pattern asks for a look through <see cref="VoxelLooks.For"/>; J replaces that with a
 /// single look for the whole scene, from <see cref="VoxelLooks.All"/>.
 /// </remarks>
 internal struct VoxelLook
@@ -33,14 +33,14 @@ internal struct VoxelLook
     public string English, Chinese;
 
     /// <summary>
-    /// Reads SpellText.IsChinese on every call, so a language change shows on the next F7 press
+    /// Reads SpellText.IsChinese on every call, so a language change shows on the next J press
     /// without rebuilding the looks.
     /// </summary>
     public string Describe() => SpellText.IsChinese ? Chinese : English;
 }
 
 /// <summary>
-/// The named looks F7 steps through, and the one each pattern asks for by default.
+/// The named looks J steps through, and the one each pattern asks for by default.
 /// </summary>
 internal static class VoxelLooks
 {
@@ -82,7 +82,7 @@ internal static class VoxelLooks
     };
 
     /// <summary>
-    /// The looks F7 steps through, after the state where each pattern uses its own look.
+    /// The looks J steps through, after the state where each pattern uses its own look.
     /// </summary>
     internal static readonly VoxelLook[] All =
     {
@@ -196,7 +196,7 @@ internal static class VoxelLooks
         },
     };
 
-    /// <summary>Where F7 is in the cycle; 0 means no override.</summary>
+    /// <summary>Where J is in the cycle; 0 means no override.</summary>
     private static int index;
 
     /// <summary>The look a pattern asks for when nothing overrides it.</summary>

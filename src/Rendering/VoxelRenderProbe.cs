@@ -173,7 +173,7 @@ internal static class VoxelRenderProbe
         return _backend.Prepare(_preparedCapacity) == VoxelBackendState.Ready ? _backend : null;
     }
 
-    /// <summary>The look in force: F7's choice, or the default look.</summary>
+    /// <summary>The look in force: J's choice, or the default look.</summary>
     private static VoxelLook Look() => VoxelLooks.Override ?? VoxelLooks.Default;
 
     /// <summary>
