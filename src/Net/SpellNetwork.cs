@@ -174,7 +174,7 @@ namespace UnholyRites.Net
 
             // A sequence that cannot be sent has to be refused here, loudly,
             // rather than forwarded as a different spell.
-            if (program == null || program.Length == 0 || program.Length > 32)
+            if (program == null || program.Length == 0 || program.Length > SpellCastMessage.MaxProgram)
             {
                 // Only programs of 1 to 32 spells are sent. A null program is logged as 0 spells.
                 Plugin.Log.LogWarning(
@@ -343,7 +343,7 @@ namespace UnholyRites.Net
                 {
                     // A modded client that claims more is capped in the open
                     // rather than obeyed.
-                    float offered = Math.Min(msg.Offering, 1e7f);
+                    float offered = Math.Min(msg.Offering, SpellCastMessage.MaxClaimedOffering);
                     if (offered < msg.Offering)
                         ReportOverclaim(senderPeerId, msg.Offering);
 
@@ -562,7 +562,7 @@ namespace UnholyRites.Net
             _overclaimed++;
             if (_overclaimed <= 3 || _overclaimed % 50 == 0)
                 Plugin.Log.LogWarning("'" + senderPeerId + "' claimed a rite was given " + claimed.ToString("0")
-                    + ", above the " + (1e7f).ToString("0") + " a peer may claim, "
+                    + ", above the " + SpellCastMessage.MaxClaimedOffering.ToString("0") + " a peer may claim, "
                     + "so it was capped. (" + _overclaimed + " so far.)");
         }
         private int _overclaimed;

@@ -24,7 +24,7 @@ namespace UnholyRites.Rendering
         private VoxelBackendState _state = VoxelBackendState.Pending;
         private bool _warnedAboutOffset;
 
-        public string Name { get { return "standin"; } }
+        public string Name { get { return VoxelBackends.StandIn; } }
         public VoxelBackendState State { get { return _state; } }
 
         /// <summary>

@@ -238,8 +238,8 @@ internal sealed class VoxelShaderBackend : ISpellVoxelBackend, System.IDisposabl
             {
                 Material.SetFloat(SrcBlendId, (float)BlendMode.One);
                 Material.SetFloat(DstBlendId, (float)BlendMode.Zero);
-                // 0 is BlendOp.Add. With One and Zero, the sum just replaces what is behind.
-                Material.SetFloat(BlendOpId, 0f);
+                // With One and Zero, the sum just replaces what is behind.
+                Material.SetFloat(BlendOpId, (float)BlendOp.Add);
                 Material.SetFloat(ZWriteId, 1f);
 
                 // Occlusion needs the depth to be there, so the edge is clipped hard.
