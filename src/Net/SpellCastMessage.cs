@@ -2,7 +2,6 @@ using System;
 using Unity.Mathematics;
 using UnholyRites.Spells;
 using UnholyRites.Spells.Casting;
-using Math = Unity.Mathematics.math;
 
 namespace UnholyRites.Net;
 
@@ -270,14 +269,14 @@ internal struct SpellCastMessage
 
         // The bound applies to the squared length, so a direction shorter than 0.001 is refused.
         // It comes before normalize, which would give NaN for zero.
-        if (Math.lengthsq(message.Direction) < 0.000001f)
+        if (math.lengthsq(message.Direction) < 0.000001f)
         {
             reason = "aim direction is zero length";
             return false;
         }
 
         // Receivers always get a unit direction, whatever length the sender wrote.
-        message.Direction = Math.normalize(message.Direction);
+        message.Direction = math.normalize(message.Direction);
         message.Program = new ushort[count];
         for (int i = 0; i < count; i++)
         {
@@ -322,7 +321,7 @@ internal struct SpellCastMessage
         return true;
     }
 
-    private static bool IsFinite(float3 v) => Math.all(Math.isfinite(v));
+    private static bool IsFinite(float3 v) => math.all(math.isfinite(v));
 
     // Little-endian fixed-width fields, written and read by hand.
 

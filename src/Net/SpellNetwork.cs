@@ -137,9 +137,9 @@ namespace UnholyRites.Net
             if (name <= 0)
                 return;
 
-            // A unit with no unitSO is sent with rite 0.
-            ushort rite = unit.unitSO != null ? unit.unitSO.id.value : (ushort)0;
-            _transport.Broadcast(SpellCastMessage.Endow(name, rite, perBody).Encode(), null);
+            // A unit with no unitSO is sent with definition 0.
+            ushort definition = unit.unitSO != null ? unit.unitSO.id.value : (ushort)0;
+            _transport.Broadcast(SpellCastMessage.Endow(name, definition, perBody).Encode(), null);
         }
 
         // ------------------------------------------------------------- outbound
@@ -364,10 +364,10 @@ namespace UnholyRites.Net
                     bool played = msg.Subject > 0 && _hits.ReplayKill(
                         _runtime, msg.Seed, msg.Subject, msg.Point, msg.Direction, heardAt);
                     bool slain;
-                    RecentCasts.Record campaign;
+                    RecentCasts.Record cast;
                     // The kill is credited here only when the seed matches a recent cast of this
                     // machine's own.
-                    slain = RecentCasts.TryGet(msg.Seed, heardAt, out campaign) && campaign.Mine;
+                    slain = RecentCasts.TryGet(msg.Seed, heardAt, out cast) && cast.Mine;
                     if (slain)
                         SpellHitResolver.CreditKill(msg.Seed, msg.Offering);
                     Plugin.Log.LogInfo("The host says cast " + msg.Seed + " killed: mine=" + slain + ", "

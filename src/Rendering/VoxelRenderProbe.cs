@@ -213,13 +213,12 @@ internal static class VoxelRenderProbe
         FillTimer.Restart();
 
         // A point 12 m ahead of the camera.
-        float t = Time.time;
         var tf = camera.transform;
         var job = new FillJob
         {
             voxels = _voxels,
             origin = (float3)tf.position + (float3)tf.forward * 12f,
-            time = t,
+            time = Time.time,
             radius = Mathf.Max(Plugin.ProbeRadius.Value, 0.1f),
             scale = Mathf.Max(Plugin.ProbeInstanceScale.Value, 0.001f),
         };

@@ -44,8 +44,8 @@ internal sealed class VoxelShaderBackend : ISpellVoxelBackend, System.IDisposabl
         // it needs more.
         if (_state != VoxelBackendState.Pending) return _state;
 
-        var bundle = VoxelShaderBundle.Load();
-        if (bundle == null)
+        var material = VoxelShaderBundle.Load();
+        if (material == null)
         {
             _state = VoxelBackendState.Failed;
             Plugin.Log.LogWarning($"Voxel backend '{Name}' unavailable: {VoxelShaderBundle.FailureReason}");
@@ -54,7 +54,7 @@ internal sealed class VoxelShaderBackend : ISpellVoxelBackend, System.IDisposabl
 
         try
         {
-            _template = bundle;
+            _template = material;
 
             // The marshalled size of VoxelInstance, which the shader's structured buffer reads
             // with the same stride.
@@ -64,7 +64,7 @@ internal sealed class VoxelShaderBackend : ISpellVoxelBackend, System.IDisposabl
 
             Plugin.Log.LogInfo(
                 $"Voxel backend '{Name}' ready: {capacity} voxels, stride {stride} bytes, " +
-                $"shader '{bundle.shader.name}'.");
+                $"shader '{material.shader.name}'.");
         }
         catch (System.Exception e)
         {
