@@ -46,11 +46,11 @@ namespace UnholyRites.Staves
         {
             // The button was already reported pressed on this or the previous frame, so this
             // report continues a hold and is not a new press.
-            bool fresh = _altPressed && Time.frameCount - _altFrame <= 1;
+            bool continuing = _altPressed && Time.frameCount - _altFrame <= 1;
             _altPressed = pressed;
             _altFrame = Time.frameCount;
             if (!pressed) _altNeedsRelease = false;
-            if (!pressed || fresh || !AltHeld || _weapon.weaponDefinition == null) return false;
+            if (!pressed || continuing || !AltHeld || _weapon.weaponDefinition == null) return false;
             return _weapon.weaponDefinition.interuptSprintOnTriggerPull;
         }
 
@@ -132,7 +132,7 @@ namespace UnholyRites.Staves
         }
 
         /// <summary>
-        /// Starting far in the past makes the first reports neither fresh nor held.
+        /// Starting far in the past makes the first reports neither continuing nor held.
         /// </summary>
         private static int _altFrame = -10;
 
@@ -612,8 +612,8 @@ namespace UnholyRites.Staves
                 if (_addText == null) return;
                 // Boxed because the second parameter is by reference. Whatever the method writes
                 // back goes into the argument array and is not read.
-                object limit = 999;
-                _addText.Invoke(__instance, new object[] { text, limit });
+                object index = 999;
+                _addText.Invoke(__instance, new object[] { text, index });
             }
             catch (Exception e)
             {
@@ -633,8 +633,8 @@ namespace UnholyRites.Staves
             SpellSegments after = StaffProgram.CompileWith(staff, spell);
             if (now == null || after == null) return null;
 
-            float mana = StaffProgram.TotalCost(now);
-            float cast = StaffProgram.TotalCost(after);
+            float cost = StaffProgram.TotalCost(now);
+            float costAfter = StaffProgram.TotalCost(after);
             float chant = StaffProgram.ChantOf(now);
             float chantAfter = StaffProgram.ChantOf(after);
             // Values are shown to one decimal, so a smaller change would print as, for example, 2
@@ -642,9 +642,9 @@ namespace UnholyRites.Staves
             bool chantChanges = Math.Abs(chantAfter - chant) > 0.05f;
 
             var lines = new List<string>(2);
-            if (Math.Abs(cast - mana) > 0.05f || chantChanges)
+            if (Math.Abs(costAfter - cost) > 0.05f || chantChanges)
             {
-                var line = string.Format(SpellText.Get("preview.cost", "On {0}: mana {1} → {2}"), name, Number(mana), Number(cast));
+                var line = string.Format(SpellText.Get("preview.cost", "On {0}: mana {1} → {2}"), name, Number(cost), Number(costAfter));
                 if (chantChanges)
                     line += string.Format(SpellText.Get("preview.chant", ", chant {0}s → {1}s"), Number(chant), Number(chantAfter));
                 lines.Add(line);

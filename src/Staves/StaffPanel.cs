@@ -51,9 +51,9 @@ namespace UnholyRites.Staves
             // The staff's movable rows, in order, as the boundary search sees them.
             Movable.Clear();
             var idle = new HashSet<int>();
-            foreach (StaffProgram.IdleRow riddle in StaffProgram.IdleRows(item))
+            foreach (StaffProgram.IdleRow idleRow in StaffProgram.IdleRows(item))
             {
-                idle.Add(riddle.Index);
+                idle.Add(idleRow.Index);
             }
 
             // Rows that mean nothing right now are kept, not cut: a gap that closes
@@ -141,11 +141,11 @@ namespace UnholyRites.Staves
             List<StaffProgram.IdleRow> idle = StaffProgram.IdleRows(item);
             for (int i = 0; i < idle.Count; i++)
             {
-                var riddle = idle[i];
-                string name = SpellText.Spell(riddle.Spell, riddle.Name);
+                var idleRow = idle[i];
+                string name = SpellText.Spell(idleRow.Spell, idleRow.Name);
                 casts += "<br><color=#A0A0A0>" +
                          string.Format(SpellText.Get("idle.row", "{0} does nothing here: {1}"),
-                                       name, riddle.Reason) +
+                                       name, idleRow.Reason) +
                          "</color>";
             }
 

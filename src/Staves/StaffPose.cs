@@ -406,12 +406,12 @@ namespace UnholyRites.Staves
             int missed = 0;
             // Pairing runs from the Bo's side. A Bo bone with no staff bone of that name is
             // counted as missed, and staff bones the Bo lacks are never moved.
-            foreach (Transform mine in StaffPose.ArmBones())
+            foreach (Transform theirBone in StaffPose.ArmBones())
             {
-                if (posed.TryGetValue(mine.name, out Transform theirsBone))
+                if (posed.TryGetValue(theirBone.name, out Transform ourBone))
                 {
-                    ours.Add(theirsBone);
-                    theirs.Add(mine);
+                    ours.Add(ourBone);
+                    theirs.Add(theirBone);
                 }
                 else
                 {

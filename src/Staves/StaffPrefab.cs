@@ -57,9 +57,9 @@ namespace UnholyRites.Staves
 
             // With the Bo's hold the staff gets a mount of its own, carried by the pose driver;
             // without it, the model goes on a bone of the donor.
-            bool bo2 = StaffPose.TryBuild();
+            bool boHold = StaffPose.TryBuild();
             Transform mount;
-            if (bo2)
+            if (boHold)
             {
                 mount = new GameObject("UnholyRites_StaffMount").transform;
                 mount.SetParent(template.transform, false);
@@ -75,7 +75,7 @@ namespace UnholyRites.Staves
                 mount = ResolveMount(template, kind.MountBone);
             }
             Attach(template, mount, donorMaterial, BodyRenderer(template), StaffAssets.MeshFor(kind.ItemKey),
-                kind.ModelOffset, kind.ModelTilt, followMount: bo2);
+                kind.ModelOffset, kind.ModelTilt, followMount: boHold);
             Plugin.Log.LogInfo($"Staff model fitted to a copy of '{donor.name}': kept {kept} body renderer(s), "
                 + $"emptied {hidden} weapon renderer(s), mounted on '{mount.name}'.");
             return template;
