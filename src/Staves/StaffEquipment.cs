@@ -545,7 +545,7 @@ namespace UnholyRites.Staves
             // With a capacity of 100, one level can give at most 300. If the capacity has shrunk
             // below what was already given, the room is negative and nothing is given.
             float room = pool.Capacity * LevelCeiling - _givenThisLevel;
-            float price = taken * 2f;
+            float price = taken * ManaPerHealth;
             // A blow taking 20 health is priced at 40. With 45 banked and room to spare, 40 is
             // given and 5 remains banked.
             float given = Mathf.Min(price, Mathf.Min(_allowance, room));

@@ -71,7 +71,7 @@ namespace UnholyRites.Staves
             if (staff == null || ManaChambers.Of(staff) != ChamberKind.Resting) return;
             // Each cast pushes the hush to 2.5 s past now, so casting more often than that keeps
             // it going.
-            For(staff, now).Hush(now + 2.5f);
+            For(staff, now).Hush(now + ManaChambers.RestingDelay);
         }
 
         private static ManaPool NewPool(InventoryItem staff)
